@@ -3,14 +3,6 @@ using System.Text.Json;
 
 namespace TalneNia.Core;
 
-/// <summary>Who this chat logged in as — <c>/v1/company</c>'s <c>me</c> row plus the company name.</summary>
-public sealed record Me(long UserId, string Name, string Role, string Company);
-
-/// <summary>One person in the same company as <c>Me</c> — a row of <c>/v1/company</c>'s
-/// people list; <c>EmployeeId</c> is null for an account without one.</summary>
-public sealed record Person(long UserId, string Name, string Role, bool Online,
-	string Designation, string Department, string? CompanyMail, string? EmployeeId);
-
 /// <summary>
 /// Chat operations over an authorized <see cref="HostConnection"/>:
 ///

@@ -31,5 +31,5 @@ public sealed record GroupInfo(
 
 public sealed record GroupPerson(long UserId, string Name, string Role);
 public sealed record GroupRequestInfo(long UserId, string Name);
-public sealed record GroupDetail(GroupInfo Group, List<GroupPerson> Members,
-	List<GroupRequestInfo> Requests);
+public sealed record GroupDetail(GroupInfo Group, List<GroupPerson>? Members,
+	List<GroupRequestInfo>? Requests);

@@ -10,6 +10,11 @@ public sealed record InvitationInfo(
     long InviteId, long CompanyId, string CompanyName, string Role, string InvitedBy
 );
 
+/// <summary>A company the account has a standing in, with its join rule and whether its host is up.</summary>
+public sealed record CompanyListing(
+    long Id, string Name, string Role, string JoinRule, int Members, bool HasHost, int? HostSeenAgo
+);
+
 /// <summary>A company anyone can join, shown in search.</summary>
 public sealed record OpenCompany(
     long Id, string Name, int Members, bool HasHost, bool Joined, bool Verified = false

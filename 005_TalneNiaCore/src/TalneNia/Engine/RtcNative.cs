@@ -435,3 +435,14 @@ public sealed class NativePeer : IDisposable
         });
     }
 }
+
+/// <summary>A peer connection's state, in the order of libdatachannel's rtcState.</summary>
+public enum NativeState
+{
+    New,
+    Connecting,
+    Connected,
+    Disconnected,
+    Failed,
+    Closed,
+}
