@@ -438,11 +438,11 @@ public static class ChatRoutes
             if (found is null) return Fail(404, "File not found.");
 
             var root = Path.GetFullPath(chat.ChatFolder);
-            var path = Path.GetFullPath(Path.Combine(root, found.Value.Path));
-            // The trailing backslash stops a sibling folder that shares the root's prefix from
+            var path = Path.GetFullPath(Path.Combine(root, found.Value.FilePath));
+            // The trailing separator stops a sibling folder that shares the root's prefix from
             // passing, such as "chat2" next to "chat". GetFullPath has already folded any ".." in
-            // the stored path. The check assumes Windows separators.
-            if (!path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)
+            // the stored path.
+            if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                 || !File.Exists(path)) return Fail(404, "File not found.");
             try
             {
@@ -480,7 +480,7 @@ public static class ChatRoutes
                 // the decrypted stream.
                 return Results.File(EncryptedFile.Open(path, encryption.Resolver),
                     type ?? "application/octet-stream",
-                    fileDownloadName: found.Value.Name, enableRangeProcessing: true);
+                    fileDownloadName: found.Value.FileName, enableRangeProcessing: true);
             }
             catch (System.Security.Cryptography.CryptographicException)
             {

@@ -31,3 +31,7 @@ public sealed record PersonDetails(
 /// <summary>What the service decided about the key for a store: the chain of account keys to
 /// try, and whether the store should be encrypted.</summary>
 public sealed record DbKeyChoice(IReadOnlyList<byte[]> AccountKeys, bool Encrypt);
+
+/// <summary>A device of the company as the website lists it: its kind ("windows", "android",
+/// "web", "host"), its public key, and the person it belongs to.</summary>
+public sealed record PairedDevice(long Id, string Type, string? PublicKey, long? UserId, string? UserName, string Name);

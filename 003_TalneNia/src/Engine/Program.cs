@@ -1,5 +1,4 @@
 using TalneNia.Engine;
-using TalneNia.Protocol;
 
 namespace TalneNia.Engine
 {

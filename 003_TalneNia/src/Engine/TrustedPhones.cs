@@ -243,8 +243,8 @@ public static class TrustedPhones
     /// </summary>
     public static void Update(IEnumerable<PairedDevice> paired)
     {
-        // Android phones with a key only.
-        var appPhones = paired.Where(p => p.Type == "android" && !string.IsNullOrEmpty(p.PublicKey)).ToList();
+        // The company's client devices with a key only; a host device never signs in here.
+        var appPhones = paired.Where(p => p.Type != "host" && !string.IsNullOrEmpty(p.PublicKey)).ToList();
         var byDevice = new Dictionary<long, string>();
         // Folders live in their own table, not in PairedDevice.
         bool changed = false, ownersChanged = false;

@@ -85,7 +85,7 @@ public sealed class CrossChat : IDisposable
         {
             // Peers are refreshed at most every 60 seconds, or sooner when any waiting message is
             // for someone not yet known as a peer.
-            if (DateTime.UtcNow - _peersAt > TimeSpan.FromSeconds(60) || _chat.Store.PendingOut().Any(p => _chat.Store.ExternalPeerOf(p.to) is null))
+            if (DateTime.UtcNow - _peersAt > TimeSpan.FromSeconds(60) || _chat.Store.PendingOut().Any(p => _chat.Store.ExternalPeerOf(p.To) is null))
                 await RefreshPeersAsync();
             await SendPendingAsync();
             await CollectAsync();
@@ -186,7 +186,7 @@ public sealed class CrossChat : IDisposable
                 ? t : DateTime.UtcNow;
             var added = _chat.Store.AddIncoming(sender, peer.Name, recipient, p.Cid, p.Text, at);
             // Delivered only when the store hands back a result.
-            if (added is { } a) _chat.DeliverIncoming(a.message, a.others);
+            if (added is { } a) _chat.DeliverIncoming(a.Message, a.Inform);
         }
         // Saved only after the whole batch; if the loop throws, nothing is saved and the same
         // batch is pulled next time.

@@ -16,6 +16,11 @@ public sealed class CallService
     private readonly ConcurrentDictionary<string, string> _callChat = new();
     private readonly ConcurrentDictionary<long, string> _guestNames = new();
     private readonly object _gate = new();
+    public CallService(ChatService chat, Roster roster)
+    {
+        _chat = chat;
+        _roster = roster;
+    }
     public Func<long, List<long>, string?>? MakeCallChat { get; set; }
     public Action<string, long, List<long>, bool>? Ring { get; set; }
     public Action<string, List<long>>? RingEnded { get; set; }

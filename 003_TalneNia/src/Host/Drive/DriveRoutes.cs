@@ -225,7 +225,7 @@ public static class DriveRoutes
                 // one.
                 ctx.Response.Headers["X-Version"] = v.ToString();
                 return Results.File(stream, type ?? "application/octet-stream",
-                    fileDownloadName: node.Name, enableRange: true);
+                    fileDownloadName: node.Name, enableRangeProcessing: true);
             }
             catch (DriveException ex) { return Fail(ex); }
             catch (System.Security.Cryptography.CryptographicException)

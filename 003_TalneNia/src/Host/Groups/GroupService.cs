@@ -65,7 +65,7 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
             Store.GroupsAfterPeopleChanged();
             // Every group is resynced, hidden ones included, because a change in people can alter
             // membership in any of them.
-            foreach (var (g, _) in Store.BrowseGroups(0, null, includeHidden: true)) SyncSpace(g.Id);
+            foreach (var (g, _) in Store.BrowseGroups(0, null, companyAdmin: true)) SyncSpace(g.Id);
         }
     }
 
@@ -112,7 +112,7 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
     public List<object> Mine(long viewer) => Store.GroupsOf(viewer).Select(g => Describe(g, viewer)).ToList();
 
     public List<object> Browse(long viewer, string? query) =>
-        Store.BrowseGroups(viewer, query, CompanyAdmin(viewer)).Select(x => Describe(x.Group, viewer, x.State)).ToList();
+        Store.BrowseGroups(viewer, query, CompanyAdmin(viewer)).Select(x => Describe(x.Group, viewer, x.Viewer)).ToList();
 
     /// <summary>A group the viewer belongs to, or can otherwise look into (a company admin, or a listed one publicly).</summary>
     public object Detail(long viewer, long groupId)
