@@ -126,6 +126,37 @@ public sealed partial class CloudFiles : IDisposable
     /// </summary>
     public static void Unregister(string root) => PInvoke.CfUnregisterSyncRoot(Path.GetFullPath(root));
 
+    /// <summary>
+    /// Opens the line Windows sends its requests through: from here on every read of bytes that
+    /// are not on disk yet calls FetchDataCallback. The context handed over is _self's pointer,
+    /// which Of turns back into this instance; Dispose disconnects.
+    /// </summary>
+    public unsafe void Connect()
+    {
+        if (!_self.IsAllocated)
+            _self = GCHandle.Alloc(this);
+        // Only the fetch is registered; a NONE entry ends the table (CF_CALLBACK_REGISTRATION_END).
+        Callbacks[0] = new CF.CF_CALLBACK_REGISTRATION
+        {
+            Type = CF.CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_FETCH_DATA,
+            Callback = &FetchDataCallback,
+        };
+        Callbacks[1] = new CF.CF_CALLBACK_REGISTRATION { Type = CF.CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NONE };
+        CF.CF_CONNECTION_KEY key;
+        fixed (CF.CF_CALLBACK_REGISTRATION* table = Callbacks)
+            Check(PInvoke.CfConnectSyncRoot(_root, table, (void*)GCHandle.ToIntPtr(_self),
+                                            CF.CF_CONNECT_FLAGS.CF_CONNECT_FLAG_NONE, &key), "connect to the sync folder");
+        _key = key;
+        _connected = true;
+    }
+
+    /// <summary>
+    /// The callback table. It is pinned for the life of the process, as Windows may go on reading
+    /// it after Connect returns.
+    /// </summary>
+    private static readonly CF.CF_CALLBACK_REGISTRATION[] Callbacks =
+        GC.AllocateArray<CF.CF_CALLBACK_REGISTRATION>(2, pinned: true);
+
     // ==================================================================
     // CALLBACKS
     // ==================================================================
@@ -306,6 +337,81 @@ public sealed partial class CloudFiles : IDisposable
     }
 
     /// <summary>
+    /// Makes a placeholder called name inside dir: name, size, date and the item's ID and
+    /// version, but no bytes. It starts out in sync; a folder is marked as fully listed, because
+    /// what it holds comes from the host's changes, never from Windows asking for it.
+    /// </summary>
+    public unsafe void CreatePlaceholder(string dir, string name, bool isDir, long size, DateTime mtimeUtc,
+                                         long id, long version)
+    {
+        fixed (char* pName = name)
+        fixed (byte* pid = Identity(id, version))
+        {
+            var info = new CF.CF_PLACEHOLDER_CREATE_INFO
+            {
+                RelativeFileName = pName,
+                FsMetadata = new CF.CF_FS_METADATA { BasicInfo = Basic(isDir, mtimeUtc), FileSize = isDir ? 0 : size },
+                FileIdentity = pid,
+                FileIdentityLength = IdentityLength,
+                Flags = CF.CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC |
+                        (isDir ? CF.CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION : 0),
+            };
+            uint done;
+            Check(PInvoke.CfCreatePlaceholders(dir, &info, 1, CF.CF_CREATE_FLAGS.CF_CREATE_FLAG_NONE, &done),
+                  "create the placeholder");
+            // The entry carries its own result beside the call's.
+            Check(info.Result, "create the placeholder");
+        }
+    }
+
+    /// <summary>
+    /// Gives a placeholder the item's ID and version and, when size and date are passed, the
+    /// host's metadata (without them the metadata stays as it is). dehydrate drops the bytes on
+    /// disk, so the next read fetches the new version; markInSync sets the mark SetInSync
+    /// describes.
+    /// </summary>
+    public unsafe void UpdatePlaceholder(string path, long id, long version, long? size, DateTime? mtimeUtc,
+                                         bool dehydrate, bool markInSync)
+    {
+        using var h = Open(path, write: true);
+        var withMeta = size != null && mtimeUtc != null;
+        var meta = withMeta
+            ? new CF.CF_FS_METADATA { BasicInfo = Basic(Directory.Exists(path), mtimeUtc!.Value), FileSize = size!.Value }
+            : default;
+        var flags = (dehydrate ? CF.CF_UPDATE_FLAGS.CF_UPDATE_FLAG_DEHYDRATE : 0) |
+                    (markInSync ? CF.CF_UPDATE_FLAGS.CF_UPDATE_FLAG_MARK_IN_SYNC : 0);
+        fixed (byte* pid = Identity(id, version))
+            Check(PInvoke.CfUpdatePlaceholder(h, withMeta ? &meta : null, pid, IdentityLength,
+                                              null, 0, flags, null, null), "update the placeholder");
+    }
+
+    /// <summary>
+    /// The ID and version a placeholder carries (see Identity). Null for a plain file or folder
+    /// that is no placeholder yet, for an identity too short to hold both, and for a path that
+    /// cannot be opened, such as one that is gone.
+    /// </summary>
+    public static unsafe (long Id, long Version)? IdentityOf(string path)
+    {
+        try
+        {
+            using var h = Open(path, write: false);
+            // The basic info is followed by the identity's bytes; 512 leaves room for far more
+            // than ours.
+            byte* buffer = stackalloc byte[512];
+            uint returned;
+            if (PInvoke.CfGetPlaceholderInfo(h, CF.CF_PLACEHOLDER_INFO_CLASS.CF_PLACEHOLDER_INFO_BASIC,
+                                             buffer, 512, &returned).Failed)
+                return null;
+            var info = (CF.CF_PLACEHOLDER_BASIC_INFO*)buffer;
+            return ReadIdentity(new ReadOnlySpan<byte>(info->FileIdentity, (int)info->FileIdentityLength).ToArray());
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Turns an existing plain file or folder into a placeholder carrying
     /// the item's ID and version, then brings its metadata up to date and
     /// marks it in sync.
@@ -451,4 +557,14 @@ public sealed partial class CloudFiles : IDisposable
     }
 
     public static string? LastInfo = "";
+}
+
+/// <summary>A Cloud Files call that Windows refused; not an IOException, so callers catch it apart.</summary>
+public sealed class CloudFilesException : Exception
+{
+    /// <summary>
+    /// HResult2 is the HRESULT the call returned, such as 0x80070187 (ERROR_CLOUD_FILE_IN_USE).
+    /// </summary>
+    public CloudFilesException(string message, int hresult) : base(message) => HResult2 = hresult;
+    public int HResult2 { get; }
 }

@@ -371,11 +371,11 @@ public sealed class SyncEngine : IDisposable
             var (start, end) = CloudFiles.AlignedRange(req, 1 << 20);
             Stream stream;
             // The host call takes the last byte inclusively, hence end - 1.
-            try { stream = _api.OpenAsync(req.Id, req.Version, start, end - 1).GetAwaiter().GetResult(); }
+            try { stream = _api.OpenAsync(req.ItemId, req.ItemVersion, start, end - 1).GetAwaiter().GetResult(); }
             catch (HostException e) when (e.Status == 404)
             {
                 // That version is gone; take whatever the node is now.
-                stream = _api.OpenAsync(req.Id, 0, start, end - 1).GetAwaiter().GetResult();
+                stream = _api.OpenAsync(req.ItemId, 0, start, end - 1).GetAwaiter().GetResult();
             }
             using (stream)
             {
@@ -393,7 +393,7 @@ public sealed class SyncEngine : IDisposable
         }
         catch (Exception e)
         {
-            Log?.Invoke($"Could not fetch file {req.Id}: {e.Message}");
+            Log?.Invoke($"Could not fetch file {req.ItemId}: {e.Message}");
             // A failure rejects the range the system asked for (req.Offset and req.Length), not
             // the widened one.
             CloudFiles.FailTransfer(connection, key, req.RequestKey, req.Offset, req.Length, unchecked((int)0xC0000185)); // STATUS_IO_DEVICE_ERROR
