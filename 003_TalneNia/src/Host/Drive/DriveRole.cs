@@ -1,5 +1,4 @@
 using TalneNia.Core;
-using TalneNia.Host.Data;
 using Microsoft.Data.Sqlite;
 
 namespace TalneNia.Host.Drive;
