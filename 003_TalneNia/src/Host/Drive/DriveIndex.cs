@@ -55,7 +55,7 @@ public sealed record DriveChange(DriveNode Node, DriveRole Role, bool Denied);
 public sealed class DriveIndex
 {
     // Free space an upload has to leave on the disk.
-    const long ReserveBytes = 500L * 1024 * 1024;
+    private const long ReserveBytes = 500L * 1024 * 1024;
 
     private const string Columns =
         "id, parent_id, name, is_dir, size, sha256, version, mtime, modified_by, deleted, seq";
@@ -293,7 +293,7 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     private string BlobPath(string hash) => Path.Combine(_blobs, hash[..2], hash);
     private string PartPath(string hash) => Path.Combine(_blobs, ".parts", hash + ".part");
 
-    static long FreeBytes(string folder)
+    private static long FreeBytes(string folder)
     {
         try
         {
