@@ -42,7 +42,7 @@ public sealed class CompanyHost : IAsyncDisposable
         Api = new WebsiteApi(settings);
         Chat = new ChatService(new ChatStore(Path.Combine(settings.DataDir, "chat.db"), _keys.DbKeys),
             () => settings.ChatFolder, () => Roster.All.Select(p => (p.UserId, p.Name)));
-        _drive = new DriveIndex(Path.Combine(settings.DataDir, "drive.db"), settings.DriveFolder, _keys);
+        _drive = new DriveIndex(Path.Combine(settings.DataDir, "drive.db"), settings.DriveFolder, _keys, Roster);
         _groups = new GroupService(Chat, _drive, Roster);
         Calls = new CallService(Chat, Roster)
         {
