@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using TalneNia.Core;
+using TalneNia.Host;
+using Xunit;
+
+namespace TalneNia.Tests;
+
+/// <summary>
+/// A company host as the README starts it: the host program's own `setup` against the website
+/// stand-in, then a CompanyHost built and started as `run` does, on a free port. Its members join
+/// with an invite code and connect as "windows" devices through Core.
+/// </summary>
+public sealed class HostFixture : IAsyncLifetime
+{
+    public WebsiteFixture Web { get; } = new();
+    public string DataDir { get; } = Path.Combine(Path.GetTempPath(), "talnenia-test-" + Guid.NewGuid().ToString("N"));
+    public HostSettings Settings { get; private set; } = null!;
+    public CompanyHost Host { get; private set; } = null!;
+
+    public sealed record Member(WebsiteClient Site, DeviceKey Key, HostConnection Host, ChatApi Chat);
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    /// <summary>The host program itself, with this host's data folder and port.</summary>
+    public async Task<(int Code, string Output)> ProgramAsync(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(typeof(CompanyHost).Assembly.Location);
+        foreach (var a in args) start.ArgumentList.Add(a);
+        start.Environment["WELVALIO_DATA"] = DataDir;
+        start.Environment["WELVALIO_PORT"] = (Settings?.Port ?? FreePort()).ToString();
+        using var p = Process.Start(start)!;
+        var output = await p.StandardOutput.ReadToEndAsync() + await p.StandardError.ReadToEndAsync();
+        await p.WaitForExitAsync();
+        return (p.ExitCode, output.Trim());
+    }
+
+    public async Task InitializeAsync()
+    {
+        await Web.InitializeAsync();
+        var ana = Web.Accounts[0];
+        var (code, output) = await ProgramAsync("setup", Web.Site, ana.Email, ana.Password, "Acme");
+        Assert.True(code == 0, output);
+        Settings = HostSettings.Load(DataDir);
+        Settings.TurnPort = 0;
+        Host = new CompanyHost(Settings);
+        await Host.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        await Web.DisposeAsync();
+    }
+
+    /// <summary>The n-th seeded account signs in on a new "windows" device, redeems a code from
+    /// the host and connects to it once the host has heard of the device.</summary>
+    public async Task<Member> JoinAsync(int n)
+    {
+        var key = new DeviceKey();
+        var site = await Web.SignInAsync(n, "windows", key);
+        await site.JoinAsync((await Host.Api.InviteAsync())!);
+        await Host.SyncOnceAsync();
+        return Connect(site, key, site.DeviceId);
+    }
+
+    public Member Connect(WebsiteClient site, DeviceKey key, long deviceId)
+    {
+        var host = new HostConnection("127.0.0.1", Host.Server.Port, Settings.PublicKey, deviceId, key);
+        return new Member(site, key, host, new ChatApi(host));
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture>;
