@@ -61,9 +61,9 @@ public sealed class ChatRuleTests(HostFixture f)
         var first = await bo.Chat.SendAsync(convo, "one");
         var second = await bo.Chat.SendAsync(convo, "two");
         async Task<int> Unread() => (await cy.Chat.ConversationsAsync()).Single(c => c.Id == convo).Unread;
-        var before = await Unread();
+        Assert.True(await Unread() >= 2);
         await cy.Chat.SeenAsync(convo, first.Id);
-        Assert.Equal(before - 1, await Unread());
+        Assert.Equal(1, await Unread());
         await cy.Chat.SeenAsync(convo, second.Id);
         Assert.Equal(0, await Unread());
     }
