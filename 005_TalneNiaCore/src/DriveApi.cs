@@ -11,35 +11,36 @@ public sealed class DriveApi
 	public async Task<DriveChanges> ChangesAsync(long after, int limit = 500)
 	{
 		var e = await Host.GetJsonAsync($"/v1/drive2/changes?after={after}&limit={limit}");
+		// More is true while the page ends before the host's current sequence.
 		return new DriveChanges(
 			e.GetProperty("seq").GetInt64(),
-			e.GetProperty("more").GetBoolean(),
-			e.GetProperty("current").GetInt64(),
-			e.GetProperty("items").EnumerateArray().Select(DriveItem.From).ToList());
+			e.GetProperty("seq").GetInt64() < e.GetProperty("current_seq").GetInt64(),
+			e.GetProperty("current_seq").GetInt64(),
+			e.GetProperty("nodes").EnumerateArray().Select(DriveItem.From).ToList());
 	}
 
 	public async Task<List<DriveItem>> ListAsync(long parent)
 	{
 		var e = await Host.GetJsonAsync($"/v1/drive2/list?parent={parent}");
-		return e.GetProperty("items").EnumerateArray().Select(DriveItem.From).ToList();
+		return e.GetProperty("nodes").EnumerateArray().Select(DriveItem.From).ToList();
 	}
 
 	public async Task<DriveItem> CreateFolderAsync(long parent, string name) =>
 		DriveItem.From(await Host.PostJsonAsync("/v1/drive2/folder",
-			new { parent, name }));
+			new { parent_id = parent, name }));
 
 	public async Task<DriveItem> RenameAsync(long id, string name) =>
 		DriveItem.From(await Host.PostJsonAsync("/v1/drive2/rename", new { id, name }));
 
 	public async Task<DriveItem> MoveAsync(long id, long parent, string? name = null) =>
-		DriveItem.From(await Host.PostJsonAsync("/v1/drive2/move", new { id, parent, name }));
+		DriveItem.From(await Host.PostJsonAsync("/v1/drive2/move", new { id, parent_id = parent, name }));
 
 	public Task DeleteAsync(long id) => Host.PostJsonAsync("/v1/drive2/delete", new { id });
 
 	public async Task<List<DriveItem>> BinAsync()
 	{
 		var e = await Host.GetJsonAsync("/v1/drive2/bin");
-		return e.GetProperty("items").EnumerateArray().Select(DriveItem.From).ToList();
+		return e.GetProperty("nodes").EnumerateArray().Select(DriveItem.From).ToList();
 	}
 
 	public async Task<DriveItem> RestoreAsync(long id) =>
@@ -62,7 +63,7 @@ public sealed class DriveApi
 			new { id, version }));
 
 	public async Task SetAclAsync(long id, long user, string role) =>
-		await Host.PostJsonAsync("/v1/drive2/acl", new { id, user, role });
+		await Host.PostJsonAsync("/v1/drive2/acl", new { id, user_id = user, role });
 
 	public async Task<List<(long UserId, string Role)>> AclAsync(long id)
 	{

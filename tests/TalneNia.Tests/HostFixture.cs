@@ -19,7 +19,11 @@ public sealed class HostFixture : IAsyncLifetime
     public HostSettings Settings { get; private set; } = null!;
     public CompanyHost Host { get; private set; } = null!;
 
-    public sealed record Member(WebsiteClient Site, DeviceKey Key, HostConnection Host, ChatApi Chat);
+    public sealed record Member(WebsiteClient Site, DeviceKey Key, HostConnection Host, ChatApi Chat)
+    {
+        public DriveApi Drive => new(Host);
+        public GroupApi Groups => new(Host);
+    }
 
     public static int FreePort()
     {
@@ -69,6 +73,15 @@ public sealed class HostFixture : IAsyncLifetime
         var key = new DeviceKey();
         var site = await Web.SignInAsync(n, "windows", key);
         await site.JoinAsync((await Host.Api.InviteAsync())!);
+        await Host.SyncOnceAsync();
+        return Connect(site, key, site.DeviceId);
+    }
+
+    /// <summary>The company's owner, the account that ran setup, on a "windows" device of their own.</summary>
+    public async Task<Member> OwnerAsync()
+    {
+        var key = new DeviceKey();
+        var site = await Web.SignInAsync(0, "windows", key);
         await Host.SyncOnceAsync();
         return Connect(site, key, site.DeviceId);
     }
