@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Json;
 using TalneNia.Engine;
 using Microsoft.AspNetCore.Builder;
@@ -10,25 +9,9 @@ namespace TalneNia.Host.Calls;
 // (call_state, call_signal, call_declined, call_chat) reaches them on their chat stream.
 public static class CallRoutes
 {
-    private static readonly JsonSerializerOptions Out = new JsonSerializerOptions
-    { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-    private static readonly JsonSerializerOptions In = new JsonSerializerOptions
-    { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-      PropertyNameCaseInsensitive = true };
-
-    private static IResult Reply<T>(T value, int status = 200)
-        => Results.Text(JsonSerializer.Serialize(value, CallRoutes.Out),
-            "application/json", Encoding.UTF8, status);
-
-    private static async Task<T?> Read<T>(HttpContext ctx) where T : class
-    {
-        try
-        {
-            // Malformed JSON yields null, which callers answer with 400.
-            return await ctx.Request.ReadFromJsonAsync<T>(CallRoutes.In);
-        }
-        catch (JsonException) { return null; }
-    }
+    // The replies and the request reading are MeetingRoutes' own, so both sides of a call speak alike.
+    private static IResult Reply<T>(T value, int status = 200) => MeetingRoutes.Reply(value, status);
+    private static Task<T?> Read<T>(HttpContext ctx) where T : class => MeetingRoutes.Read<T>(ctx);
 
     private static long? Me(HttpContext ctx) =>
         TrustedPhones.Info((long) ctx.Items["device"]!)?.UserId;
@@ -61,7 +44,7 @@ public static class CallRoutes
                 ice_servers = calls.IceServers?.Select(u => new { urls = u }).ToList(),
                 route = calls.Turn is null ? "direct" : calls.Route,
                 turn = calls.Turn is null || calls.Route == "direct"
-                    ? null : (object?) TurnFor(calls, me),
+                    ? null : (object?) MeetingRoutes.TurnFor(calls, me),
                 max = CallService.MaxPeople,
                 video = calls.IsVideo(b.Convo),
                 convo = b.Convo,
@@ -114,10 +97,4 @@ public static class CallRoutes
     private sealed record ConvoBody(string? Convo, bool? Video);
     private sealed record SignalBody(string? Convo, long To, JsonElement Data);
     private sealed record InviteBody(string? Convo, List<long>? Users);
-
-    private static object TurnFor(CallService calls, long userId)
-    {
-        (string u, string c) = calls.Turn!.Credentials(userId, TimeSpan.FromHours(4));
-        return new { port = calls.Turn.Port, username = u, credential = c };
-    }
 }

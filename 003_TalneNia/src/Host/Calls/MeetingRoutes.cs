@@ -21,11 +21,11 @@ public static class MeetingRoutes
     { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
       PropertyNameCaseInsensitive = true };
 
-    private static IResult Reply<T>(T value, int status = 200)
+    internal static IResult Reply<T>(T value, int status = 200)
         => Results.Text(JsonSerializer.Serialize(value, MeetingRoutes.Out),
             "application/json", Encoding.UTF8, status);
 
-    private static async Task<T?> Read<T>(HttpContext ctx) where T : class
+    internal static async Task<T?> Read<T>(HttpContext ctx) where T : class
     {
         try
         {
@@ -205,7 +205,7 @@ public static class MeetingRoutes
         TrustedPhones.GuestOf((long) ctx.Items["device"]!);
 
     // Tied to the guest rather than to a call.
-    private static object TurnFor(CallService calls, long guestId)
+    internal static object TurnFor(CallService calls, long guestId)
     {
         (string u, string c) = calls.Turn!.Credentials(guestId, TimeSpan.FromHours(4));
         return new { port = calls.Turn.Port, username = u, credential = c };
