@@ -23,6 +23,7 @@ public static class Site
         builder.Services.AddSingleton(new State(Path.Combine(AppContext.BaseDirectory, "accounts.json")));
         var app = builder.Build();
         app.MapPost("/api/talnenia.php", (HttpContext ctx, State state) => state.AnswerAsync(ctx));
+        Giphy.Map(app, Path.Combine(AppContext.BaseDirectory, "giphy"));
         return app;
     }
 }
