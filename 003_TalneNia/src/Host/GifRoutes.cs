@@ -68,6 +68,7 @@ public static class GifRoutes
     /// host cannot be turned into fetching the device's or our own LAN.
     /// </summary>
     public static bool IsAllowedSource(string url) =>
+        StandIn is { } standIn && Uri.TryCreate(url, UriKind.Absolute, out var own) && new Uri(standIn + "/").IsBaseOf(own) ||
         Uri.TryCreate(url, UriKind.Absolute, out var uri)
         && uri.Scheme == Uri.UriSchemeHttps
         && (uri.Host == "giphy.com" || uri.Host.EndsWith(".giphy.com", StringComparison.OrdinalIgnoreCase));
@@ -136,6 +137,9 @@ public static class GifRoutes
 
     // ---------- GIPHY ----------
 
+    /// <summary>WELVALIO_GIPHY (e.g. http://127.0.0.1:5080/giphy): a GIPHY stand-in on this machine, asked instead of GIPHY.</summary>
+    static string? StandIn => Environment.GetEnvironmentVariable("WELVALIO_GIPHY") is { Length: > 0 } url ? url.TrimEnd('/') : null;
+
     sealed record Found(string PreviewUrl, string FullUrl, int Width, int Height);
 
     /// <summary>
@@ -145,8 +149,8 @@ public static class GifRoutes
     {
         // An empty or blank query asks for trending instead of searching.
         var url = string.IsNullOrWhiteSpace(q)
-            ? $"https://api.giphy.com/v1/gifs/trending?api_key={Uri.EscapeDataString(key)}&limit=24&offset={offset}&rating=g"
-            : $"https://api.giphy.com/v1/gifs/search?api_key={Uri.EscapeDataString(key)}&q={Uri.EscapeDataString(q)}&limit=24&offset={offset}&rating=g&lang=en";
+            ? $"{StandIn ?? "https://api.giphy.com"}/v1/gifs/trending?api_key={Uri.EscapeDataString(key)}&limit=24&offset={offset}&rating=g"
+            : $"{StandIn ?? "https://api.giphy.com"}/v1/gifs/search?api_key={Uri.EscapeDataString(key)}&q={Uri.EscapeDataString(q)}&limit=24&offset={offset}&rating=g&lang=en";
 
         try
         {
