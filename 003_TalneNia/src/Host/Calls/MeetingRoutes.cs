@@ -67,6 +67,8 @@ public static class MeetingRoutes
                 return Reply(new { error = "That key did not make sense." }, 400);
             }
 
+            // Listed before joining, so the call's state reaches the guest under their own name.
+            calls.AllowGuest(convo, guest, name);
             // Video is on unless the body sends false, so a missing value counts as true. A null
             // list means the call is full.
             List<long>? others = calls.Join(convo, guest,
