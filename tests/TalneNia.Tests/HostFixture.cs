@@ -35,17 +35,27 @@ public sealed class HostFixture : IAsyncLifetime
     }
 
     /// <summary>The host program itself, with this host's data folder and port.</summary>
-    public async Task<(int Code, string Output)> ProgramAsync(params string[] args)
+    public Task<(int Code, string Output)> ProgramAsync(params string[] args)
+        => ProgramAsync(DataDir, Settings?.Port ?? FreePort(), args);
+
+    /// <summary>The host program with the given data folder and port, until it exits.</summary>
+    public static async Task<(int Code, string Output)> ProgramAsync(string dataDir, int port, params string[] args)
+    {
+        using var p = StartProgram(dataDir, port, args);
+        var output = await p.StandardOutput.ReadToEndAsync() + await p.StandardError.ReadToEndAsync();
+        await p.WaitForExitAsync();
+        return (p.ExitCode, output.Trim());
+    }
+
+    /// <summary>The host program started with the given data folder and port; `run` stops only on Ctrl+C.</summary>
+    public static Process StartProgram(string dataDir, int port, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(typeof(CompanyHost).Assembly.Location);
         foreach (var a in args) start.ArgumentList.Add(a);
-        start.Environment["WELVALIO_DATA"] = DataDir;
-        start.Environment["WELVALIO_PORT"] = (Settings?.Port ?? FreePort()).ToString();
-        using var p = Process.Start(start)!;
-        var output = await p.StandardOutput.ReadToEndAsync() + await p.StandardError.ReadToEndAsync();
-        await p.WaitForExitAsync();
-        return (p.ExitCode, output.Trim());
+        start.Environment["WELVALIO_DATA"] = dataDir;
+        start.Environment["WELVALIO_PORT"] = port.ToString();
+        return Process.Start(start)!;
     }
 
     public async Task InitializeAsync()
