@@ -69,12 +69,15 @@ public sealed class HostConnection : IDisposable
 
 	public HostConnection(string address, int port, string hostPublicKey, long deviceId, DeviceKey key,
 		TimeSpan? timeout = null)
-		: this(new SocketsHttpHandler
-		{
-			SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, _) => Pinned(cert, hostPublicKey) },
-		}, new UriBuilder(Uri.UriSchemeHttps, address, port).Uri, deviceId, key, timeout)
+		: this(PinnedHandler(hostPublicKey), new UriBuilder(Uri.UriSchemeHttps, address, port).Uri, deviceId, key, timeout)
 	{
 	}
+
+	/// <summary>A handler that trusts the host's certificate only when its key is the pinned one.</summary>
+	internal static SocketsHttpHandler PinnedHandler(string hostPublicKey) => new()
+	{
+		SslOptions = { RemoteCertificateValidationCallback = (_, cert, _, _) => Pinned(cert, hostPublicKey) },
+	};
 
 	/// <summary>A connection whose requests go through another carrier, such as a data channel.</summary>
 	internal HostConnection(HttpMessageHandler handler, Uri baseAddress, long deviceId, DeviceKey key, TimeSpan? timeout)
