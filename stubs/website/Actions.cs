@@ -382,7 +382,7 @@ public sealed partial class State
         };
     }
 
-    // ---- Remote access: WebRTC signalling (no relays here) ----
+    // ---- Remote access: WebRTC signalling and the relay ----
 
     private object Offer(Call c)
     {
@@ -391,15 +391,21 @@ public sealed partial class State
         if (MemberOf(host.Company!.Value, c.Me.User) is null) throw new Refused(403, "You are not a member of that company.");
         var s = new Session { Id = NextId(), Host = host.Id, Client = c.Me.Id, Sdp = c.Text("sdp"), Sig = c.Text("sig") };
         _sessions.Add(s);
+        Relay.Wake(host.Id);
         return new { session = s.Id };
     }
 
-    /// <summary>Each offer goes to its host once; the host answers it in the background.</summary>
+    /// <summary>Each offer goes to its host once; the host answers it in the background. A host that
+    /// asks for relays gets this site's own, with its token.</summary>
     private object Poll(Call c)
     {
         var fresh = _sessions.Where(s => s.Host == c.Me.Id && !s.Handed).ToList();
         fresh.ForEach(s => s.Handed = true);
-        return new { sessions = fresh.Select(s => new { session = s.Id, device_id = s.Client, sdp = s.Sdp, sig = s.Sig }) };
+        return new
+        {
+            sessions = fresh.Select(s => new { session = s.Id, device_id = s.Client, sdp = s.Sdp, sig = s.Sig }),
+            relays = c.Flag("use_relays") ? new[] { new { host = Relay.Host, port = Relay.Port, pin = Relay.Pin, token = Relay.TokenFor(c.Me.Id) } } : [],
+        };
     }
 
     private Session SessionOf(Call c)

@@ -20,9 +20,13 @@ public static class Site
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.Services.AddSingleton(new State(Path.Combine(AppContext.BaseDirectory, "accounts.json")));
+        var state = new State(Path.Combine(AppContext.BaseDirectory, "accounts.json"));
+        builder.Services.AddSingleton(state);
         var app = builder.Build();
         app.MapPost("/api/talnenia.php", (HttpContext ctx, State state) => state.AnswerAsync(ctx));
+        // The relay listens beside the site, once the site knows its own address.
+        app.Lifetime.ApplicationStarted.Register(() => state.Relay.Start(new Uri(app.Urls.First()).DnsSafeHost));
+        app.Lifetime.ApplicationStopping.Register(state.Relay.Dispose);
         return app;
     }
 }
@@ -120,6 +124,9 @@ internal sealed class Guest
 public sealed partial class State
 {
     public IReadOnlyList<Account> Accounts { get; }
+
+    /// <summary>The relay hosts keep a line to; see Relay.cs.</summary>
+    public Relay Relay { get; } = new();
 
     private readonly object _gate = new();
     private long _next = 100;
