@@ -131,7 +131,7 @@ public sealed class NetworkApi
     }
 
     /// <summary>The name behind an e-mail, if the address is a member at all.</summary>
-    public async Task<(long UserId, string Name)?> FindByEmailAsync(string email)
+    public async Task<(long userId, string name)?> FindByEmailAsync(string email)
     {
         var r = await site.CallAsync(new { action = "user_find", email });
         // Null unless found is exactly true and user is an object. Once both hold, user_id and

@@ -199,7 +199,7 @@ public sealed class Session : IDisposable
                     // error, falls to the outer catch and the next address is tried.
                     while (me is null)
                     {
-                        try { me = (await chat.CompanyAsync()).Me; }
+                        try { me = (await chat.CompanyAsync()).me; }
                         catch (HostException e) when (e.Status == 401 && attempt < 6)
                         {
                             // It has not heard of us yet: this is our first move
@@ -276,7 +276,7 @@ public sealed class Session : IDisposable
                 Chat = chat,
                 Drive = new DriveApi(candidate),
                 Groups = new GroupApi(candidate),
-                Me = (await chat.CompanyAsync()).Me,
+                Me = (await chat.CompanyAsync()).me,
                 HostAddress = "over the internet",
                 HostPort = company.Host.Port ?? DefaultPort,
                 HostPublicKey = company.Host.PublicKey,

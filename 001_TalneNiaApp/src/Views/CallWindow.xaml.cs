@@ -1,3 +1,5 @@
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Windows;
 using TalneNia.App.Services;

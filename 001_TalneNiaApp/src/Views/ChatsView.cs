@@ -522,7 +522,7 @@ public partial class ChatsView : UserControl
         vm.ThumbRequested = true;
         try
         {
-            var stream = await _s.Chat.OpenFileAsync(vm.Id, thumb: true);
+            var stream = await _s.Chat.OpenFileAsync(vm.Id, thumbnail: true);
             await using (stream)
             {
                 var ms = new MemoryStream();

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using TalneNia.App.Services;
 using TalneNia.Core;
-using TalneNia.Core.Models;
 
 namespace TalneNia.App.Views;
 

@@ -84,10 +84,10 @@ namespace TalneNia.App.Views
                 if (failed.Count == 0) { DialogResult = true; return; }
                 // Some chats took it, some not. Say which, and let the rest go.
                 Error.Text = string.Join("\n", failed.Select(f =>
-                    (_all.FirstOrDefault(t => t.Id == f.id)?.Title ?? f.id) + ": " + f.msg));
+                    (_all.FirstOrDefault(t => t.Id == f.convo)?.Title ?? f.convo) + ": " + f.error));
                 // Chats that took the message are unticked, so a retry goes only to the failed
                 // ones. OnTick then re-enables Send while any remain ticked.
-                foreach (var t in _all.Where(t => results.Any(r => r.ok && r.id == t.Id))) t.Selected = false;
+                foreach (var t in _all.Where(t => results.Any(r => r.ok && r.convo == t.Id))) t.Selected = false;
                 OnTick(sender, e);
             }
             catch (Exception ex)

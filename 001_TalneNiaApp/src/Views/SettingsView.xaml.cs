@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using TalneNia.App.Services;
-using TalneNia.Core.Models;
-using TalneNia.Core.Sync;
 using MessageBox = System.Windows.MessageBox;
 
 namespace TalneNia.App.Views;
