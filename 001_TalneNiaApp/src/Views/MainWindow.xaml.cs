@@ -332,7 +332,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The id a two-person chat has, whichever way round the names sit.</summary>
-    private static string DirectId(long a, long b) => $"u{Math.Min(a, b)}-u{Math.Max(a, b)}";
+    internal static string DirectId(long a, long b) => $"u{Math.Min(a, b)}-u{Math.Max(a, b)}";
 
     private async Task RunSearchAsync(string q)
     {
