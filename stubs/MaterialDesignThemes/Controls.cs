@@ -91,6 +91,7 @@ public static class HintAssist
         }
         c.Loaded += Show;
         if (c.IsLoaded) Show(c, EventArgs.Empty);
+        c.IsVisibleChanged += (_, _) => Redraw(c);
         switch (c)
         {
             case TextBox t: t.TextChanged += (_, _) => Redraw(c); break;
@@ -117,7 +118,7 @@ public static class HintAssist
                 ComboBox b => b.SelectedItem == null && string.IsNullOrEmpty(b.Text),
                 _ => false,
             };
-            if (!empty || GetHint(c)?.ToString() is not { Length: > 0 } hint) return;
+            if (!empty || !c.IsVisible || GetHint(c)?.ToString() is not { Length: > 0 } hint) return;
             var text = new FormattedText(hint, System.Globalization.CultureInfo.CurrentCulture, c.FlowDirection,
                 new Typeface(c.FontFamily, c.FontStyle, c.FontWeight, c.FontStretch), c.FontSize,
                 c.Foreground, VisualTreeHelper.GetDpi(c).PixelsPerDip);

@@ -22,7 +22,7 @@ public static class AnimationBehavior
     {
         image.BeginAnimation(Image.SourceProperty, null);
         if (stream == null) { image.Source = null; return; }
-        var decoder = new GifBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
+        var decoder = new GifBitmapDecoder(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
         if (decoder.Frames.Count == 1) { image.Source = decoder.Frames[0]; return; }
 
         // The logical screen size, else the first frame's.
