@@ -25,6 +25,12 @@ public sealed class HostFixture : IAsyncLifetime
         public GroupApi Groups => new(Host);
     }
 
+    /// <summary>A name no other test of this host uses.</summary>
+    public static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..6];
+
+    /// <summary>The status of the HostException the call throws.</summary>
+    public static async Task<int> Status(Func<Task> call) => (await Assert.ThrowsAsync<HostException>(call)).Status;
+
     public static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -15,24 +15,22 @@ public sealed class ChatRuleTests(HostFixture f)
         return (bo, cy, ChatStore.DirectId(bo.Site.UserId, cy.Site.UserId));
     }
 
-    static async Task<int> Status(Func<Task> call) => (await Assert.ThrowsAsync<HostException>(call)).Status;
-
     [Fact]
     public async Task Only_the_sender_edits_or_deletes_a_message()
     {
         var (bo, cy, convo) = await PairAsync();
         var m = await bo.Chat.SendAsync(convo, "draft");
-        Assert.Equal(400, await Status(() => cy.Chat.EditAsync(m.Id, "mine now")));
-        Assert.Equal(400, await Status(() => bo.Chat.EditAsync(m.Id, "   ")));
+        Assert.Equal(400, await HostFixture.Status(() => cy.Chat.EditAsync(m.Id, "mine now")));
+        Assert.Equal(400, await HostFixture.Status(() => bo.Chat.EditAsync(m.Id, "   ")));
         await bo.Chat.EditAsync(m.Id, "final");
         var edited = (await cy.Chat.MessagesAsync(convo)).Single(x => x.Id == m.Id);
         Assert.Equal("final", edited.Body);
         Assert.NotNull(edited.EditedAt);
 
-        Assert.Equal(404, await Status(() => cy.Chat.DeleteAsync(m.Id)));
+        Assert.Equal(404, await HostFixture.Status(() => cy.Chat.DeleteAsync(m.Id)));
         await bo.Chat.DeleteAsync(m.Id);
         Assert.True((await cy.Chat.MessagesAsync(convo)).Single(x => x.Id == m.Id).Deleted);
-        Assert.Equal(400, await Status(() => bo.Chat.EditAsync(m.Id, "back")));
+        Assert.Equal(400, await HostFixture.Status(() => bo.Chat.EditAsync(m.Id, "back")));
     }
 
     [Fact]
@@ -42,16 +40,16 @@ public sealed class ChatRuleTests(HostFixture f)
         var dee = await f.JoinAsync(3);
         var m = await bo.Chat.SendAsync(convo, "lunch at noon");
         await cy.Chat.ReactAsync(m.Id, "👍");
-        Assert.Equal(404, await Status(() => dee.Chat.ReactAsync(m.Id, "👎")));
+        Assert.Equal(404, await HostFixture.Status(() => dee.Chat.ReactAsync(m.Id, "👎")));
 
         await cy.Chat.PinMessageAsync(m.Id, true);
         Assert.Equal(m.Id, Assert.Single(await bo.Chat.PinnedAsync(convo)).Id);
-        Assert.Equal(400, await Status(() => dee.Chat.PinMessageAsync(m.Id, true)));
+        Assert.Equal(400, await HostFixture.Status(() => dee.Chat.PinMessageAsync(m.Id, true)));
 
         await cy.Chat.StarAsync(m.Id, true);
         Assert.Contains(await cy.Chat.StarredAsync(), x => x.Id == m.Id && x.Starred);
         Assert.DoesNotContain(await bo.Chat.StarredAsync(), x => x.Id == m.Id);
-        Assert.Equal(404, await Status(() => dee.Chat.StarAsync(m.Id, true)));
+        Assert.Equal(404, await HostFixture.Status(() => dee.Chat.StarAsync(m.Id, true)));
     }
 
     [Fact]
@@ -78,7 +76,7 @@ public sealed class ChatRuleTests(HostFixture f)
         Assert.DoesNotContain(convo, (await bo.Chat.NotifyStateAsync()).muted);
         await cy.Chat.MuteAsync(convo, false);
         Assert.DoesNotContain(convo, (await cy.Chat.NotifyStateAsync()).muted);
-        Assert.Equal(404, await Status(() => dee.Chat.MuteAsync(convo)));
+        Assert.Equal(404, await HostFixture.Status(() => dee.Chat.MuteAsync(convo)));
 
         var until = DateTimeOffset.UtcNow.AddHours(2);
         Assert.Equal(until.ToUnixTimeSeconds(), (await cy.Chat.SetDndAsync(until))!.Value.ToUnixTimeSeconds());
@@ -97,6 +95,6 @@ public sealed class ChatRuleTests(HostFixture f)
         Assert.Equal(m.Id, Assert.Single(await cy.Chat.SearchAsync(word)).Id);
         Assert.Equal(m.Id, Assert.Single(await cy.Chat.SearchAsync(word, convo)).Id);
         Assert.Empty(await dee.Chat.SearchAsync(word));
-        Assert.Equal(404, await Status(() => dee.Chat.SearchAsync(word, convo)));
+        Assert.Equal(404, await HostFixture.Status(() => dee.Chat.SearchAsync(word, convo)));
     }
 }

@@ -10,16 +10,14 @@ namespace TalneNia.Tests.Host;
 [Collection("host")]
 public sealed class DriveJobTests(HostFixture f)
 {
-    static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..6];
     static MemoryStream Text(string s) => new(Encoding.UTF8.GetBytes(s));
-    static async Task<int> Status(Func<Task> call) => (await Assert.ThrowsAsync<HostException>(call)).Status;
 
     [Fact]
     public async Task Folders_are_made_renamed_moved_binned_and_restored()
     {
         var drive = (await f.OwnerAsync()).Drive;
-        var a = await drive.CreateFolderAsync(0, Unique("Plans"));
-        var b = await drive.CreateFolderAsync(0, Unique("Notes"));
+        var a = await drive.CreateFolderAsync(0, HostFixture.Unique("Plans"));
+        var b = await drive.CreateFolderAsync(0, HostFixture.Unique("Notes"));
         var renamed = await drive.RenameAsync(a.Id, a.Name + " 2026");
         var moved = await drive.MoveAsync(b.Id, a.Id);
         Assert.Equal(a.Id, moved.ParentId);
@@ -37,10 +35,10 @@ public sealed class DriveJobTests(HostFixture f)
     {
         var owner = await f.OwnerAsync();
         var drive = owner.Drive;
-        var folder = await drive.CreateFolderAsync(0, Unique("Upload"));
+        var folder = await drive.CreateFolderAsync(0, HostFixture.Unique("Upload"));
         var bytes = RandomNumberGenerator.GetBytes(50_000);
         var hash = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        Assert.Equal(202, await Status(() => owner.Host.PutAsync(
+        Assert.Equal(202, await HostFixture.Status(() => owner.Host.PutAsync(
             $"/v1/drive2/upload?parent={folder.Id}&name=data.bin&node=0&base=0", new MemoryStream(bytes[..20_000]), hash, bytes.Length, 0, null)));
         Assert.Equal(20_000, await drive.ReceivedAsync(hash));
 
@@ -63,7 +61,7 @@ public sealed class DriveJobTests(HostFixture f)
     public async Task Versions_are_listed_restored_and_downloaded_whole_by_range_or_by_number()
     {
         var drive = (await f.OwnerAsync()).Drive;
-        var folder = await drive.CreateFolderAsync(0, Unique("Versions"));
+        var folder = await drive.CreateFolderAsync(0, HostFixture.Unique("Versions"));
         var v1 = (await drive.UploadAsync(folder.Id, "a.txt", Text("first text"))).Node;
         await drive.UploadAsync(folder.Id, "a.txt", Text("second text"), v1.Id, baseVersion: 1);
 
@@ -88,21 +86,21 @@ public sealed class DriveJobTests(HostFixture f)
         var owner = (await f.OwnerAsync()).Drive;
         var bo = await f.JoinAsync(1);
         var cy = await f.JoinAsync(2);
-        var folder = await owner.CreateFolderAsync(0, Unique("Board"));
+        var folder = await owner.CreateFolderAsync(0, HostFixture.Unique("Board"));
         await owner.UploadAsync(folder.Id, "minutes.txt", Text("minutes"));
-        Assert.Equal(404, await Status(() => bo.Drive.ListAsync(folder.Id)));
+        Assert.Equal(404, await HostFixture.Status(() => bo.Drive.ListAsync(folder.Id)));
 
         await owner.SetAclAsync(folder.Id, bo.Site.UserId, "viewer");
         Assert.Contains(await bo.Drive.AclAsync(folder.Id), e => e == (bo.Site.UserId, "viewer"));
         Assert.Single(await bo.Drive.ListAsync(folder.Id));
         Assert.Contains(await bo.Drive.ListAsync(0), n => n.Id == folder.Id && n.Role == "viewer");
-        Assert.Equal(403, await Status(() => bo.Drive.CreateFolderAsync(folder.Id, "mine")));
-        Assert.Equal(404, await Status(() => cy.Drive.ListAsync(folder.Id)));
+        Assert.Equal(403, await HostFixture.Status(() => bo.Drive.CreateFolderAsync(folder.Id, "mine")));
+        Assert.Equal(404, await HostFixture.Status(() => cy.Drive.ListAsync(folder.Id)));
         Assert.DoesNotContain(await cy.Drive.ListAsync(0), n => n.Id == folder.Id);
 
         await owner.SetAclAsync(folder.Id, bo.Site.UserId, "editor");
         await bo.Drive.CreateFolderAsync(folder.Id, "mine");
-        Assert.Equal(403, await Status(() => bo.Drive.SetAclAsync(folder.Id, cy.Site.UserId, "viewer")));
+        Assert.Equal(403, await HostFixture.Status(() => bo.Drive.SetAclAsync(folder.Id, cy.Site.UserId, "viewer")));
         await owner.SetAclAsync(folder.Id, bo.Site.UserId, "manager");
         await bo.Drive.SetAclAsync(folder.Id, cy.Site.UserId, "viewer");
         Assert.Equal(2, (await cy.Drive.ListAsync(folder.Id)).Count);
@@ -123,7 +121,7 @@ public sealed class DriveJobTests(HostFixture f)
         await connected.Task.WaitAsync(stop.Token);
 
         var start = (await owner.Drive.ChangesAsync(long.MaxValue - 1, 1)).Current;
-        var folder = await owner.Drive.CreateFolderAsync(0, Unique("Feed"));
+        var folder = await owner.Drive.CreateFolderAsync(0, HostFixture.Unique("Feed"));
         Assert.Equal(folder.Seq, await changed.Task.WaitAsync(stop.Token));
         await owner.Drive.CreateFolderAsync(folder.Id, "one");
         await owner.Drive.CreateFolderAsync(folder.Id, "two");

@@ -7,8 +7,6 @@ namespace TalneNia.Tests.Host;
 [Collection("host")]
 public sealed class GroupJobTests(HostFixture f)
 {
-    static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..6];
-    static async Task<int> Status(Func<Task> call) => (await Assert.ThrowsAsync<HostException>(call)).Status;
 
     static async Task<string?> SpaceRole(HostFixture.Member m, GroupInfo g) =>
         (await m.Drive.ListAsync(0)).SingleOrDefault(n => n.Id == g.SpaceId)?.Role;
@@ -18,13 +16,13 @@ public sealed class GroupJobTests(HostFixture f)
     {
         var owner = await f.OwnerAsync();
         var bo = await f.JoinAsync(1);
-        Assert.Equal(403, await Status(() => bo.Groups.SetWhoMayCreateAsync("admins")));
+        Assert.Equal(403, await HostFixture.Status(() => bo.Groups.SetWhoMayCreateAsync("admins")));
         await owner.Groups.SetWhoMayCreateAsync("admins");
         try
         {
             Assert.Equal("admins", await bo.Groups.WhoMayCreateAsync());
             Assert.False((await bo.Groups.MineAsync()).canCreate);
-            Assert.Equal(403, await Status(() => bo.Groups.CreateAsync(Unique("Mine"), "")));
+            Assert.Equal(403, await HostFixture.Status(() => bo.Groups.CreateAsync(HostFixture.Unique("Mine"), "")));
         }
         finally { await owner.Groups.SetWhoMayCreateAsync("everyone"); }
         Assert.True((await bo.Groups.MineAsync()).canCreate);
@@ -35,11 +33,11 @@ public sealed class GroupJobTests(HostFixture f)
     {
         var bo = await f.JoinAsync(1);
         var cy = await f.JoinAsync(2);
-        var g = await bo.Groups.CreateAsync(Unique("Open"), "anyone", joinMode: "open");
+        var g = await bo.Groups.CreateAsync(HostFixture.Unique("Open"), "anyone", joinMode: "open");
         Assert.Equal(("admin", "manager"), (g.MyRole, await SpaceRole(bo, g)));
         Assert.Contains((await bo.Groups.MineAsync()).mine, x => x.Id == g.Id);
 
-        Assert.Equal(403, await Status(() => cy.Chat.SendAsync(g.Convo, "may I?")));
+        Assert.Equal(403, await HostFixture.Status(() => cy.Chat.SendAsync(g.Convo, "may I?")));
         Assert.Equal("none", (await cy.Groups.BrowseAsync(g.Name)).Single().State);
         Assert.Equal("joined", await cy.Groups.JoinAsync(g.Id));
         Assert.Equal("editor", await SpaceRole(cy, g));
@@ -48,7 +46,7 @@ public sealed class GroupJobTests(HostFixture f)
 
         await cy.Groups.LeaveAsync(g.Id);
         Assert.Null(await SpaceRole(cy, g));
-        Assert.Equal(404, await Status(() => cy.Chat.MessagesAsync(g.Convo)));
+        Assert.Equal(404, await HostFixture.Status(() => cy.Chat.MessagesAsync(g.Convo)));
     }
 
     [Fact]
@@ -56,7 +54,7 @@ public sealed class GroupJobTests(HostFixture f)
     {
         var bo = await f.JoinAsync(1);
         var cy = await f.JoinAsync(2);
-        var g = await bo.Groups.CreateAsync(Unique("Asked"), "", joinMode: "request");
+        var g = await bo.Groups.CreateAsync(HostFixture.Unique("Asked"), "", joinMode: "request");
         Assert.Equal("requested", await cy.Groups.JoinAsync(g.Id));
         await cy.Groups.CancelRequestAsync(g.Id);
         Assert.Equal("none", (await cy.Groups.BrowseAsync(g.Name)).Single().State);
@@ -64,7 +62,7 @@ public sealed class GroupJobTests(HostFixture f)
         await cy.Groups.JoinAsync(g.Id);
         Assert.Equal(cy.Site.UserId, Assert.Single((await bo.Groups.DetailAsync(g.Id)).Requests!).UserId);
         Assert.Null((await cy.Groups.DetailAsync(g.Id)).Members);
-        Assert.Equal(403, await Status(() => cy.Groups.AnswerAsync(g.Id, cy.Site.UserId, true)));
+        Assert.Equal(403, await HostFixture.Status(() => cy.Groups.AnswerAsync(g.Id, cy.Site.UserId, true)));
         await bo.Groups.AnswerAsync(g.Id, cy.Site.UserId, true);
         Assert.Equal("member", (await cy.Groups.DetailAsync(g.Id)).Group.State);
     }
@@ -74,8 +72,8 @@ public sealed class GroupJobTests(HostFixture f)
     {
         var bo = await f.JoinAsync(1);
         var dee = await f.JoinAsync(3);
-        var g = await bo.Groups.CreateAsync(Unique("Team"), "", joinMode: "invite");
-        Assert.Equal(403, await Status(() => dee.Groups.JoinAsync(g.Id)));
+        var g = await bo.Groups.CreateAsync(HostFixture.Unique("Team"), "", joinMode: "invite");
+        Assert.Equal(403, await HostFixture.Status(() => dee.Groups.JoinAsync(g.Id)));
         await bo.Groups.AddAsync(g.Id, dee.Site.UserId);
         Assert.Equal("editor", await SpaceRole(dee, g));
         await bo.Groups.SetRoleAsync(g.Id, dee.Site.UserId, "admin");
@@ -90,19 +88,19 @@ public sealed class GroupJobTests(HostFixture f)
     {
         var bo = await f.JoinAsync(1);
         var cy = await f.JoinAsync(2);
-        var g = await bo.Groups.CreateAsync(Unique("Draft"), "", joinMode: "open");
+        var g = await bo.Groups.CreateAsync(HostFixture.Unique("Draft"), "", joinMode: "open");
         await cy.Groups.JoinAsync(g.Id);
-        Assert.Equal(403, await Status(() => cy.Groups.UpdateAsync(g.Id, "Mine", "", true, "open", "admins", "everyone")));
+        Assert.Equal(403, await HostFixture.Status(() => cy.Groups.UpdateAsync(g.Id, "Mine", "", true, "open", "admins", "everyone")));
         var renamed = await bo.Groups.UpdateAsync(g.Id, g.Name + " final", "the real one", false, "request", "members", "admins");
         Assert.Equal((g.Name + " final", "the real one", false, "request", "members", "admins"),
             (renamed.Name, renamed.Description, renamed.Listed, renamed.JoinMode, renamed.InviteBy, renamed.PostBy));
         Assert.Equal(renamed.Name, (await bo.Drive.ListAsync(0)).Single(n => n.Id == g.SpaceId).Name);
-        Assert.Equal(403, await Status(() => cy.Chat.SendAsync(g.Convo, "members may not post now")));
+        Assert.Equal(403, await HostFixture.Status(() => cy.Chat.SendAsync(g.Convo, "members may not post now")));
 
         await bo.Groups.ArchiveAsync(g.Id, true);
         Assert.True((await bo.Groups.DetailAsync(g.Id)).Group.Archived);
         Assert.Equal(("viewer", "viewer"), (await SpaceRole(bo, g), await SpaceRole(cy, g)));
-        Assert.Equal(403, await Status(() => bo.Chat.SendAsync(g.Convo, "still there?")));
+        Assert.Equal(403, await HostFixture.Status(() => bo.Chat.SendAsync(g.Convo, "still there?")));
         await bo.Groups.ArchiveAsync(g.Id, false);
         Assert.Equal("manager", await SpaceRole(bo, g));
         await bo.Chat.SendAsync(g.Convo, "back again");
