@@ -21,8 +21,12 @@ public static class Site
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Services.AddSingleton(new State(Path.Combine(AppContext.BaseDirectory, "accounts.json")));
+        builder.Services.AddCors();
         var app = builder.Build();
-        app.MapPost("/api/talnenia.php", (HttpContext ctx, State state) => state.AnswerAsync(ctx));
+        app.UseCors();
+        // The host's browser page signs in from the host's own origin.
+        app.MapPost("/api/talnenia.php", (HttpContext ctx, State state) => state.AnswerAsync(ctx))
+            .RequireCors(p => p.AllowAnyOrigin().WithHeaders("Content-Type", "Authorization"));
         Giphy.Map(app, Path.Combine(AppContext.BaseDirectory, "giphy"));
         return app;
     }
