@@ -12,6 +12,17 @@ using TalneNia.Host;
 
 namespace TalneNia.HostApp;
 
+/// <summary>One person on the People page.</summary>
+public sealed class PersonRow
+{
+    public long UserId { get; init; }
+    public string Name { get; init; } = "";
+    /// <summary>Designation · department · role · online or offline.</summary>
+    public string Line { get; init; } = "";
+    public bool Online { get; init; }
+    public bool CanRemove { get; init; }
+}
+
 /// <summary>The host's front page. Three states: first-run setup, running, and failed to start.</summary>
 public partial class MainWindow : System.Windows.Window
 {
