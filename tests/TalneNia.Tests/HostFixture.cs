@@ -64,6 +64,21 @@ public sealed class HostFixture : IAsyncLifetime
         return Process.Start(start)!;
     }
 
+    /// <summary>The host program's `run` once it serves; it stops only on Ctrl+C, so the test kills it.</summary>
+    public static async Task<Process> RunAsync(HostSettings s)
+    {
+        var p = HostFixture.StartProgram(s.DataDir, s.Port, "run");
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        while (await p.StandardOutput.ReadLineAsync(limit.Token) is { } line)
+            if (line.Contains("is serving"))
+            {
+                _ = p.StandardOutput.ReadToEndAsync();
+                _ = p.StandardError.ReadToEndAsync();
+                return p;
+            }
+        throw new InvalidOperationException("run ended: " + await p.StandardError.ReadToEndAsync());
+    }
+
     public async Task InitializeAsync()
     {
         await Web.InitializeAsync();

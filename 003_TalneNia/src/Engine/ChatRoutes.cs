@@ -499,7 +499,9 @@ public static class ChatRoutes
                 rate.MinDataRate = null;
             ctx.Response.Headers.ContentType = "text/event-stream";
             ctx.Response.Headers.CacheControl = "no-cache";
-            var ct = ctx.RequestAborted;
+            // Stopping the host ends the stream too, or the stop waits for every open one.
+            using var stopping = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
+            var ct = stopping.Token;
 
             using var subscription = chat.Subscribe(me.UserId);
             try

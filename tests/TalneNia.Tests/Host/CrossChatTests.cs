@@ -26,21 +26,6 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
         return settings;
     }
 
-    /// <summary>The host program's `run` once it serves; it stops only on Ctrl+C, so the test kills it.</summary>
-    static async Task<Process> RunAsync(HostSettings s)
-    {
-        var p = HostFixture.StartProgram(s.DataDir, s.Port, "run");
-        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-        while (await p.StandardOutput.ReadLineAsync(limit.Token) is { } line)
-            if (line.Contains("is serving"))
-            {
-                _ = p.StandardOutput.ReadToEndAsync();
-                _ = p.StandardError.ReadToEndAsync();
-                return p;
-            }
-        throw new InvalidOperationException("run ended: " + await p.StandardError.ReadToEndAsync());
-    }
-
     static async Task Until(Func<Task<bool>> done)
     {
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -61,8 +46,8 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
         var running = new List<Process>();
         try
         {
-            running.Add(await RunAsync(acme));
-            running.Add(await RunAsync(bolt));
+            running.Add(await HostFixture.RunAsync(acme));
+            running.Add(await HostFixture.RunAsync(bolt));
             var anaChat = new ChatApi(new HostConnection("127.0.0.1", acme.Port, acme.PublicKey, ana.DeviceId, anaKey));
             var boChat = new ChatApi(new HostConnection("127.0.0.1", bolt.Port, bolt.PublicKey, bo.DeviceId, boKey));
             var convo = ChatStore.DirectId(ana.UserId, bo.UserId);

@@ -1,7 +1,11 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using TalneNia.Core;
 using TalneNia.Engine;
+using TalneNia.Host;
 using Xunit;
 
 namespace TalneNia.Tests.Host;
@@ -84,5 +88,37 @@ public sealed class HostTests(HostFixture f)
         var forger = f.Connect(bo.Site, new DeviceKey(), bo.Site.DeviceId);
         var refused = await Assert.ThrowsAsync<HostException>(() => forger.Chat.CompanyAsync());
         Assert.Equal((401, "Bad signature."), (refused.Status, refused.Message));
+    }
+
+    [Fact]
+    public async Task Run_stops_within_seconds_while_a_client_listens_and_frees_its_turn_port()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "talnenia-test-" + Guid.NewGuid().ToString("N"));
+        var eli = f.Web.Accounts[4];
+        var (code, output) = await HostFixture.ProgramAsync(dir, HostFixture.FreePort(), "setup", f.Web.Site, eli.Email, eli.Password, "Elco");
+        Assert.True(code == 0, output);
+        var settings = HostSettings.Load(dir);
+        settings.TurnPort = HostFixture.FreePort();
+        settings.Save();
+        var key = new DeviceKey();
+        var site = await f.Web.SignInAsync(4, "windows", key);
+        var run = await HostFixture.RunAsync(settings);
+        try
+        {
+            var chat = new ChatApi(new HostConnection("127.0.0.1", settings.Port, settings.PublicKey, site.DeviceId, key));
+            using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var hello = new TaskCompletionSource();
+            var listening = chat.ListenAsync((name, _) => { if (name == "hello") hello.TrySetResult(); }, stop.Token);
+            await hello.Task.WaitAsync(stop.Token);
+
+            var stopping = Stopwatch.StartNew();
+            Process.Start("kill", ["-INT", run.Id.ToString()]).WaitForExit();
+            await run.WaitForExitAsync(stop.Token);
+            Assert.True(stopping.Elapsed < TimeSpan.FromSeconds(5), $"run took {stopping.Elapsed} to stop");
+            new UdpClient(new IPEndPoint(IPAddress.Any, settings.TurnPort)).Dispose();
+            stop.Cancel();
+            await listening;
+        }
+        finally { if (!run.HasExited) run.Kill(); }
     }
 }

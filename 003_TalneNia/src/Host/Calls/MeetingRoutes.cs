@@ -123,7 +123,9 @@ public static class MeetingRoutes
             ctx.Response.Headers.ContentType = "text/event-stream";
             ctx.Response.Headers.CacheControl = "no-cache";
 
-            CancellationToken ct = ctx.RequestAborted;
+            // Stopping the host ends the stream too, or the stop waits for every open one.
+            using var stopping = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
+            CancellationToken ct = stopping.Token;
             using ChatService.Subscription sub = chat.Subscribe(me);
             try
             {
