@@ -125,6 +125,10 @@ public sealed class CallTests(HostFixture f)
         Assert.Equal(("Vic", bo.Site.UserId), (seat.GetProperty("name").GetString(),
             Assert.Single(seat.GetProperty("peers").EnumerateArray()).GetProperty("user_id").GetInt64()));
         var vicId = seat.GetProperty("device_id").GetInt64();
+        // Those in the room hear the visitor come, under their name, and go.
+        JsonElement state;
+        while (!Users(state = await boLive.NextAsync("call_state", convo)).Contains(vicId)) { }
+        Assert.Contains(state.GetProperty("users").EnumerateArray(), u => u.GetProperty("name").GetString() == "Vic");
         using var vic = new HostConnection("127.0.0.1", f.Host.Server.Port, f.Settings.PublicKey, vicId, key);
         using var stream = await vic.OpenEventsAsync("/v1/meeting/stream");
         using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -140,6 +144,7 @@ public sealed class CallTests(HostFixture f)
         Assert.Equal(vicId, (await boLive.NextAsync("call_signal", convo)).GetProperty("from").GetInt64());
         await vic.PostJsonAsync("/v1/meeting/leave", new { });
         Assert.Equal([bo.Site.UserId], Users(await Next("call_state")));
+        Assert.Equal([bo.Site.UserId], Users(await boLive.NextAsync("call_state", convo)));
         await bo.Host.PostJsonAsync("/v1/call/leave", new { convo });
 
         Assert.Equal(403, (await Assert.ThrowsAsync<HostException>(() => door.PostJsonAsync("/public/meeting/join", pass))).Status);

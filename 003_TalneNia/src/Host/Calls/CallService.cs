@@ -196,6 +196,6 @@ public sealed class CallService
         var members = Members(convo);
         var state = new { convo, video = IsVideo(convo),
             users = members.Select(u => new { user_id = u, name = NameOf(u) }).ToList() };
-        foreach (var u in Audience(convo)) _chat.PublishTo(u, "call_state", state);
+        foreach (var u in members.Concat(Audience(convo)).Distinct()) _chat.PublishTo(u, "call_state", state);
     }
 }
