@@ -690,6 +690,9 @@ public static class ChatRoutes
     static bool TryMakeVideoThumbnail(string source, string destination, int longestSide,
                                       EncryptionManager encryption)
     {
+        // WinRT is there only on Windows. Elsewhere even a refused call leaves its module behind,
+        // and that module's finalizer takes the whole process down.
+        if (!OperatingSystem.IsWindows()) return false;
         string? work = null;
         try
         {

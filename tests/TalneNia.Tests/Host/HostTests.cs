@@ -80,6 +80,20 @@ public sealed class HostTests(HostFixture f)
     }
 
     [Fact]
+    public async Task A_video_with_no_preview_answers_404_and_the_host_serves_on()
+    {
+        var bo = await f.JoinAsync(1);
+        var file = Path.Combine(f.DataDir, "clip.mp4");
+        await File.WriteAllBytesAsync(file, RandomNumberGenerator.GetBytes(2_000));
+        var message = await bo.Chat.SendFileAsync(ChatStore.DirectId(bo.Site.UserId, f.Web.Accounts[0].Id), file);
+        Assert.Equal(404, await HostFixture.Status(() => bo.Chat.OpenFileAsync(message.Id, true)));
+        // The host runs in this process: whatever the thumbnailer left behind is finalized here.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.Equal(2_000, (await bo.Host.GetBytesAsync($"/v1/chat/file/{message.Id}")).Length);
+    }
+
+    [Fact]
     public async Task An_unknown_device_and_a_bad_signature_are_refused()
     {
         var bo = await f.JoinAsync(1);
