@@ -26,7 +26,8 @@ public partial class SettingsView : System.Windows.Controls.UserControl
         // saving and re-applying the theme that is already stored.
         _loading = true;
 
-        Who.Text = $"{session.Me.Name} · {session.Me.Role} of {session.Me.Company}";
+        // With no company yet there is no Me, so the page names the signed-in person alone.
+        Who.Text = session.Me is { } me ? $"{me.Name} · {me.Role} of {me.Company}" : session.Settings.UserName;
         Folder.Text = "Folder: " + (session.Settings.SyncFolder ?? session.Settings.DefaultFolder);
         LetterBox.IsChecked = session.Settings.ShowDriveLetter;
         (session.Settings.Theme == "light" ? ThemeLight : session.Settings.Theme == "dark" ? ThemeDark : ThemeAuto).IsChecked = true;
