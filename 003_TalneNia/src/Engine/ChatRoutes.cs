@@ -27,7 +27,7 @@ namespace TalneNia.Engine;
 public static class ChatRoutes
 {
     // Free space an upload has to leave on the disk.
-    const long ReserveBytes = 500L * 1024 * 1024;
+    internal const long ReserveBytes = 500L * 1024 * 1024;
 
     sealed record SendRequest([property: JsonPropertyName("convo")] string Convo,
                               [property: JsonPropertyName("client_id")] string ClientId,
@@ -583,7 +583,7 @@ public static class ChatRoutes
         return path;
     }
 
-    static long FreeBytes(string folder)
+    internal static long FreeBytes(string folder)
     {
         try
         {

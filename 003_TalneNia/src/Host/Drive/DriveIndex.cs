@@ -54,9 +54,6 @@ public sealed record DriveChange(DriveNode Node, DriveRole Role, bool Denied);
 /// </summary>
 public sealed class DriveIndex
 {
-    // Free space an upload has to leave on the disk.
-    private const long ReserveBytes = 500L * 1024 * 1024;
-
     private const string Columns =
         "id, parent_id, name, is_dir, size, sha256, version, mtime, modified_by, deleted, seq";
 
@@ -293,18 +290,6 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     private string BlobPath(string hash) => Path.Combine(_blobs, hash[..2], hash);
     private string PartPath(string hash) => Path.Combine(_blobs, ".parts", hash + ".part");
 
-    private static long FreeBytes(string folder)
-    {
-        try
-        {
-            return new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))!).AvailableFreeSpace;
-        }
-        catch (Exception e) when (e is IOException or ArgumentException or UnauthorizedAccessException)
-        {
-            return -1;
-        }
-    }
-
     // ---- the feed and the tree ---------------------------------------------------
 
     public long CurrentSeq()
@@ -480,7 +465,7 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
             var part = PartPath(hash);
             var have = File.Exists(part) ? new FileInfo(part).Length : 0;
             if (offset != have) return ("offset", have);
-            if (total - have + ReserveBytes > FreeBytes(_blobs)) return ("nospace", have);
+            if (total - have + ChatRoutes.ReserveBytes > ChatRoutes.FreeBytes(_blobs)) return ("nospace", have);
 
             try
             {
