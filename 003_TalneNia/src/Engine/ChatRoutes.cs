@@ -395,14 +395,18 @@ public static class ChatRoutes
             // folder only ever holds ciphertext.
             var clean = CleanName(name);
             var (status, received, stored) = await ReceiveAsync(chat.ChatFolder,
-                phone.Person, clean, hash, offset, total, ctx.Request.Body,
-                ctx.RequestAborted,
-                beforeStoring: part =>
+                hash, offset, total, ctx.Request.Body, ctx.RequestAborted,
+                store: part =>
                 {
+                    var folder = Path.Combine(chat.ChatFolder, phone.Person);
+                    Directory.CreateDirectory(folder);
                     // The part is encrypted only when a key comes back. Otherwise it moves to its
                     // permanent name unchanged.
                     if (encryption.KeyForNewChatFile(phone.UserId) is (var key, var version))
                         EncryptedFile.EncryptInPlace(part, key, version);
+                    var dest = UniqueFile(folder, clean);
+                    File.Move(part, dest);
+                    return Path.GetRelativePath(chat.ChatFolder, dest);
                 });
             // Set for every outcome, so even a 409 or 507 tells the phone how much the PC holds.
             ctx.Response.Headers["X-Received"] = received.ToString();
@@ -555,7 +559,7 @@ public static class ChatRoutes
     // both pass the offset check and both append to the part.
     static readonly ConcurrentDictionary<string, SemaphoreSlim> UploadLocks = new();
 
-    static string PartPath(string chatFolder, string hash) =>
+    internal static string PartPath(string chatFolder, string hash) =>
         Path.Combine(chatFolder, ".parts", hash + ".part");
 
     static string CleanName(string? name)
@@ -597,13 +601,13 @@ public static class ChatRoutes
         }
     }
 
-    /// Stores a file, verifying its hash before it lands anywhere. Returns
-    /// "stored" with the relative path, "partial" to keep going, "offset",
-    /// "nospace", or "hash".
-    static async Task<(string status, long received, string? stored)> ReceiveAsync(
-        string chatFolder, string person, string fileName, string hash,
+    /// Stores a file in the folder, verifying its hash before store is given
+    /// the part. Returns "stored" with what store returned, "partial" to keep
+    /// going, "offset", "nospace", or "hash".
+    internal static async Task<(string status, long received, string? stored)> ReceiveAsync(
+        string folder, string hash,
         long offset, long total, Stream body, CancellationToken ct,
-        Action<string>? beforeStoring = null)
+        Func<string, string> store)
     {
         // Taken even when the caller already checked HEAD: the check and these
         // bytes are separate requests.
@@ -613,8 +617,8 @@ public static class ChatRoutes
         await gate.WaitAsync(ct);
         try
         {
-            Directory.CreateDirectory(Path.Combine(chatFolder, ".parts"));
-            var part = PartPath(chatFolder, hash);
+            Directory.CreateDirectory(Path.Combine(folder, ".parts"));
+            var part = PartPath(folder, hash);
             var have = File.Exists(part) ? new FileInfo(part).Length : 0;
             // Any offset other than the current part length is refused, and the real length goes
             // back in X-Received so the phone can resume from there. A missing X-Offset parses as
@@ -623,7 +627,7 @@ public static class ChatRoutes
             // Worked example: a 100 MB file with 40 MB already on disk needs 60 MB plus the 500 MB
             // reserve, so 560 MB free. FreeBytes returns -1 when the drive cannot be read, so
             // every upload then gets "nospace".
-            if (total - have + ReserveBytes > FreeBytes(chatFolder))
+            if (total - have + ReserveBytes > FreeBytes(folder))
                 return ("nospace", have, null);
 
             try
@@ -655,14 +659,7 @@ public static class ChatRoutes
                 return ("hash", 0, null);
             }
 
-            var folder = Path.Combine(chatFolder, person);
-            Directory.CreateDirectory(folder);
-            // Encrypted before it gets its permanent name, so the chat folder never
-            // holds the plain file.
-            beforeStoring?.Invoke(part);
-            var dest = UniqueFile(folder, fileName);
-            File.Move(part, dest);
-            return ("stored", total, Path.GetRelativePath(chatFolder, dest));
+            return ("stored", total, store(part));
         }
         finally
         {

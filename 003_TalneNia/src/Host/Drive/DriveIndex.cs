@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using TalneNia.Engine;
 using Microsoft.Data.Sqlite;
 
@@ -64,8 +62,6 @@ public sealed class DriveIndex
     private readonly Roster _roster;
     /// <summary>One change at a time, so a stamp is never taken twice.</summary>
     private readonly object _gate = new();
-    /// <summary>One gate per hash, so two requests for one content never both append to its part.</summary>
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _uploadLocks = new();
 
     public DriveIndex(string dbFile, string blobFolder, EncryptionManager keys, Roster roster)
     {
@@ -288,7 +284,6 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     }
 
     private string BlobPath(string hash) => Path.Combine(_blobs, hash[..2], hash);
-    private string PartPath(string hash) => Path.Combine(_blobs, ".parts", hash + ".part");
 
     // ---- the feed and the tree ---------------------------------------------------
 
@@ -444,7 +439,7 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     /// <summary>How many bytes of this content the host holds so far.</summary>
     public long PartialLength(string hash)
     {
-        var part = PartPath(hash);
+        var part = ChatRoutes.PartPath(_blobs, hash);
         return File.Exists(part) ? new FileInfo(part).Length : 0;
     }
 
@@ -457,37 +452,8 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     public async Task<(string State, long Received)> ReceiveAsync(string hash, long offset, long total,
         Stream body, CancellationToken ct)
     {
-        var gate = _uploadLocks.GetOrAdd(hash, _ => new SemaphoreSlim(1, 1));
-        await gate.WaitAsync(ct);
-        try
+        var (state, received, _) = await ChatRoutes.ReceiveAsync(_blobs, hash, offset, total, body, ct, part =>
         {
-            Directory.CreateDirectory(Path.Combine(_blobs, ".parts"));
-            var part = PartPath(hash);
-            var have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (offset != have) return ("offset", have);
-            if (total - have + ChatRoutes.ReserveBytes > ChatRoutes.FreeBytes(_blobs)) return ("nospace", have);
-
-            try
-            {
-                await using (var file = new FileStream(part, FileMode.Append,
-                    FileAccess.Write, FileShare.None, 81920, useAsync: true))
-                    await body.CopyToAsync(file, ct);
-            }
-            catch (OperationCanceledException) { }   // keep what arrived
-            catch (IOException) { }
-
-            have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (have < total) return ("partial", have);
-
-            string actual;
-            await using (var file = File.OpenRead(part))
-                actual = Convert.ToHexString(await SHA256.HashDataAsync(file, ct)).ToLowerInvariant();
-            if (have != total || actual != hash)
-            {
-                File.Delete(part);
-                throw new DriveException("Hash mismatch. Upload again from the start.", 422);
-            }
-
             // The same content is kept once; otherwise it is encrypted before it takes its name.
             var blob = BlobPath(hash);
             if (File.Exists(blob)) File.Delete(part);
@@ -498,12 +464,10 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
                 Directory.CreateDirectory(Path.GetDirectoryName(blob)!);
                 File.Move(part, blob);
             }
-            return ("stored", total);
-        }
-        finally
-        {
-            gate.Release();
-        }
+            return blob;
+        });
+        if (state == "hash") throw new DriveException("Hash mismatch. Upload again from the start.", 422);
+        return (state, received);
     }
 
     /// <summary>
