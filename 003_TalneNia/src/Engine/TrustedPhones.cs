@@ -238,13 +238,13 @@ public static class TrustedPhones
     public static bool IsMainPeer(long deviceId) => _peers.TryGetValue(deviceId, out var p) && !p.IsCopy;
 
     /// <summary>
-    /// What the main PC knows about each paired phone, so libraries it sends can be checked: it must come
-    /// from a phone and from its owner.
+    /// What the main PC knows about each paired device, so libraries it sends can be checked: it must come
+    /// from a device and from its owner.
     /// </summary>
     public static void Update(IEnumerable<PairedDevice> paired)
     {
-        // The company's client devices with a key only; a host device never signs in here.
-        var appPhones = paired.Where(p => p.Type != "host" && !string.IsNullOrEmpty(p.PublicKey)).ToList();
+        // The kinds the company's clients sign in as, with a key only.
+        var appPhones = paired.Where(p => p.Type is "android" or "windows" or "web" && !string.IsNullOrEmpty(p.PublicKey)).ToList();
         var byDevice = new Dictionary<long, string>();
         // Folders live in their own table, not in PairedDevice.
         bool changed = false, ownersChanged = false;
