@@ -65,10 +65,11 @@ public static class GifRoutes
 
     /// <summary>
     /// GIPHY hands out hotlinkable URLs. Checking the host means a /preview or /send for someone else's
-    /// host cannot be turned into fetching the device's or our own LAN.
+    /// host cannot be turned into fetching the device's or our own LAN. With WELVALIO_GIPHY set, URLs under
+    /// that address pass too, so the host then fetches from it wherever it points, LAN included.
     /// </summary>
     public static bool IsAllowedSource(string url) =>
-        StandIn is { } standIn && Uri.TryCreate(url, UriKind.Absolute, out var own) && new Uri(standIn + "/").IsBaseOf(own) ||
+        (StandIn is { } standIn && Uri.TryCreate(url, UriKind.Absolute, out var own) && new Uri(standIn + "/").IsBaseOf(own)) ||
         Uri.TryCreate(url, UriKind.Absolute, out var uri)
         && uri.Scheme == Uri.UriSchemeHttps
         && (uri.Host == "giphy.com" || uri.Host.EndsWith(".giphy.com", StringComparison.OrdinalIgnoreCase));
