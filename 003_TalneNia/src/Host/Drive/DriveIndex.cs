@@ -294,8 +294,9 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
 
     /// <summary>
     /// Up to limit nodes stamped after `after`, oldest stamp first, and the stamp the page reaches
-    /// (the current one when nothing is left). Reset is set for a position this index never gave
-    /// out - the drive was set up again - so the client starts over from 0.
+    /// (the current one when nothing is left). Reset is set when `after` is past the current stamp, a
+    /// position this index never gave out (as when the drive was set up again), so the client should
+    /// start over from 0.
     /// </summary>
     public (long Seq, bool Reset, List<DriveChange> Nodes) Changes(long me, long after, int limit)
     {

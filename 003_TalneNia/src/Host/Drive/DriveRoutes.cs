@@ -79,8 +79,9 @@ public static class DriveRoutes
             return Reply(new
             {
                 seq,
-                // True when `after` is older than what the server still remembers; the
-                // client then rebuilds its cache instead of trusting the partial delta.
+                // True when `after` is past the current stamp, a position the server never gave
+                // out (as when the drive was set up again); the client should then start over
+                // from 0 instead of trusting the partial delta.
                 reset,
                 current_seq = drive.CurrentSeq(),
                 nodes = nodes.Select(i => i.Denied
