@@ -1,4 +1,4 @@
-// Stand-in for the company website: its actions, one method each, in the order of shared/website-contract.md.
+// Stand-in for the company website: its actions, one method each.
 using System.Security.Cryptography;
 
 namespace TalneNia.Website;

@@ -1,4 +1,4 @@
-// Stand-in for the company website (POST /api/talnenia.php), which cannot be had here: every action of shared/website-contract.md, over state kept in memory.
+// Stand-in for the company website (POST /api/talnenia.php), which cannot be had here: its actions, over state kept in memory.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
