@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using TalneNia.Engine;
 using Microsoft.Data.Sqlite;
 
@@ -54,9 +52,6 @@ public sealed record DriveChange(DriveNode Node, DriveRole Role, bool Denied);
 /// </summary>
 public sealed class DriveIndex
 {
-    // Free space an upload has to leave on the disk.
-    private const long ReserveBytes = 500L * 1024 * 1024;
-
     private const string Columns =
         "id, parent_id, name, is_dir, size, sha256, version, mtime, modified_by, deleted, seq";
 
@@ -67,8 +62,6 @@ public sealed class DriveIndex
     private readonly Roster _roster;
     /// <summary>One change at a time, so a stamp is never taken twice.</summary>
     private readonly object _gate = new();
-    /// <summary>One gate per hash, so two requests for one content never both append to its part.</summary>
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _uploadLocks = new();
 
     public DriveIndex(string dbFile, string blobFolder, EncryptionManager keys, Roster roster)
     {
@@ -291,19 +284,6 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     }
 
     private string BlobPath(string hash) => Path.Combine(_blobs, hash[..2], hash);
-    private string PartPath(string hash) => Path.Combine(_blobs, ".parts", hash + ".part");
-
-    private static long FreeBytes(string folder)
-    {
-        try
-        {
-            return new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))!).AvailableFreeSpace;
-        }
-        catch (Exception e) when (e is IOException or ArgumentException or UnauthorizedAccessException)
-        {
-            return -1;
-        }
-    }
 
     // ---- the feed and the tree ---------------------------------------------------
 
@@ -314,8 +294,9 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
 
     /// <summary>
     /// Up to limit nodes stamped after `after`, oldest stamp first, and the stamp the page reaches
-    /// (the current one when nothing is left). Reset is set for a position this index never gave
-    /// out - the drive was set up again - so the client starts over from 0.
+    /// (the current one when nothing is left). Reset is set when `after` is past the current stamp, a
+    /// position this index never gave out (as when the drive was set up again), so the client should
+    /// start over from 0.
     /// </summary>
     public (long Seq, bool Reset, List<DriveChange> Nodes) Changes(long me, long after, int limit)
     {
@@ -459,7 +440,7 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     /// <summary>How many bytes of this content the host holds so far.</summary>
     public long PartialLength(string hash)
     {
-        var part = PartPath(hash);
+        var part = ChatRoutes.PartPath(_blobs, hash);
         return File.Exists(part) ? new FileInfo(part).Length : 0;
     }
 
@@ -472,37 +453,8 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
     public async Task<(string State, long Received)> ReceiveAsync(string hash, long offset, long total,
         Stream body, CancellationToken ct)
     {
-        var gate = _uploadLocks.GetOrAdd(hash, _ => new SemaphoreSlim(1, 1));
-        await gate.WaitAsync(ct);
-        try
+        var (state, received, _) = await ChatRoutes.ReceiveAsync(_blobs, hash, offset, total, body, ct, part =>
         {
-            Directory.CreateDirectory(Path.Combine(_blobs, ".parts"));
-            var part = PartPath(hash);
-            var have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (offset != have) return ("offset", have);
-            if (total - have + ReserveBytes > FreeBytes(_blobs)) return ("nospace", have);
-
-            try
-            {
-                await using (var file = new FileStream(part, FileMode.Append,
-                    FileAccess.Write, FileShare.None, 81920, useAsync: true))
-                    await body.CopyToAsync(file, ct);
-            }
-            catch (OperationCanceledException) { }   // keep what arrived
-            catch (IOException) { }
-
-            have = File.Exists(part) ? new FileInfo(part).Length : 0;
-            if (have < total) return ("partial", have);
-
-            string actual;
-            await using (var file = File.OpenRead(part))
-                actual = Convert.ToHexString(await SHA256.HashDataAsync(file, ct)).ToLowerInvariant();
-            if (have != total || actual != hash)
-            {
-                File.Delete(part);
-                throw new DriveException("Hash mismatch. Upload again from the start.", 422);
-            }
-
             // The same content is kept once; otherwise it is encrypted before it takes its name.
             var blob = BlobPath(hash);
             if (File.Exists(blob)) File.Delete(part);
@@ -513,12 +465,10 @@ WHERE id = $id", ("$s", size), ("$h", sha256), ("$v", version), ("$m", mtime), (
                 Directory.CreateDirectory(Path.GetDirectoryName(blob)!);
                 File.Move(part, blob);
             }
-            return ("stored", total);
-        }
-        finally
-        {
-            gate.Release();
-        }
+            return blob;
+        });
+        if (state == "hash") throw new DriveException("Hash mismatch. Upload again from the start.", 422);
+        return (state, received);
     }
 
     /// <summary>
