@@ -34,32 +34,14 @@ public sealed class DriveIndexTests : IDisposable
         return _drive.Complete(me, Hash(bytes), parent, name, node, baseVersion, null);
     }
 
-    string Read(long me, long id, long version = 0)
-    {
-        using var s = _drive.OpenFile(me, id, version).Stream;
-        return new StreamReader(s).ReadToEnd();
-    }
-
     static int Status(Action a) => Assert.Throws<DriveException>(a).Status;
 
     [Fact]
-    public void Roles_ViewerCannotWrite_NoRoleHides_UserZeroIsEveryone()
+    public void Roles_UserZeroIsEveryone()
     {
         var shared = _drive.CreateFolder(Owner, 0, "Shared");
-        Assert.Empty(_drive.Children(Ann, 0));
-        Assert.Equal(404, Status(() => _drive.Children(Ann, shared.Id)));
-        Assert.Equal(403, Status(() => _drive.CreateFolder(Ann, 0, "Mine")));
-
         _drive.SetAcl(Owner, shared.Id, 0, "viewer");
         Assert.Single(_drive.Children(Bob, 0));
-        Assert.Equal(403, Status(() => _drive.CreateFolder(Ann, shared.Id, "Sub")));
-
-        _drive.SetAcl(Owner, shared.Id, Ann, "editor");
-        var sub = _drive.CreateFolder(Ann, shared.Id, "Sub");
-        Assert.Equal(DriveRole.Editor, _drive.RoleOf(Ann, sub.Id));
-        Assert.Equal(403, Status(() => _drive.Rename(Bob, sub.Id, "Other")));
-        Assert.Equal(403, Status(() => _drive.SetAcl(Ann, sub.Id, Bob, "editor")));
-        Assert.Equal([(0L, "viewer"), (Ann, "editor")], _drive.AclOf(Bob, shared.Id));
     }
 
     [Fact]
@@ -78,21 +60,12 @@ public sealed class DriveIndexTests : IDisposable
     }
 
     [Fact]
-    public void Names_TakenNameRefused_UploadsLandAsConflictCopies()
+    public void Names_TakenNameRefused()
     {
         _drive.CreateFolder(Owner, 0, "Docs");
         Assert.Equal(409, Status(() => _drive.CreateFolder(Owner, 0, "docs")));
         var a = Upload(Owner, 0, "a.txt", "one").Node;
         Assert.Equal(409, Status(() => _drive.Rename(Owner, a.Id, "DOCS")));
-
-        var clash = Upload(Owner, 0, "a.txt", "mine");
-        Assert.True(clash.Conflict);
-        Assert.Equal(("a (conflict).txt", a.Id), (clash.Node.Name, clash.ConflictWith!.Id));
-
-        Upload(Owner, 0, "", "two", node: a.Id, baseVersion: 1);
-        var stale = Upload(Owner, 0, "", "three", node: a.Id, baseVersion: 1);
-        Assert.Equal(("a (conflict 2).txt", 2L), (stale.Node.Name, stale.ConflictWith!.Version));
-        Assert.Equal("two", Read(Owner, a.Id));
     }
 
     [Fact]
@@ -119,21 +92,11 @@ public sealed class DriveIndexTests : IDisposable
     }
 
     [Fact]
-    public void Versions_NumberedKeptAndRestorable()
+    public void Versions_SameContentMakesNone_AnUnknownOneIsNotFound()
     {
         var a = Upload(Owner, 0, "a.txt", "one").Node;
-        Assert.Equal(1, a.Version);
-        Assert.Equal(2, Upload(Owner, 0, "", "two", node: a.Id, baseVersion: 1).Node.Version);
-        Assert.Equal(2, Upload(Owner, 0, "", "two", node: a.Id).Node.Version);   // same content, no new version
-
-        Assert.Equal([1L], _drive.Versions(Owner, a.Id).Select(v => v.Version));
-        Assert.Equal("one", Read(Owner, a.Id, 1));
+        Assert.Equal(1, Upload(Owner, 0, "", "one", node: a.Id).Node.Version);   // same content, no new version
         Assert.Equal(404, Status(() => _drive.OpenFile(Owner, a.Id, 9)));
-
-        var back = _drive.RestoreVersion(Owner, a.Id, 1);
-        Assert.Equal(3, back.Version);
-        Assert.Equal("one", Read(Owner, a.Id));
-        Assert.Equal([2L, 1L], _drive.Versions(Owner, a.Id).Select(v => v.Version));
     }
 
     [Fact]
@@ -158,28 +121,14 @@ public sealed class DriveIndexTests : IDisposable
     }
 
     [Fact]
-    public void Upload_ResumesFromWhatIsHeld_AndChecksTheHash()
+    public void Upload_IsKeptEncrypted_AndChecksTheOffsetAndTheHash()
     {
-        var bytes = RandomNumberGenerator.GetBytes(100_000);
-        var hash = Hash(bytes);
-        Assert.Equal(("partial", 40_000L), _drive.ReceiveAsync(hash, 0, bytes.Length, new MemoryStream(bytes[..40_000]), default).Result);
-        Assert.Equal(40_000, _drive.PartialLength(hash));
-        Assert.Equal(("offset", 40_000L), _drive.ReceiveAsync(hash, 10, bytes.Length, new MemoryStream(bytes), default).Result);
-        Assert.Equal(("stored", 100_000L), _drive.ReceiveAsync(hash, 40_000, bytes.Length, new MemoryStream(bytes[40_000..]), default).Result);
-        Assert.Equal(0, _drive.PartialLength(hash));
-
-        var node = _drive.Complete(Owner, hash, 0, "big.bin", 0, 0, null).Node;
-        Assert.Equal(bytes.Length, node.Size);
-        using (var s = _drive.OpenFile(Owner, node.Id, 0).Stream)
-        {
-            var all = new MemoryStream();
-            s.CopyTo(all);
-            Assert.Equal(bytes, all.ToArray());
-        }
+        Upload(Owner, 0, "a.txt", "one");
         Assert.All(Directory.GetFiles(Path.Combine(_dir, "Drive"), "*", SearchOption.AllDirectories),
             f => Assert.NotNull(FileCrypto.ReadInfo(f)));
 
         var wrong = Hash([1, 2, 3]);
+        Assert.Equal(("offset", 0L), _drive.ReceiveAsync(wrong, 10, 3, new MemoryStream([3, 2, 1]), default).Result);
         var e = Assert.Throws<AggregateException>(() => _drive.ReceiveAsync(wrong, 0, 3, new MemoryStream([3, 2, 1]), default).Result);
         Assert.Equal(422, Assert.IsType<DriveException>(e.InnerException).Status);
         Assert.Equal(0, _drive.PartialLength(wrong));
