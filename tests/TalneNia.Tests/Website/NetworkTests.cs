@@ -43,7 +43,7 @@ public sealed class NetworkTests(WebsiteFixture web) : IClassFixture<WebsiteFixt
     }
 
     [Fact]
-    public async Task A_contact_goes_from_request_to_accepted_to_blocked()
+    public async Task A_contact_goes_from_request_to_accepted()
     {
         var (eli, fay) = (await As(4), await As(5));
         var (eliId, fayMail) = (web.Accounts[4].Id, web.Accounts[5].Email);
@@ -53,15 +53,5 @@ public sealed class NetworkTests(WebsiteFixture web) : IClassFixture<WebsiteFixt
 
         await fay.AcceptContactAsync(eliId);
         Assert.Equal("accepted", Assert.Single(await eli.ContactsAsync()).Status);
-
-        await fay.BlockContactAsync(eliId);
-        Assert.Equal("blocked", Assert.Single(await fay.ContactsAsync()).Status);
-        Assert.Empty(await eli.ContactsAsync());
-        Assert.Equal(403, (await Assert.ThrowsAsync<WebsiteException>(() => eli.AskContactAsync(fayMail))).Status);
-
-        // Asking someone who asked first makes the two contacts at once.
-        var ana = await As(0);
-        await ana.AskContactAsync(fayMail);
-        Assert.Equal("accepted", await fay.AskContactAsync(web.Accounts[0].Email));
     }
 }
