@@ -56,5 +56,7 @@ public sealed class RemoteTests(HostFixture f)
         // Once the fast poll under way is over, the host waits out the idle one: a minute, with a relay.
         await Task.Delay(RemoteAccess.ActivePoll + TimeSpan.FromSeconds(1));
         using var remote = await RemoteLink.ConnectAsync(bo.Site, bo.Key, bo.Site.DeviceId, await HostOfAsync(bo), 10);
+        using var host = remote.Connection(bo.Site.DeviceId, bo.Key, TimeSpan.FromMinutes(1));
+        Assert.Equal("Bo", (await new ChatApi(host).CompanyAsync()).me.Name);
     }
 }
