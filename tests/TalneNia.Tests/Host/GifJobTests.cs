@@ -8,8 +8,11 @@ namespace TalneNia.Tests.Host;
 
 /// <summary>The GIF jobs through Core's ChatApi, the host asking the GIPHY stand-in that the website stand-in serves.</summary>
 [Collection("host")]
-public sealed class GifJobTests(HostFixture f)
+public sealed class GifJobTests(HostFixture f) : IDisposable
 {
+    /// <summary>Host programs started by later tests do not inherit the stand-in's GIPHY.</summary>
+    public void Dispose() => Environment.SetEnvironmentVariable("WELVALIO_GIPHY", null);
+
     static byte[] Held(string id) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "giphy", id + ".gif"));
 
     /// <summary>A member of a company whose host has a GIF key and WELVALIO_GIPHY set.</summary>
