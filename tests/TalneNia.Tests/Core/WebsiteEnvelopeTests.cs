@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using TalneNia.Core;
@@ -20,11 +19,7 @@ public sealed class WebsiteEnvelopeTests : IDisposable
 
     public WebsiteEnvelopeTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _site = $"http://127.0.0.1:{port}/";
+        _site = $"http://127.0.0.1:{HostFixture.FreePort()}/";
         _listener.Prefixes.Add(_site);
         _listener.Start();
         _ = Task.Run(async () =>
