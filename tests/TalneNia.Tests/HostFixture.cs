@@ -64,10 +64,23 @@ public sealed class HostFixture : IAsyncLifetime
         return Process.Start(start)!;
     }
 
+    /// <summary>The host program's `setup` for the n-th account's company in a folder of its own,
+    /// on a free port and with its TURN server on any free port.</summary>
+    public static async Task<HostSettings> SetupAsync(WebsiteFixture web, int n, string company)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "talnenia-test-" + Guid.NewGuid().ToString("N"));
+        var (code, output) = await ProgramAsync(dir, FreePort(), "setup", web.Site, web.Accounts[n].Email, web.Accounts[n].Password, company);
+        Assert.True(code == 0, output);
+        var settings = HostSettings.Load(dir);
+        settings.TurnPort = 0;
+        settings.Save();
+        return settings;
+    }
+
     /// <summary>The host program's `run` once it serves; it stops only on Ctrl+C, so the test kills it.</summary>
     public static async Task<Process> RunAsync(HostSettings s)
     {
-        var p = HostFixture.StartProgram(s.DataDir, s.Port, "run");
+        var p = StartProgram(s.DataDir, s.Port, "run");
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         while (await p.StandardOutput.ReadLineAsync(limit.Token) is { } line)
             if (line.Contains("is serving"))

@@ -13,19 +13,6 @@ namespace TalneNia.Tests.Host;
 [Collection("host")]
 public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFixture>
 {
-    /// <summary>The host program's `setup` for the n-th account's company in a folder of its own,
-    /// on a free port and with its TURN server on any free port.</summary>
-    async Task<HostSettings> SetupAsync(int n, string company)
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "talnenia-test-" + Guid.NewGuid().ToString("N"));
-        var (code, output) = await HostFixture.ProgramAsync(dir, HostFixture.FreePort(), "setup", web.Site, web.Accounts[n].Email, web.Accounts[n].Password, company);
-        Assert.True(code == 0, output);
-        var settings = HostSettings.Load(dir);
-        settings.TurnPort = 0;
-        settings.Save();
-        return settings;
-    }
-
     static async Task Until(Func<Task<bool>> done)
     {
         using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(30));
@@ -35,7 +22,7 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
     [Fact]
     public async Task Contacts_in_two_companies_chat_through_their_two_hosts()
     {
-        var (acme, bolt) = (await SetupAsync(0, "Acme"), await SetupAsync(1, "Bolt"));
+        var (acme, bolt) = (await HostFixture.SetupAsync(web, 0, "Acme"), await HostFixture.SetupAsync(web, 1, "Bolt"));
         var (anaKey, boKey) = (new DeviceKey(), new DeviceKey());
         var ana = await web.SignInAsync(0, "windows", anaKey);
         var bo = await web.SignInAsync(1, "windows", boKey);
@@ -68,7 +55,7 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
     [Fact]
     public async Task Mail_that_was_tampered_with_or_is_from_no_peer_is_not_taken()
     {
-        var (cyan, deer) = (await SetupAsync(2, "Cyan"), await SetupAsync(3, "Deer"));
+        var (cyan, deer) = (await HostFixture.SetupAsync(web, 2, "Cyan"), await HostFixture.SetupAsync(web, 3, "Deer"));
         var cy = await web.SignInAsync(2);
         var dee = await web.SignInAsync(3);
         await new NetworkApi(cy).AskContactAsync(web.Accounts[3].Email);

@@ -107,11 +107,7 @@ public sealed class HostTests(HostFixture f)
     [Fact]
     public async Task Run_stops_within_seconds_while_a_client_listens_and_frees_its_turn_port()
     {
-        var dir = Path.Combine(Path.GetTempPath(), "talnenia-test-" + Guid.NewGuid().ToString("N"));
-        var eli = f.Web.Accounts[4];
-        var (code, output) = await HostFixture.ProgramAsync(dir, HostFixture.FreePort(), "setup", f.Web.Site, eli.Email, eli.Password, "Elco");
-        Assert.True(code == 0, output);
-        var settings = HostSettings.Load(dir);
+        var settings = await HostFixture.SetupAsync(f.Web, 4, "Elco");
         settings.TurnPort = HostFixture.FreePort();
         settings.Save();
         var key = new DeviceKey();
