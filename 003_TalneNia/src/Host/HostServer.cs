@@ -25,6 +25,11 @@ public sealed class HostServer
     /// replayed.
     static readonly ConcurrentDictionary<long, long> NewestRequest = new();
 
+    /// The signatures served, each kept until its time would no longer pass the skew check, so the
+    /// same signed request is never served twice; pruned at most once a second.
+    static readonly ConcurrentDictionary<string, long> SeenSignatures = new();
+    static long _seenPruned;
+
     /// The largest JSON body that is read into memory to be hashed. A file transfer (PUT)
     /// has no body limit; its hash comes in a header.
     const long MaxJsonBodyBytes = 1_000_000;
@@ -167,7 +172,8 @@ public sealed class HostServer
             await Reject(ctx, 401, "Bad signature."); return;
         }
 
-        var skewTooBig = Math.Abs(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - time) > MaxClockSkewSeconds;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var skewTooBig = Math.Abs(now - time) > MaxClockSkewSeconds;
         var newest = NewestRequest.GetOrAdd(deviceId, 0L);
         // A phone whose clock is wrong (most often a fresh install) must not lose the
         // ability to call forever. Past the allowed skew, anything more than a few seconds
@@ -175,6 +181,13 @@ public sealed class HostServer
         if (skewTooBig && time < newest - 5)
         {
             await Reject(ctx, 401, "Clock difference too large."); return;
+        }
+        if (Interlocked.Exchange(ref _seenPruned, now) != now)
+            foreach (var (seen, until) in SeenSignatures)
+                if (until < now - MaxClockSkewSeconds) SeenSignatures.TryRemove(seen, out _);
+        if (!SeenSignatures.TryAdd(Convert.ToBase64String(signature), Math.Max(time, now)))
+        {
+            await Reject(ctx, 401, "This request was already received."); return;
         }
         NewestRequest.AddOrUpdate(deviceId, time, (_, old) => Math.Max(old, time));
 

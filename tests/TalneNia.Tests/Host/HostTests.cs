@@ -102,6 +102,17 @@ public sealed class HostTests(HostFixture f)
         var forger = f.Connect(bo.Site, new DeviceKey(), bo.Site.DeviceId);
         var refused = await Assert.ThrowsAsync<HostException>(() => forger.Chat.CompanyAsync());
         Assert.Equal((401, "Bad signature."), (refused.Status, refused.Message));
+
+        // The same signed request a second time is refused.
+        using var http = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = delegate { return true; } } });
+        var headers = bo.Host.SignHeaders("GET", "/v1/company", Convert.ToHexString(SHA256.HashData([])).ToLowerInvariant());
+        async Task<HttpStatusCode> Send()
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, $"https://127.0.0.1:{f.Host.Server.Port}/v1/company");
+            foreach (var (name, value) in headers) request.Headers.Add(name, value);
+            return (await http.SendAsync(request)).StatusCode;
+        }
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Unauthorized), (await Send(), await Send()));
     }
 
     [Fact]
