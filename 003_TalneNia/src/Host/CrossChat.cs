@@ -143,6 +143,12 @@ public sealed class CrossChat : IDisposable
                 Log?.Invoke($"A message to {peer.Name} was refused: {ex.Message}");
                 _chat.Store.DoneOut(message.Id);
             }
+            catch (Exception ex) when (ex is CryptographicException or FormatException)
+            {
+                // The peer's host key does not seal, the same on every pass: counted as a try like an
+                // unknown peer, and the pass goes on to the next message.
+                if (tries >= 20) _chat.Store.DoneOut(message.Id); else _chat.Store.TriedOut(message.Id);
+            }
             catch (Exception)
             {
                 _chat.Store.TriedOut(message.Id);   // the network, or the website just now: next pass

@@ -85,6 +85,13 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
         await cross.PumpOnceAsync();
         Assert.Equal(["genuine"], Bodies());
 
+        // Mail to a peer whose host key does not seal is counted a try, and the mail behind it still goes.
+        chat.Store.SetExternalPeers([(dee.UserId, chat.Store.ExternalPeerOf(cy.UserId)), (dee.UserId, new ExternalPeer(77, "Gil", "", 0))]);
+        Assert.NotNull(chat.SendText(dee.UserId, "Dee", ChatStore.DirectId(dee.UserId, 77), "gil", "Hello Gil"));
+        Assert.NotNull(chat.SendText(dee.UserId, "Dee", convo, "hello", "Hello Cy"));
+        await cross.PumpOnceAsync();
+        Assert.Equal(77, Assert.Single(chat.Store.PendingOut()).To);
+
         // Dee's answer waits to go; then the contact ends, and the host learns it from x_peers.
         Assert.NotNull(chat.SendText(dee.UserId, "Dee", convo, "answer", "Thanks"));
         await Mail("4", "after the contact ended", cyanKey);
@@ -94,6 +101,6 @@ public sealed class CrossChatTests(WebsiteFixture web) : IClassFixture<WebsiteFi
         Assert.Single(chat.Store.PendingOut());
         await cross.PumpOnceAsync();
         Assert.Empty(chat.Store.PendingOut());
-        Assert.Equal(["genuine", "Thanks"], Bodies());
+        Assert.Equal(["genuine", "Hello Cy", "Thanks"], Bodies());
     }
 }
