@@ -263,10 +263,10 @@ JOIN people p ON p.user_id = q.user_id AND p.active = 1 WHERE q.group_id = $g OR
         if (Convert.ToInt64(Scalar(db,
                 "SELECT COUNT(*) FROM group_members WHERE group_id = $g AND role = 'admin'",
                 ("$g", groupId))) > 0) return;
-        // the earliest-joined member is promoted, since joined_at sorts as text in time order.
-        // This runs only when no admin at all is left.
+        // the earliest-joined member still active in the company is promoted, since joined_at sorts
+        // as text in time order. This runs only when no admin at all is left.
         Run(db, @"UPDATE group_members SET role = 'admin' WHERE rowid = (SELECT rowid FROM group_members
-WHERE group_id = $g ORDER BY joined_at LIMIT 1)", ("$g", groupId));
+WHERE group_id = $g AND user_id IN (SELECT user_id FROM people WHERE active = 1) ORDER BY joined_at LIMIT 1)", ("$g", groupId));
     }
 
     /// <summary>only people still active in the company count</summary>
@@ -396,7 +396,7 @@ VALUES($g, $u, 'member', $t)", ("$g", groupId), ("$u", target), ("$t", Now()));
         NeedGroupAdmin(db, groupId, actor, companyAdmin);
         if (RoleIn(db, groupId, target) == null) throw new GroupException("That person is not in the group.", 404);
         Run(db, "DELETE FROM group_members WHERE group_id = $g AND user_id = $u", ("$g", groupId), ("$u", target));
-        // removing the last admin promotes the earliest-joined member.
+        // removing the last admin promotes the earliest-joined active member.
         EnsureAdmin(db, groupId);
     }
 
@@ -418,7 +418,7 @@ VALUES($g, $u, 'member', $t)", ("$g", groupId), ("$u", target), ("$t", Now()));
         if (RoleIn(db, groupId, target) == null) throw new GroupException("That person is not in the group.", 404);
         Run(db, "UPDATE group_members SET role = $r WHERE group_id = $g AND user_id = $u",
             ("$r", role), ("$g", groupId), ("$u", target));
-        // if the only admin is demoted, EnsureAdmin promotes the earliest-joined member, who may
+        // if the only admin is demoted, EnsureAdmin promotes the earliest-joined active member, who may
         // be that same person.
         EnsureAdmin(db, groupId);
     }
@@ -760,15 +760,18 @@ DO UPDATE SET until = $t", ("$u", user), ("$t", until.Value.UtcDateTime.ToString
         foreach (var (id, name) in roster.Where(p => !string.IsNullOrWhiteSpace(p.Name)).OrderByDescending(p => p.Name.Length))
         {
             var needle = "@" + name;
-            // only the first occurrence of each name in the text is tested.
-            var at = text.IndexOf(needle, StringComparison.OrdinalIgnoreCase);
-            if (at < 0) continue;
-            // a match only counts at a word boundary, so a short name does not match inside a longer one
-            var end = at + needle.Length;
-            // worked: with Ann and Anna on the roster, "hi @Anna" matches Anna at the end of the
-            // text. "@Ann" is found at the same place but is followed by "a", so Ann is not added.
-            if (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '@')) continue;
-            found.Add(id);
+            // each occurrence of the name in the text is tested, until one counts.
+            for (var at = text.IndexOf(needle, StringComparison.OrdinalIgnoreCase); at >= 0;
+                 at = text.IndexOf(needle, at + 1, StringComparison.OrdinalIgnoreCase))
+            {
+                // a match only counts at a word boundary, so a short name does not match inside a longer one
+                var end = at + needle.Length;
+                // worked: with Ann and Anna on the roster, "hi @Anna" matches Anna at the end of the
+                // text. "@Ann" is found at the same place but is followed by "a", so Ann is not added.
+                if (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '@')) continue;
+                found.Add(id);
+                break;
+            }
         }
         return found;
     }

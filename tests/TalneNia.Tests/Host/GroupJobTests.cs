@@ -84,6 +84,21 @@ public sealed class GroupJobTests(HostFixture f)
     }
 
     [Fact]
+    public async Task The_last_admin_leaving_makes_the_earliest_joined_active_member_admin()
+    {
+        var bo = await f.JoinAsync(1);
+        var cy = await f.JoinAsync(2);
+        var dee = await f.JoinAsync(3);
+        var g = await bo.Groups.CreateAsync(HostFixture.Unique("Heirs"), "", joinMode: "invite");
+        await bo.Groups.AddAsync(g.Id, dee.Site.UserId);
+        await bo.Groups.AddAsync(g.Id, cy.Site.UserId);
+        await dee.Site.LeaveAsync(f.Settings.CompanyId);
+        await f.Host.SyncOnceAsync();
+        await bo.Groups.LeaveAsync(g.Id);
+        Assert.Contains((await cy.Groups.DetailAsync(g.Id)).Members!, m => m.UserId == cy.Site.UserId && m.Role == "admin");
+    }
+
+    [Fact]
     public async Task Settings_change_and_an_archived_group_is_read_only_until_brought_back()
     {
         var bo = await f.JoinAsync(1);
