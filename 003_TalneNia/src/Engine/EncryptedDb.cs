@@ -12,15 +12,16 @@ public sealed class StoreLockedException() : IOException("The PC's data is locke
 public static class EncryptedDb
 {
     private static int _initialised;
+    private static readonly object InitGate = new();
 
     /// <summary>Initialises the SQLite provider. Idempotent; has to happen before the first
     /// open.</summary>
     public static void Init()
     {
-        // Exchange returns the previous value, so only the first caller ever sees 0 and runs the
-        // provider init, even when callers race.
-        if (Interlocked.Exchange(ref _initialised, 1) == 0)
-            SQLitePCL.Batteries_V2.Init();
+        // Under the lock, so a racing caller waits until the provider init has finished, and the
+        // flag is set only once it has, so a failed init is tried again.
+        lock (InitGate)
+            if (_initialised == 0) { SQLitePCL.Batteries_V2.Init(); _initialised = 1; }
     }
 
     // "SQLite format 3\0", the first sixteen bytes of any unencrypted database. An encrypted
