@@ -103,26 +103,36 @@ public static class TrustedPhones
         { AppLog.Warn("pairing", "Could not save " + Path.GetFileName(file) + ": " + ex.Message); }
     }
 
+    /// <summary>One save at a time, from copy to disk, so two saves never share a temporary file
+    /// and the newer copy is the one written last.</summary>
+    private static readonly object _saveGate = new();
+
     private static void SaveFolders()
     {
         Dictionary<long, string> folders;
         Dictionary<string, long> aliases;
-        // The maps are copied under the lock, so the disk writes below run without holding it.
-        lock (_folderOf) { folders = new(_folderOf); aliases = new(_aliasOf); }
-        Write(_foldersFile, folders);
-        Write(_aliasFile, aliases);
-        Write(_backupFile, folders);   // so the folder a phone was filed under survives a restore or a move
-        SaveOwners();
+        lock (_saveGate)
+        {
+            // The maps are copied under the lock, so the disk writes below run without holding it.
+            lock (_folderOf) { folders = new(_folderOf); aliases = new(_aliasOf); }
+            Write(_foldersFile, folders);
+            Write(_aliasFile, aliases);
+            Write(_backupFile, folders);   // so the folder a phone was filed under survives a restore or a move
+            SaveOwners();
+        }
     }
 
     private static void SaveOwners()
     {
         Dictionary<string, long> owners;
-        // The copy keeps the case-insensitive comparer, so lookups in the saved data behave the
-        // same way.
-        lock (_folderOf) owners = new Dictionary<string, long>(_ownerOf, StringComparer.OrdinalIgnoreCase);
-        Write(_ownersFile, owners);
-        Write(_ownersBackupFile, owners);
+        lock (_saveGate)
+        {
+            // The copy keeps the case-insensitive comparer, so lookups in the saved data behave the
+            // same way.
+            lock (_folderOf) owners = new Dictionary<string, long>(_ownerOf, StringComparer.OrdinalIgnoreCase);
+            Write(_ownersFile, owners);
+            Write(_ownersBackupFile, owners);
+        }
     }
 
     /// <summary>Each folder and the person it belongs to, so a main PC can adopt this PC's ownership record
