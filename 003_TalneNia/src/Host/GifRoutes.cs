@@ -286,7 +286,11 @@ public static class GifRoutes
                 if (await Download(found.PreviewUrl, ctx.RequestAborted) is not { } bytes)
                     return Fail(502, "GIPHY could not be reached.");
                 Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
-                File.WriteAllBytes(cache, bytes);
+                // Written beside it and then moved in, so a request at the same moment finds the whole
+                // file or none; when two fetch it at once, the one that lands first stays.
+                var part = cache + "." + Guid.NewGuid().ToString("N");
+                File.WriteAllBytes(part, bytes);
+                try { File.Move(part, cache); } catch (IOException) { File.Delete(part); }
             }
             return Results.File(cache, "image/gif");
         });
