@@ -33,7 +33,7 @@ public sealed class WebsiteApi
         // Clone detaches the element from the parsed document so the returned root stays usable. A
         // body that is not JSON, such as an HTML error page, becomes a WebsiteException carrying
         // the HTTP status.
-        try { root = JsonDocument.Parse(raw).RootElement.Clone(); }
+        try { using var doc = JsonDocument.Parse(raw); root = doc.RootElement.Clone(); }
         catch (JsonException) { throw new WebsiteException("The website did not answer as expected.", (int)response.StatusCode); }
 
         // A reply counts as failed on a non-success status, or when "ok" is missing or false, even
