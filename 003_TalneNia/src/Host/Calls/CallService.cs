@@ -150,12 +150,13 @@ public sealed class CallService
         }
         var everyone = Members(convo).Concat(Audience(convo)).Distinct().ToList();
         // Example: a two-person call plus one invite makes three people, so a call chat is
-        // created.
-        if (ChatOf(convo) == null && everyone.Count > 2 && MakeCallChat != null)
-        {
-            var made = MakeCallChat(by, everyone);
-            if (made != null) _callChat[convo] = made;
-        }
+        // created. Checked and made under _gate, so two invites at once make one chat.
+        lock (_gate)
+            if (ChatOf(convo) == null && everyone.Count > 2 && MakeCallChat != null)
+            {
+                var made = MakeCallChat(by, everyone);
+                if (made != null) _callChat[convo] = made;
+            }
         Announce(convo);
         if (ringing.Count > 0) Ring?.Invoke(convo, by, ringing.ToList(), IsVideo(convo));
         var chat = ChatOf(convo);

@@ -189,8 +189,10 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
                     foreach (var u in people.Where(u => u != creator))
                     {
                         // Add takes _gate again. A C# lock is re-entrant on the same thread, so
-                        // this nested lock does not block.
-                        Add(creator, id, u);
+                        // this nested lock does not block. Someone who cannot be added, such as a
+                        // meeting's guest, is left out: the group is made and is the call's chat.
+                        try { Add(creator, id, u); }
+                        catch (GroupException) { }
                     }
                     return ChatStore.GroupConvo(id);
                 }
