@@ -545,7 +545,7 @@ public partial class MainWindow : System.Windows.Window
         if (_settings.StartWithWindows && !AutoStartIsOn() && Environment.GetEnvironmentVariable("WELVALIO_NO_AUTOSTART") == null)
             SetAutoStart(true);
         // The starting tip depends on the tick count, so launches open on different tips.
-        _tip = Environment.TickCount % Tips.Length;
+        _tip = (Environment.TickCount & int.MaxValue) % Tips.Length;
         TipText.Text = Tips[_tip];
         PulseStatus();
         RefreshPeople();
