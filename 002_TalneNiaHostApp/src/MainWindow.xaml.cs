@@ -868,7 +868,8 @@ public partial class MainWindow : System.Windows.Window
             _settings.Save();
             MoveNote.Text = "Starting the host again…";
             await RunAsync();
-            MoveNote.Text = "Done: the files are now in " + target;
+            // RunAsync shows its own start failure and starts _tick again only when the host started.
+            MoveNote.Text = _tick.IsEnabled ? "Done: the files are now in " + target : "The files are now in " + target + ", but the host could not start there.";
         }
         catch (Exception ex)
         {
