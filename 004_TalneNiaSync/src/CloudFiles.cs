@@ -453,7 +453,7 @@ public sealed partial class CloudFiles : IDisposable
     /// the file's size) - the "progressive throughput": the next read of a
     /// sequential stream lands in bytes that have already arrived.
     /// </summary>
-    static public (long Offset, long Length) AlignedRange(FetchRequest r, long readAhead = 1024 * 1024)
+    static public (long Offset, long End) AlignedRange(FetchRequest r, long readAhead = 1024 * 1024)
     {
         // The window starts at the aligned offset and reaches at least readAhead past it. Offset
         // 5000, length 100, 10 MB file: start 4096, end 4096 + 1,048,576 = 1,052,672.
