@@ -229,7 +229,13 @@ public sealed class SyncEngine : IDisposable
             {
                 if (batch.TryGetValue(item.ParentId, out var parent) && !parent.Deleted && !parent.Hidden)
                     ApplyOne(parent, batch);
-                if (!_state.Entries.ContainsKey(item.ParentId)) return;   // child of a hidden item: do not fetch it after all
+                if (!_state.Entries.ContainsKey(item.ParentId))
+                {
+                    // A parent waiting in the retry queue takes its children along, so they are
+                    // applied after it instead of being lost behind the saved Seq.
+                    if (_retry.ContainsKey(item.ParentId)) _retry[item.Id] = item;
+                    return;   // child of a hidden item: do not fetch it after all
+                }
             }
             _state.Entries.TryGetValue(item.Id, out var known);
             if (known == null) CreateLocal(item);
