@@ -415,7 +415,7 @@ public sealed class SyncEngine : IDisposable
         try
         {
             var seen = new HashSet<long>();
-            byPath = new Dictionary<string, Entry>();
+            byPath = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in _state.Entries.Values) byPath[FullPath(e)] = e;
 
             // Folders first (shortest paths first), so a new file's parent is known to the host by the time it is uploaded.
