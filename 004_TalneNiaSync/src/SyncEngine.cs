@@ -280,11 +280,12 @@ public sealed class SyncEngine : IDisposable
         bool moved = e.ParentId != item.ParentId || e.Name != item.Name;
         if (moved)
         {
-            // Rename in place: the placeholder and whatever has been downloaded stay put.
+            // Rename in place: the placeholder and whatever has been downloaded stay put. A change
+            // of letter case alone is renamed too, though the disk already finds the new name.
             if (File.Exists(oldPath) || Directory.Exists(oldPath))
             {
                 Directory.CreateDirectory(dir);
-                if (!File.Exists(newPath) && !Directory.Exists(newPath))
+                if (!File.Exists(newPath) && !Directory.Exists(newPath) || string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
                 {
                     if (e.IsDir) Directory.Move(oldPath, newPath); else File.Move(oldPath, newPath);
                 }
