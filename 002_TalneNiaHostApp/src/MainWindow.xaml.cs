@@ -545,7 +545,7 @@ public partial class MainWindow : System.Windows.Window
         if (_settings.StartWithWindows && !AutoStartIsOn() && Environment.GetEnvironmentVariable("WELVALIO_NO_AUTOSTART") == null)
             SetAutoStart(true);
         // The starting tip depends on the tick count, so launches open on different tips.
-        _tip = Environment.TickCount % Tips.Length;
+        _tip = (Environment.TickCount & int.MaxValue) % Tips.Length;
         TipText.Text = Tips[_tip];
         PulseStatus();
         RefreshPeople();
@@ -868,7 +868,8 @@ public partial class MainWindow : System.Windows.Window
             _settings.Save();
             MoveNote.Text = "Starting the host again…";
             await RunAsync();
-            MoveNote.Text = "Done: the files are now in " + target;
+            // RunAsync shows its own start failure and starts _tick again only when the host started.
+            MoveNote.Text = _tick.IsEnabled ? "Done: the files are now in " + target : "The files are now in " + target + ", but the host could not start there.";
         }
         catch (Exception ex)
         {

@@ -229,7 +229,13 @@ public sealed class SyncEngine : IDisposable
             {
                 if (batch.TryGetValue(item.ParentId, out var parent) && !parent.Deleted && !parent.Hidden)
                     ApplyOne(parent, batch);
-                if (!_state.Entries.ContainsKey(item.ParentId)) return;   // child of a hidden item: do not fetch it after all
+                if (!_state.Entries.ContainsKey(item.ParentId))
+                {
+                    // A parent waiting in the retry queue takes its children along, so they are
+                    // applied after it instead of being lost behind the saved Seq.
+                    if (_retry.ContainsKey(item.ParentId)) _retry[item.Id] = item;
+                    return;   // child of a hidden item: do not fetch it after all
+                }
             }
             _state.Entries.TryGetValue(item.Id, out var known);
             if (known == null) CreateLocal(item);
@@ -274,11 +280,12 @@ public sealed class SyncEngine : IDisposable
         bool moved = e.ParentId != item.ParentId || e.Name != item.Name;
         if (moved)
         {
-            // Rename in place: the placeholder and whatever has been downloaded stay put.
+            // Rename in place: the placeholder and whatever has been downloaded stay put. A change
+            // of letter case alone is renamed too, though the disk already finds the new name.
             if (File.Exists(oldPath) || Directory.Exists(oldPath))
             {
                 Directory.CreateDirectory(dir);
-                if (!File.Exists(newPath) && !Directory.Exists(newPath))
+                if (!File.Exists(newPath) && !Directory.Exists(newPath) || string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase))
                 {
                     if (e.IsDir) Directory.Move(oldPath, newPath); else File.Move(oldPath, newPath);
                 }
@@ -409,7 +416,7 @@ public sealed class SyncEngine : IDisposable
         try
         {
             var seen = new HashSet<long>();
-            byPath = new Dictionary<string, Entry>();
+            byPath = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
             foreach (var e in _state.Entries.Values) byPath[FullPath(e)] = e;
 
             // Folders first (shortest paths first), so a new file's parent is known to the host by the time it is uploaded.
