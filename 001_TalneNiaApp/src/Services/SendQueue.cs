@@ -26,7 +26,8 @@ namespace TalneNia.App.Services
             => Path.Combine(settings.DataDir, $"sendqueue_{company}.json");
 
         /// <summary>
-        /// A missing, unreadable or malformed file, or a JSON null, all read as an empty queue.
+        /// A missing or malformed file, or a JSON null, reads as an empty queue. A file that cannot
+        /// be read throws, so AddAsync does not write over messages it could not see.
         /// </summary>
         private static async Task<List<QueuedMessage>> ReadAsync(AppSettings settings, long company)
         {
@@ -36,14 +37,13 @@ namespace TalneNia.App.Services
                 if (!File.Exists(path)) return new List<QueuedMessage>();
                 return JsonSerializer.Deserialize<List<QueuedMessage>>(await File.ReadAllTextAsync(path)) ?? new List<QueuedMessage>();
             }
-            catch { return new List<QueuedMessage>(); }
+            catch (JsonException) { return new List<QueuedMessage>(); }
         }
 
         private static async Task WriteAsync(AppSettings settings, long company, List<QueuedMessage> items)
         {
-            // Write errors are swallowed, so callers cannot tell that a change was not kept.
-            try { await File.WriteAllTextAsync(FilePath(settings, company), JsonSerializer.Serialize(items)); }
-            catch { }
+            // Write errors reach the caller, so a change that was not kept is not taken as kept.
+            await File.WriteAllTextAsync(FilePath(settings, company), JsonSerializer.Serialize(items));
         }
 
         /// <summary>Remember a message until it can be sent.</summary>
@@ -64,8 +64,10 @@ namespace TalneNia.App.Services
         public static async Task<List<QueuedMessage>> ForConvoAsync(AppSettings settings, long company, string convo)
         {
             if (company <= 0) return new List<QueuedMessage>();
-            // This reads without the lock, so it may miss an add that is in progress.
-            return (await ReadAsync(settings, company)).Where(m => m.Convo == convo).ToList();
+            // This reads without the lock, so it may miss an add that is in progress. A file that
+            // cannot be read shows nothing queued.
+            try { return (await ReadAsync(settings, company)).Where(m => m.Convo == convo).ToList(); }
+            catch { return new List<QueuedMessage>(); }
         }
 
         /// <summary>

@@ -176,7 +176,14 @@ public partial class ChatsView
         catch (Exception)
         {
             // Offline: keep it in the queue and show it as waiting.
-            await SendQueue.AddAsync(_s.Settings, _s.Company.Id, convo, clientId, text, quote);
+            try { await SendQueue.AddAsync(_s.Settings, _s.Company.Id, convo, clientId, text, quote); }
+            catch (Exception ex)
+            {
+                // Not kept either: say so, and put the text back if its chat is open and the box empty.
+                if (_active == convo && Draft.Text.Length == 0) Draft.Text = text;
+                MessageBox.Show(Window.GetWindow(this), "Could not send or keep this message: " + ex.Message, "TalneNia");
+                return;
+            }
             // Any failure of SendAsync lands here, so the text is queued rather than lost.
             UploadNote.Visibility = Visibility.Visible;
             UploadNote.Text = "No connection right now: this will be sent once it is back.";
