@@ -344,8 +344,10 @@ public partial class ChatsView : UserControl
         // the thread until the real messages arrive.
         var sentIds = msgs.Select(m => m.ClientId).ToHashSet();
         // Queued entries whose ClientId already came back from the server are skipped.
-        foreach (var q in (await SendQueue.ForConvoAsync(_s.Settings, _s.Company.Id, convo))
-                 .Where(q => !sentIds.Contains(q.ClientId)))
+        var queued = await SendQueue.ForConvoAsync(_s.Settings, _s.Company.Id, convo);
+        // Checked again after this await, for the same reason as above.
+        if (_active != convo) return;
+        foreach (var q in queued.Where(q => !sentIds.Contains(q.ClientId)))
         {
             vms.Add(new MessageVM
             {
