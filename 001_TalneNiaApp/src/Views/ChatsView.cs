@@ -510,7 +510,9 @@ public partial class ChatsView : UserControl
         // 1000 makes an older target likely to be on the page. Emptying _known rebuilds the
         // thread.
         _known.Clear();
-        Open(convo);
+        // Selecting the chat already open changes nothing, so that one is reloaded here instead.
+        if (_active == convo) await ShowMessagesAsync(convo);
+        else Open(convo);
         // Fixed wait for Open and ShowMessagesAsync. If the bubble is not there yet,
         // ScrollToMessage does nothing.
         await Task.Delay(1200);
