@@ -268,6 +268,10 @@ public sealed class Session : IDisposable
                 TimeSpan.FromMinutes(30));
 
             var chat = new ChatApi(candidate);
+            Me me;
+            // A failed request closes the tunnel and its connection, which no link holds yet.
+            try { me = (await chat.CompanyAsync()).me; }
+            catch { candidate.Dispose(); remote.Dispose(); throw; }
             var link = new CompanyLink
             {
                 Company = company,
@@ -276,7 +280,7 @@ public sealed class Session : IDisposable
                 Chat = chat,
                 Drive = new DriveApi(candidate),
                 Groups = new GroupApi(candidate),
-                Me = (await chat.CompanyAsync()).me,
+                Me = me,
                 HostAddress = "over the internet",
                 HostPort = company.Host.Port ?? DefaultPort,
                 HostPublicKey = company.Host.PublicKey,
