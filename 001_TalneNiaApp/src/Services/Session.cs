@@ -327,8 +327,11 @@ public sealed class Session : IDisposable
         Settings.CurrentCompanyId = company.Id;
         Settings.Save();
 
-        // The rest connect in the background.
-        foreach (var c in Companies.Where(c => c.Id != company.Id && !Links.ContainsKey(c.Id)))
+        // The rest connect in the background. The list is taken under the lock, since the links
+        // started here are stored while it would still be read.
+        List<CompanyInfo> rest;
+        lock (Links) rest = Companies.Where(c => c.Id != company.Id && !Links.ContainsKey(c.Id)).ToList();
+        foreach (var c in rest)
             _ = Task.Run(async () =>
             {
                 try { var l = await LinkAsync(c); await StartDriveAsync(l); }
@@ -341,7 +344,10 @@ public sealed class Session : IDisposable
     public async Task SwitchAsync(long companyId)
     {
         // A company missing from Links is looked up fresh and connected before it is selected.
-        if (!Links.TryGetValue(companyId, out var link))
+        // Background connects may be storing links, so the look-up takes the lock.
+        CompanyLink? link;
+        lock (Links) Links.TryGetValue(companyId, out link);
+        if (link is null)
         {
             // Added since the list was loaded.
             var company = (await Website.HeartbeatAllAsync()).FirstOrDefault(c => c.Id == companyId)
