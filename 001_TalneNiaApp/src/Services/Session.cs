@@ -405,7 +405,13 @@ public sealed class Session : IDisposable
         // starts on the same folder.
         if (link.Drive is null || link.Engine is not null) return;
 
-        var folder = Path.Combine(DriveRoot, FolderName(link.Company.Name));
+        var name = FolderName(link.Company.Name);
+        // Companies whose names give the same folder (Windows ignores case) would share it: the one
+        // with the lowest id keeps the plain name, the others add their id.
+        if (Companies.Any(c => c.Id < link.Company.Id
+                               && string.Equals(FolderName(c.Name), name, StringComparison.OrdinalIgnoreCase)))
+            name += $" ({link.Company.Id})";
+        var folder = Path.Combine(DriveRoot, name);
         // Sync state is kept per company id, so renaming a company does not lose it.
         var state = Path.Combine(Settings.DataDir, $"sync-{link.Company.Id}.json");
         var engine = new SyncEngine(folder, state, link.Drive)
