@@ -177,7 +177,7 @@ public sealed class MessageVM : INotifyPropertyChanged
 
     // Voice message player state
     private bool _playing;
-    public bool Playing { get => _playing; set { _playing = value; Raise(nameof(PlayIcon)); } }
+    public bool Playing { get => _playing; set { _playing = value; Raise(nameof(PlayIcon)); Raise(nameof(AudioClock)); } }
     public MaterialDesignThemes.Wpf.PackIconKind PlayIcon => _playing
         ? MaterialDesignThemes.Wpf.PackIconKind.Pause : MaterialDesignThemes.Wpf.PackIconKind.Play;
     private double _progress;
