@@ -51,8 +51,9 @@ public partial class MainWindow : Window
             string? send = Environment.GetEnvironmentVariable("WELVALIO_TEST_SEND");
             if (send is { Length: > 0 } && _session?.Chat is { } chat)
             {
-                foreach (string part in send.Split('|'))
-                    await chat.SendAsync("family", part);
+                string[] parts = send.Split('|');
+                foreach (string part in parts.Skip(1))
+                    await chat.SendAsync(parts[0], part);
             }
             // WELVALIO_TEST_GROUPS="name|name": make groups, so the list has something in it to look at.
             string? groups = Environment.GetEnvironmentVariable("WELVALIO_TEST_GROUPS");
