@@ -268,6 +268,10 @@ public sealed class Session : IDisposable
                 TimeSpan.FromMinutes(30));
 
             var chat = new ChatApi(candidate);
+            Me me;
+            // A failed request closes the tunnel and its connection, which no link holds yet.
+            try { me = (await chat.CompanyAsync()).me; }
+            catch { candidate.Dispose(); remote.Dispose(); throw; }
             var link = new CompanyLink
             {
                 Company = company,
@@ -276,7 +280,7 @@ public sealed class Session : IDisposable
                 Chat = chat,
                 Drive = new DriveApi(candidate),
                 Groups = new GroupApi(candidate),
-                Me = (await chat.CompanyAsync()).me,
+                Me = me,
                 HostAddress = "over the internet",
                 HostPort = company.Host.Port ?? DefaultPort,
                 HostPublicKey = company.Host.PublicKey,
@@ -323,8 +327,11 @@ public sealed class Session : IDisposable
         Settings.CurrentCompanyId = company.Id;
         Settings.Save();
 
-        // The rest connect in the background.
-        foreach (var c in Companies.Where(c => c.Id != company.Id && !Links.ContainsKey(c.Id)))
+        // The rest connect in the background. The list is taken under the lock, since the links
+        // started here are stored while it would still be read.
+        List<CompanyInfo> rest;
+        lock (Links) rest = Companies.Where(c => c.Id != company.Id && !Links.ContainsKey(c.Id)).ToList();
+        foreach (var c in rest)
             _ = Task.Run(async () =>
             {
                 try { var l = await LinkAsync(c); await StartDriveAsync(l); }
@@ -337,7 +344,10 @@ public sealed class Session : IDisposable
     public async Task SwitchAsync(long companyId)
     {
         // A company missing from Links is looked up fresh and connected before it is selected.
-        if (!Links.TryGetValue(companyId, out var link))
+        // Background connects may be storing links, so the look-up takes the lock.
+        CompanyLink? link;
+        lock (Links) Links.TryGetValue(companyId, out link);
+        if (link is null)
         {
             // Added since the list was loaded.
             var company = (await Website.HeartbeatAllAsync()).FirstOrDefault(c => c.Id == companyId)
@@ -395,7 +405,13 @@ public sealed class Session : IDisposable
         // starts on the same folder.
         if (link.Drive is null || link.Engine is not null) return;
 
-        var folder = Path.Combine(DriveRoot, FolderName(link.Company.Name));
+        var name = FolderName(link.Company.Name);
+        // Companies whose names give the same folder (Windows ignores case) would share it: the one
+        // with the lowest id keeps the plain name, the others add their id.
+        if (Companies.Any(c => c.Id < link.Company.Id
+                               && string.Equals(FolderName(c.Name), name, StringComparison.OrdinalIgnoreCase)))
+            name += $" ({link.Company.Id})";
+        var folder = Path.Combine(DriveRoot, name);
         // Sync state is kept per company id, so renaming a company does not lose it.
         var state = Path.Combine(Settings.DataDir, $"sync-{link.Company.Id}.json");
         var engine = new SyncEngine(folder, state, link.Drive)

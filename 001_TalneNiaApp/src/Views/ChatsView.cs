@@ -344,8 +344,10 @@ public partial class ChatsView : UserControl
         // the thread until the real messages arrive.
         var sentIds = msgs.Select(m => m.ClientId).ToHashSet();
         // Queued entries whose ClientId already came back from the server are skipped.
-        foreach (var q in (await SendQueue.ForConvoAsync(_s.Settings, _s.Company.Id, convo))
-                 .Where(q => !sentIds.Contains(q.ClientId)))
+        var queued = await SendQueue.ForConvoAsync(_s.Settings, _s.Company.Id, convo);
+        // Checked again after this await, for the same reason as above.
+        if (_active != convo) return;
+        foreach (var q in queued.Where(q => !sentIds.Contains(q.ClientId)))
         {
             vms.Add(new MessageVM
             {
@@ -508,7 +510,9 @@ public partial class ChatsView : UserControl
         // 1000 makes an older target likely to be on the page. Emptying _known rebuilds the
         // thread.
         _known.Clear();
-        Open(convo);
+        // Selecting the chat already open changes nothing, so that one is reloaded here instead.
+        if (_active == convo) await ShowMessagesAsync(convo);
+        else Open(convo);
         // Fixed wait for Open and ShowMessagesAsync. If the bubble is not there yet,
         // ScrollToMessage does nothing.
         await Task.Delay(1200);
