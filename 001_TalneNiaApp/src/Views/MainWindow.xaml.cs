@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private bool _searchWired;
     private readonly DispatcherTimer _searchDelay = new() { Interval = TimeSpan.FromMilliseconds(250) };
     private List<SearchHit> _hits = new();
-    private (Me me, List<Person> including)? _roster;
+    private (Me me, List<Person> people)? _roster;
     private Dictionary<long, string> _emails = new();
     private DateTime _rosterAt = DateTime.MinValue;
     private long _rosterCompany;
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The roster, kept for a minute, so a searched letter does not wait on the network.</summary>
-    private async Task<(Me me, List<Person> including)> RosterAsync()
+    private async Task<(Me me, List<Person> people)> RosterAsync()
     {
         var s = _session!;
         // The cache is keyed on the company as well as the time, so after switching company the
@@ -342,7 +342,7 @@ public partial class MainWindow : Window
         // fills the list.
         int version = _searchVersion;
         var hits = new List<SearchHit>();
-        (Me me, List<Person> including) roster;
+        (Me me, List<Person> people) roster;
         // If the roster cannot be read the search gives up and shows nothing new.
         try { roster = await RosterAsync(); }
         catch (Exception) { return; }
@@ -351,7 +351,7 @@ public partial class MainWindow : Window
 
         // What the member wants first: their people, by the name on site or the email itself.
         var peopleChats = new HashSet<string>();
-        foreach (var p in roster.including.Where(p => p.UserId != me))
+        foreach (var p in roster.people.Where(p => p.UserId != me))
         {
             string id = DirectId(me, p.UserId);
             _emails.TryGetValue(p.UserId, out string? em);
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
         }
 
         // A whole email address that is not one of this company's: look it up on the network too.
-        if (FullEmail.IsMatch(q) && !roster.including.Any(p => _emails.TryGetValue(p.UserId, out var e)
+        if (FullEmail.IsMatch(q) && !roster.people.Any(p => _emails.TryGetValue(p.UserId, out var e)
                                                            && e.Equals(q, StringComparison.OrdinalIgnoreCase)))
         {
             try
@@ -390,7 +390,7 @@ public partial class MainWindow : Window
                     string name = found.Value.name;
                     // Someone already in the roster, or with an existing direct chat, is opened;
                     // anyone else gets a contact request.
-                    if (roster.including.Any(p => p.UserId == found.Value.userId) || chats.Any(c => c.Id == id))
+                    if (roster.people.Any(p => p.UserId == found.Value.userId) || chats.Any(c => c.Id == id))
                         hits.Add(new SearchHit { Title = name, Subtitle = q, Label = "Open chat",
                             Run = () => { OpenConvo(id); return Task.CompletedTask; } });
                     else hits.Add(new SearchHit { Title = name, Subtitle = q + "  ·  not in your company", Label = "Ask to connect",
