@@ -100,7 +100,7 @@ public partial class GroupWindow : Window
 
             // Who could be added: the company, minus those already in the group.
             var inGroup = d.Members?.Select(m => m.UserId).ToHashSet() ?? new HashSet<long>();
-            var addable = (await _s.Chat.CompanyAsync()).Item2
+            var addable = (await _s.Chat.CompanyAsync()).people
                 .Where(p => !inGroup.Contains(p.UserId))
                 .Select(p => new GroupPersonVM { UserId = p.UserId, Name = p.Name }).ToList();
             AddWho.ItemsSource = addable;
