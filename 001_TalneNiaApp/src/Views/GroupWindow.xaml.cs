@@ -77,7 +77,7 @@ public partial class GroupWindow : Window
             bool canAdd = manage || g.InviteBy == "members" && g.MyRole != null;
 
             Title = g.Name;
-            Title1.Text = g.Name + (g.Archived ? " (archived)" : "");
+            Heading.Text = g.Name + (g.Archived ? " (archived)" : "");
             About.Text = g.Description;
 
             // Members is null when the list is hidden from this user. The title then falls back to
