@@ -65,9 +65,9 @@ namespace TalneNia.App.Views
         {
             // This counts over every chat, not only the shown rows. With 0 or 1 ticked the label
             // is "Forward"; with 3 it is "Forward to 3 chats".
-            int how = _all.Count(t => t.Selected);
-            Send.IsEnabled = how > 0;
-            Send.Content = how <= 1 ? "Forward" : $"Forward to {how} chats";
+            int ticked = _all.Count(t => t.Selected);
+            Send.IsEnabled = ticked > 0;
+            Send.Content = ticked <= 1 ? "Forward" : $"Forward to {ticked} chats";
         }
 
         private async void OnForward(object sender, RoutedEventArgs e)
