@@ -23,9 +23,9 @@ public sealed class RowVM
 
     public string Initials => ChatsView.InitialsOf(Title);
     public Brush Avatar => ChatsView.ColorFor(Title);
-    public Visibility V1 => Action1.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-    public Visibility V2 => Action2.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-    public Visibility V3 => Action3.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility Action1Visibility => Action1.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility Action2Visibility => Action2.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility Action3Visibility => Action3.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 }
 
 public partial class CompaniesView : UserControl
