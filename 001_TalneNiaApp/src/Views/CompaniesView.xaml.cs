@@ -147,7 +147,6 @@ public partial class CompaniesView : UserControl
 
     private RowVM RowFor(ContactInfo c)
     {
-        Func<Task> refresh = RefreshAsync;
         // Any status other than the three named ones is shown as Blocked with an Unblock button.
         return c.Status switch
         {
@@ -158,16 +157,16 @@ public partial class CompaniesView : UserControl
                 Action1 = "Accept",
                 Action2 = "Decline",
                 Action3 = "Block",
-                Do1 = async () => { await _s.Network.AcceptContactAsync(c.UserId); await refresh(); },
-                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await refresh(); },
-                Do3 = async () => { await _s.Network.BlockContactAsync(c.UserId); await refresh(); },
+                Do1 = async () => { await _s.Network.AcceptContactAsync(c.UserId); await RefreshAsync(); },
+                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await RefreshAsync(); },
+                Do3 = async () => { await _s.Network.BlockContactAsync(c.UserId); await RefreshAsync(); },
             },
             "outgoing" => new RowVM
             {
                 Title = c.Name,
                 Sub = "Waiting for their answer",
                 Action2 = "Cancel",
-                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await refresh(); },
+                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await RefreshAsync(); },
             },
             "accepted" => new RowVM
             {
@@ -175,15 +174,15 @@ public partial class CompaniesView : UserControl
                 Sub = "Your contact",
                 Action2 = "Remove",
                 Action3 = "Block",
-                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await refresh(); },
-                Do3 = async () => { await _s.Network.BlockContactAsync(c.UserId); await refresh(); },
+                Do2 = async () => { await _s.Network.RemoveContactAsync(c.UserId); await RefreshAsync(); },
+                Do3 = async () => { await _s.Network.BlockContactAsync(c.UserId); await RefreshAsync(); },
             },
             _ => new RowVM
             {
                 Title = c.Name,
                 Sub = "Blocked",
                 Action2 = "Unblock",
-                Do2 = async () => { await _s.Network.UnblockContactAsync(c.UserId); await refresh(); },
+                Do2 = async () => { await _s.Network.UnblockContactAsync(c.UserId); await RefreshAsync(); },
             },
         };
     }
