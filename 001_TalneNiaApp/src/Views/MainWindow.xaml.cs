@@ -338,7 +338,7 @@ public partial class MainWindow : Window
     private async Task RunSearchAsync(string q)
     {
         if (q.Length == 0 || _session?.Chat == null) return;
-        // Taken before any await; compared at 466 and 484 so only the search for the latest text
+        // Taken before any await; compared at both checks below so only the search for the latest text
         // fills the list.
         int version = _searchVersion;
         var hits = new List<SearchHit>();
