@@ -123,6 +123,7 @@ public partial class ChatsView
     // Clicking along the bar jumps to that point of the message being played.
     private void OnSeekAudio(object sender, MouseButtonEventArgs e)
     {
+        // Only the playing bubble can seek; the slider's OneWay binding never writes back.
         if (sender is not Slider slider || slider.DataContext is not MessageVM vm
             || _playingVm != vm || _player == null) return;
         // Max(1, …) avoids dividing by zero on an unmeasured slider. A click at 150 of 200 px on a
@@ -138,7 +139,6 @@ public partial class ChatsView
         if (_active == null) return;
         try
         {
-            // Only the playing bubble can seek; the slider's OneWay binding never writes back.
             if (WaveInEvent.DeviceCount == 0)
             {
                 MessageBox.Show(Window.GetWindow(this), "No microphone was found on this PC.", "TalneNia");
