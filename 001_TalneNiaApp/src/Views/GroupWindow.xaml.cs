@@ -77,7 +77,7 @@ public partial class GroupWindow : Window
             bool canAdd = manage || g.InviteBy == "members" && g.MyRole != null;
 
             Title = g.Name;
-            Title1.Text = g.Name + (g.Archived ? " (archived)" : "");
+            Heading.Text = g.Name + (g.Archived ? " (archived)" : "");
             About.Text = g.Description;
 
             // Members is null when the list is hidden from this user. The title then falls back to
@@ -100,7 +100,7 @@ public partial class GroupWindow : Window
 
             // Who could be added: the company, minus those already in the group.
             var inGroup = d.Members?.Select(m => m.UserId).ToHashSet() ?? new HashSet<long>();
-            var addable = (await _s.Chat.CompanyAsync()).Item2
+            var addable = (await _s.Chat.CompanyAsync()).people
                 .Where(p => !inGroup.Contains(p.UserId))
                 .Select(p => new GroupPersonVM { UserId = p.UserId, Name = p.Name }).ToList();
             AddWho.ItemsSource = addable;
