@@ -519,14 +519,14 @@ public partial class MainWindow : System.Windows.Window
         catch (Exception ex) when (ex is System.IO.IOException or System.Net.Sockets.SocketException or InvalidOperationException)
         {
             SetupPage.Visibility = Visibility.Collapsed; RunPage.Visibility = Visibility.Visible;
-            Name.Text = _settings.CompanyName;
+            CompanyName.Text = _settings.CompanyName;
             Status.Text = "Could not start: " + ex.Message + " (is another copy running, or the port in use?)";
             StatusDot.Fill = StatusHalo.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xD9, 0x30, 0x25));
             HeroTitle.Text = "The host could not start";
             return;
         }
         SetupPage.Visibility = Visibility.Collapsed; RunPage.Visibility = Visibility.Visible;
-        Name.Text = _settings.CompanyName;
+        CompanyName.Text = _settings.CompanyName;
         PublicAddress.Text = _settings.PublicAddress;
         foreach (ComboBoxItem item in CallRoute.Items)
             if ((string)item.Tag == _settings.CallRoute) CallRoute.SelectedItem = item;
