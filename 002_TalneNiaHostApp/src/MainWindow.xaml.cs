@@ -256,7 +256,7 @@ public partial class MainWindow : System.Windows.Window
         ShowPasswordState();
     }
 
-    public async void Start(bool showWindowIfNeeded)
+    public async void Start(bool foreground)
     {
         _settings = HostSettings.Load();
         string? siteOverride = Environment.GetEnvironmentVariable("WELVALIO_SITE");
@@ -290,7 +290,7 @@ public partial class MainWindow : System.Windows.Window
         }
         await RunAsync();
         // A background start with a password leaves the window locked for its first opening.
-        if (!showWindowIfNeeded && _settings.HasPassword)
+        if (!foreground && _settings.HasPassword)
             _unlocked = false;
     }
 
