@@ -699,12 +699,12 @@ public partial class MainWindow : System.Windows.Window
         long id = (long)((Button)sender).Tag;
         var person = _host.Roster.Get(id);
         if (person is null) return;
-        var here = _host.Chat.Store.DetailsOf(id);
+        var current = _host.Chat.Store.DetailsOf(id);
 
-        var designation = Field("Designation", here.Designation);
-        var department = Field("Department", here.Department);
-        var employeeId = Field("Employee ID", here.EmployeeId);
-        var mail = Field("Company mail", here.CompanyMail);
+        var designation = Field("Designation", current.Designation);
+        var department = Field("Department", current.Department);
+        var employeeId = Field("Employee ID", current.EmployeeId);
+        var mail = Field("Company mail", current.CompanyMail);
         MaterialDesignThemes.Wpf.HintAssist.SetHint(designation, "Designation (for example Site engineer)");
         MaterialDesignThemes.Wpf.HintAssist.SetHint(department, "Department");
         MaterialDesignThemes.Wpf.HintAssist.SetHint(employeeId, "Employee ID");
