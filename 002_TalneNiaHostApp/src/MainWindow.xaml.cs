@@ -373,10 +373,10 @@ public partial class MainWindow : System.Windows.Window
         MaterialDesignThemes.Wpf.HintAssist.SetHint(email, "Owner's email (the WELVALIO-FileSync account)");
         var pass = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
         MaterialDesignThemes.Wpf.HintAssist.SetHint(pass, "Password");
-        var p1 = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 4, 0, 0) };
-        MaterialDesignThemes.Wpf.HintAssist.SetHint(p1, "A password for this window (optional)");
-        var p2 = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
-        MaterialDesignThemes.Wpf.HintAssist.SetHint(p2, "Type it again");
+        var windowPassword = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 4, 0, 0) };
+        MaterialDesignThemes.Wpf.HintAssist.SetHint(windowPassword, "A password for this window (optional)");
+        var windowPasswordAgain = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
+        MaterialDesignThemes.Wpf.HintAssist.SetHint(windowPasswordAgain, "Type it again");
 
         var autostart = new CheckBox { Content = "Start with Windows", IsChecked = true, Margin = new Thickness(0, 6, 0, 0) };
         var watchdog = new CheckBox { Content = "Restart the host by itself if it crashes or is closed by mistake", IsChecked = true, Margin = new Thickness(0, 12, 0, 0) };
@@ -455,16 +455,16 @@ public partial class MainWindow : System.Windows.Window
                     Children =
                     {
                         TalneNia.App.Views.WizardWindow.Paragraph("With a password, nobody who sits at this PC can open this window, change settings or quit the host. Chats keep working either way.", 0.8),
-                        p1, p2,
+                        windowPassword, windowPasswordAgain,
                     },
                 },
                 Validate = () =>
                 {
                     // Both boxes empty means no password, the same as pressing Skip.
-                    if (p1.Password.Length == 0 && p2.Password.Length == 0) return Task.FromResult<string?>(null);
-                    if (p1.Password.Length < 4) return Task.FromResult<string?>("Use at least 4 characters, or press Skip.");
-                    if (p1.Password != p2.Password) return Task.FromResult<string?>("The two do not match.");
-                    _settings.SetPassword(p1.Password);
+                    if (windowPassword.Password.Length == 0 && windowPasswordAgain.Password.Length == 0) return Task.FromResult<string?>(null);
+                    if (windowPassword.Password.Length < 4) return Task.FromResult<string?>("Use at least 4 characters, or press Skip.");
+                    if (windowPassword.Password != windowPasswordAgain.Password) return Task.FromResult<string?>("The two do not match.");
+                    _settings.SetPassword(windowPassword.Password);
                     return Task.FromResult<string?>(null);
                 },
             },
