@@ -151,18 +151,18 @@ public static class WelcomeArt
 
         // Two people at the sides, one above, and the server in the middle.
         double peopleY = 91;
-        double earsX = 60, earR = 360, hostX = 210, headY = 25;
-        canvas.Children.Add(IconCard(earsX, peopleY, "AccountOutline", 44, blue, blueLight));
+        double leftX = 60, rightX = 360, hostX = 210, headY = 25;
+        canvas.Children.Add(IconCard(leftX, peopleY, "AccountOutline", 44, blue, blueLight));
         canvas.Children.Add(IconCard(hostX, headY, "AccountOutline", 44, blue, blueLight));
-        canvas.Children.Add(IconCard(earR, peopleY, "AccountOutline", 44, blue, blueLight));
+        canvas.Children.Add(IconCard(rightX, peopleY, "AccountOutline", 44, blue, blueLight));
         // Raised 10 above the people row and larger (70) than the 44 px people cards.
         canvas.Children.Add(IconCard(hostX, peopleY - 10, "ServerNetwork", 70, card, blue));
 
         // The 0/450/900 ms delays stagger the three dots. Each then loops on its own 1400 ms
         // cycle.
-        Dot(earsX, peopleY, TimeSpan.Zero);
+        Dot(leftX, peopleY, TimeSpan.Zero);
         Dot(hostX, headY, TimeSpan.FromMilliseconds(450));
-        Dot(earR, peopleY, TimeSpan.FromMilliseconds(900));
+        Dot(rightX, peopleY, TimeSpan.FromMilliseconds(900));
         return canvas;
     }
 
