@@ -172,8 +172,7 @@ public static class WelcomeArt
     {
         var b = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(size * 0.32), Background = back };
         // Enum.Parse throws for a name that is not a PackIconKind.
-        var icon2 = new PackIcon { Kind = Enum.Parse<PackIconKind>(icon), Width = size * 0.55, Height = size * 0.55, Foreground = fore, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        b.Child = icon2;
+        b.Child = new PackIcon { Kind = Enum.Parse<PackIconKind>(icon), Width = size * 0.55, Height = size * 0.55, Foreground = fore, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         Canvas.SetLeft(b, x - size / 2); Canvas.SetTop(b, y - size / 2);
         return b;
     }
