@@ -256,7 +256,7 @@ public partial class MainWindow : System.Windows.Window
         ShowPasswordState();
     }
 
-    public async void Start(bool showWindowIfNeeded)
+    public async void Start(bool foreground)
     {
         _settings = HostSettings.Load();
         string? siteOverride = Environment.GetEnvironmentVariable("WELVALIO_SITE");
@@ -290,7 +290,7 @@ public partial class MainWindow : System.Windows.Window
         }
         await RunAsync();
         // A background start with a password leaves the window locked for its first opening.
-        if (!showWindowIfNeeded && _settings.HasPassword)
+        if (!foreground && _settings.HasPassword)
             _unlocked = false;
     }
 
@@ -373,10 +373,10 @@ public partial class MainWindow : System.Windows.Window
         MaterialDesignThemes.Wpf.HintAssist.SetHint(email, "Owner's email (the WELVALIO-FileSync account)");
         var pass = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
         MaterialDesignThemes.Wpf.HintAssist.SetHint(pass, "Password");
-        var p1 = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 4, 0, 0) };
-        MaterialDesignThemes.Wpf.HintAssist.SetHint(p1, "A password for this window (optional)");
-        var p2 = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
-        MaterialDesignThemes.Wpf.HintAssist.SetHint(p2, "Type it again");
+        var windowPassword = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 4, 0, 0) };
+        MaterialDesignThemes.Wpf.HintAssist.SetHint(windowPassword, "A password for this window (optional)");
+        var windowPasswordAgain = new PasswordBox { Style = (Style)FindResource("MaterialDesignOutlinedPasswordBox"), Margin = new Thickness(0, 14, 0, 0) };
+        MaterialDesignThemes.Wpf.HintAssist.SetHint(windowPasswordAgain, "Type it again");
 
         var autostart = new CheckBox { Content = "Start with Windows", IsChecked = true, Margin = new Thickness(0, 6, 0, 0) };
         var watchdog = new CheckBox { Content = "Restart the host by itself if it crashes or is closed by mistake", IsChecked = true, Margin = new Thickness(0, 12, 0, 0) };
@@ -455,16 +455,16 @@ public partial class MainWindow : System.Windows.Window
                     Children =
                     {
                         TalneNia.App.Views.WizardWindow.Paragraph("With a password, nobody who sits at this PC can open this window, change settings or quit the host. Chats keep working either way.", 0.8),
-                        p1, p2,
+                        windowPassword, windowPasswordAgain,
                     },
                 },
                 Validate = () =>
                 {
                     // Both boxes empty means no password, the same as pressing Skip.
-                    if (p1.Password.Length == 0 && p2.Password.Length == 0) return Task.FromResult<string?>(null);
-                    if (p1.Password.Length < 4) return Task.FromResult<string?>("Use at least 4 characters, or press Skip.");
-                    if (p1.Password != p2.Password) return Task.FromResult<string?>("The two do not match.");
-                    _settings.SetPassword(p1.Password);
+                    if (windowPassword.Password.Length == 0 && windowPasswordAgain.Password.Length == 0) return Task.FromResult<string?>(null);
+                    if (windowPassword.Password.Length < 4) return Task.FromResult<string?>("Use at least 4 characters, or press Skip.");
+                    if (windowPassword.Password != windowPasswordAgain.Password) return Task.FromResult<string?>("The two do not match.");
+                    _settings.SetPassword(windowPassword.Password);
                     return Task.FromResult<string?>(null);
                 },
             },
@@ -519,14 +519,14 @@ public partial class MainWindow : System.Windows.Window
         catch (Exception ex) when (ex is System.IO.IOException or System.Net.Sockets.SocketException or InvalidOperationException)
         {
             SetupPage.Visibility = Visibility.Collapsed; RunPage.Visibility = Visibility.Visible;
-            Name.Text = _settings.CompanyName;
+            CompanyName.Text = _settings.CompanyName;
             Status.Text = "Could not start: " + ex.Message + " (is another copy running, or the port in use?)";
             StatusDot.Fill = StatusHalo.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xD9, 0x30, 0x25));
             HeroTitle.Text = "The host could not start";
             return;
         }
         SetupPage.Visibility = Visibility.Collapsed; RunPage.Visibility = Visibility.Visible;
-        Name.Text = _settings.CompanyName;
+        CompanyName.Text = _settings.CompanyName;
         PublicAddress.Text = _settings.PublicAddress;
         foreach (ComboBoxItem item in CallRoute.Items)
             if ((string)item.Tag == _settings.CallRoute) CallRoute.SelectedItem = item;
@@ -699,12 +699,12 @@ public partial class MainWindow : System.Windows.Window
         long id = (long)((Button)sender).Tag;
         var person = _host.Roster.Get(id);
         if (person is null) return;
-        var here = _host.Chat.Store.DetailsOf(id);
+        var current = _host.Chat.Store.DetailsOf(id);
 
-        var designation = Field("Designation", here.Designation);
-        var department = Field("Department", here.Department);
-        var employeeId = Field("Employee ID", here.EmployeeId);
-        var mail = Field("Company mail", here.CompanyMail);
+        var designation = Field("Designation", current.Designation);
+        var department = Field("Department", current.Department);
+        var employeeId = Field("Employee ID", current.EmployeeId);
+        var mail = Field("Company mail", current.CompanyMail);
         MaterialDesignThemes.Wpf.HintAssist.SetHint(designation, "Designation (for example Site engineer)");
         MaterialDesignThemes.Wpf.HintAssist.SetHint(department, "Department");
         MaterialDesignThemes.Wpf.HintAssist.SetHint(employeeId, "Employee ID");
