@@ -557,7 +557,7 @@ ON CONFLICT(user_id) DO UPDATE SET name = $n, active = 1",
         // a group may allow only its admins to post
         if (!CanPost(convo, sender)) return null;
         if (body != null && body.Length > MaxTextLength) body = body[..MaxTextLength];
-        var ws = participants.Where(u => u != sender).ToList();
+        var others = participants.Where(u => u != sender).ToList();
         using (var db = Open())
         {
             // one sender and client id is one message, backed by the UNIQUE in the schema. A retry
@@ -565,7 +565,7 @@ ON CONFLICT(user_id) DO UPDATE SET name = $n, active = 1",
             var existing = Scalar(db,
                 "SELECT id FROM messages WHERE sender_user = $s AND client_id = $c",
                 ("$s", sender), ("$c", clientId));
-            if (existing != null) return (Get(Convert.ToInt64(existing), sender), false, ws);
+            if (existing != null) return (Get(Convert.ToInt64(existing), sender), false, others);
             // if the reply target does not exist or is in another chat, the message is saved as a
             // plain one.
             if (replyTo is { } target && Convert.ToInt64(Scalar(db,
@@ -582,11 +582,11 @@ VALUES($convo, $s, $n, $k, $b, $fn, $fs, $fp, $at, $c, $re, $fw)",
             var id = Convert.ToInt64(Scalar(db, "SELECT last_insert_rowid()"));
             // one receipt goes to each other participant at the time of sending. Someone who joins
             // later has no receipt, so the message never counts as unread for them.
-            foreach (var u in ws)
+            foreach (var u in others)
                 Run(db, "INSERT INTO receipts(msg_id, user_id) VALUES($m, $u)", ("$m", id), ("$u", u));
             // mentions are worked out only when a roster is given.
             if (body != null && roster != null) SetMentions(id, ComputeMentions(body, roster));
-            return (Get(id, sender), true, ws);
+            return (Get(id, sender), true, others);
         }
     }
 
