@@ -90,11 +90,11 @@ AND msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $m)",
         long freeBefore = long.MaxValue;
         foreach (var p in participants)
         {
-            var q = Scalar(db, "SELECT up_to FROM clears WHERE user_id = $u AND convo = $c",
+            var cleared = Scalar(db, "SELECT up_to FROM clears WHERE user_id = $u AND convo = $c",
                 ("$u", p), ("$c", convo));
             // a participant with no clear row counts as 0, so nothing goes for good until everyone
             // has cleared at least once.
-            freeBefore = Math.Min(freeBefore, q == null ? 0 : Convert.ToInt64(q));
+            freeBefore = Math.Min(freeBefore, cleared == null ? 0 : Convert.ToInt64(cleared));
         }
         var files = new List<(long, string)>();
         if (freeBefore <= 0) return files;
