@@ -184,7 +184,7 @@ public sealed class ChatService
         var removed = Store.Delete(messageId, viewer);
         if (removed is null) return false;
 
-        var (convo, times, fileName) = removed.Value;
+        var (convo, participants, fileName) = removed.Value;
         if (fileName is not null)
         {
             try
@@ -206,7 +206,7 @@ public sealed class ChatService
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
-        foreach (var t in times) Publish(t, "deleted", new { msg_id = messageId, convo });
+        foreach (var t in participants) Publish(t, "deleted", new { msg_id = messageId, convo });
         return true;
     }
 
