@@ -15,9 +15,9 @@ public sealed class ChatService
 
     public ChatStore Store { get; }
     private readonly Func<string> _chatFolder;
-    private readonly Func<IEnumerable<(long Public, string Name)>>? _roster;
+    private readonly Func<IEnumerable<(long UserId, string Name)>>? _roster;
 
-    public ChatService(ChatStore store, Func<string> chatFolder, Func<IEnumerable<(long Public, string Name)>>? roster = null)
+    public ChatService(ChatStore store, Func<string> chatFolder, Func<IEnumerable<(long UserId, string Name)>>? roster = null)
     {
         Store = store;
         _chatFolder = chatFolder;
