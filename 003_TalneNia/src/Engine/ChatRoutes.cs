@@ -402,8 +402,8 @@ public static class ChatRoutes
                     Directory.CreateDirectory(folder);
                     // The part is encrypted only when a key comes back. Otherwise it moves to its
                     // permanent name unchanged.
-                    if (encryption.KeyForNewChatFile(phone.UserId) is (var key, var version))
-                        EncryptedFile.EncryptInPlace(part, key, version);
+                    if (encryption.KeyForNewChatFile(phone.UserId) is (var key, var owner))
+                        EncryptedFile.EncryptInPlace(part, key, owner);
                     var dest = UniqueFile(folder, clean);
                     File.Move(part, dest);
                     return Path.GetRelativePath(chat.ChatFolder, dest);
@@ -714,11 +714,11 @@ public static class ChatRoutes
             image.Save(destination, System.Drawing.Imaging.ImageFormat.Jpeg);
             if (info != null)
             {
-                // The thumbnail reuses the source's key version, so the same resolver can open
+                // The thumbnail reuses the source's owner, so the same resolver can open
                 // both.
-                var (_, version) = info.Value;
-                if (encryption.KeyForUser(version) is { } key)
-                    EncryptedFile.EncryptInPlace(destination, key, version.GetValueOrDefault());
+                var (_, owner) = info.Value;
+                if (encryption.KeyForUser(owner) is { } key)
+                    EncryptedFile.EncryptInPlace(destination, key, owner.GetValueOrDefault());
             }
             return true;
         }
@@ -786,12 +786,12 @@ public static class ChatRoutes
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             small.Save(destination, System.Drawing.Imaging.ImageFormat.Jpeg);
 
-            // The thumbnail is encrypted with its attachment's key version.
+            // The thumbnail is encrypted with the key of its attachment's owner.
             if (info != null)
             {
-                var (_, version) = info.Value;
-                if (encryption.KeyForUser(version) is { } key)
-                    EncryptedFile.EncryptInPlace(destination, key, version.GetValueOrDefault());
+                var (_, owner) = info.Value;
+                if (encryption.KeyForUser(owner) is { } key)
+                    EncryptedFile.EncryptInPlace(destination, key, owner.GetValueOrDefault());
             }
             return true;
         }
