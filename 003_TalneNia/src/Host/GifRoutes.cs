@@ -385,8 +385,8 @@ public static class GifRoutes
             File.Copy(GifFile(settings, hash), path);
 
             // Encrypted at rest from the moment it lands in the chat folder.
-            if (encryption.KeyForNewChatFile(phone.UserId) is (var gifKey, var gifKeyId))
-                EncryptedFile.EncryptInPlace(path, gifKey, gifKeyId);
+            if (encryption.KeyForNewChatFile(phone.UserId) is (var gifKey, var gifOwner))
+                EncryptedFile.EncryptInPlace(path, gifKey, gifOwner);
 
             var size = new FileInfo(GifFile(settings, hash)).Length;
             if (chat.SendAttachment(phone.UserId, phone.Owner, body.Convo, body.ClientId, "image", null,
