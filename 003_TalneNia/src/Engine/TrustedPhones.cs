@@ -317,15 +317,15 @@ public static class TrustedPhones
                 ec.ImportSubjectPublicKeyInfo(Convert.FromBase64String(p.PublicKey!), out _);
                 // A person's phones share one name; only a name that several people share gets the
                 // person's id added, to keep them apart.
-                string clashed = byDevice[p.Id];
+                string phoneFolder = byDevice[p.Id];
                 // The name depends on how many people share it, e.g. two people called "Anna" with
                 // user ids 5 and 7 get "Anna-5" and "Anna-7". One Anna with two phones gets "Anna"
                 // for both. Names are grouped ignoring case.
-                string f = !shared.Contains(UserNameOf(p))
+                string personName = !shared.Contains(UserNameOf(p))
                     ? UserNameOf(p)
                     : UserNameOf(p) + "-" + (p.UserId ?? p.Id);
-                string folder = Names.SafeFolder(f);
-                fresh[p.Id] = new PhoneInfo(ec, clashed, p.UserName ?? "User", p.Name, folder, p.UserId ?? p.Id);
+                string person = Names.SafeFolder(personName);
+                fresh[p.Id] = new PhoneInfo(ec, phoneFolder, p.UserName ?? "User", p.Name, person, p.UserId ?? p.Id);
             }
             catch (Exception ex) when (ex is FormatException or CryptographicException) { }
         }
