@@ -144,9 +144,9 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
         lock (_gate)
         {
             var id = Store.CreateGroup(creator, CompanyAdmin(creator), name, description, listed, joinMode, inviteBy, postBy);
-            var g0 = Store.GetGroup(id)!;
+            var group = Store.GetGroup(id)!;
             // The space must be attached before SyncSpace, which does nothing while SpaceId is 0.
-            Store.SetGroupSpace(id, drive.CreateSpace(g0.Name).Id);
+            Store.SetGroupSpace(id, drive.CreateSpace(group.Name).Id);
             SyncSpace(id);
             Tell([creator], "added", id);
             if (listed)
@@ -182,8 +182,8 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
                     // Call groups are unlisted and invite-only. Only admins invite, and everyone
                     // may post.
                     var id = Store.CreateGroup(creator, CompanyAdmin(creator), name, "Made for a call", false, "invite", "admins", "everyone");
-                    var gc = Store.GetGroup(id)!;
-                    Store.SetGroupSpace(id, drive.CreateSpace(gc.Name).Id);
+                    var group = Store.GetGroup(id)!;
+                    Store.SetGroupSpace(id, drive.CreateSpace(group.Name).Id);
                     SyncSpace(id);
                     Tell([creator], "added", id);
                     foreach (var u in people.Where(u => u != creator))
