@@ -129,12 +129,12 @@ public sealed class TurnServer : IDisposable
                 return;
 
             case 0x0016: // Send indication
-                if (_allocations.TryGetValue(from, out var sat) &&
+                if (_allocations.TryGetValue(from, out var allocation) &&
                     attrs.TryGetValue(0x0012, out var pe) && attrs.TryGetValue(0x0013, out var pd))
                 {
                     var peer = ReadXorAddress(pe, data);
-                    if (peer != null && sat.Permissions.ContainsKey(peer.Address))
-                        ToPeer(sat, peer, pd);
+                    if (peer != null && allocation.Permissions.ContainsKey(peer.Address))
+                        ToPeer(allocation, peer, pd);
                 }
                 return;
         }
