@@ -85,7 +85,7 @@ public static class DriveRoutes
                 reset,
                 current_seq = drive.CurrentSeq(),
                 nodes = nodes.Select(i => i.Denied
-                    ? (object)new { id = i.Node.Id, deleted = true, hidden = true, seq = i.Node.Seq }
+                    ? new { id = i.Node.Id, deleted = true, hidden = true, seq = i.Node.Seq }
                     : NodeJson(i.Node, i.Role)).ToList(),
             });
         });
