@@ -44,7 +44,7 @@ public static class CallRoutes
                 ice_servers = calls.IceServers?.Select(u => new { urls = u }).ToList(),
                 route = calls.Turn is null ? "direct" : calls.Route,
                 turn = calls.Turn is null || calls.Route == "direct"
-                    ? null : (object?) MeetingRoutes.TurnFor(calls, me),
+                    ? null : MeetingRoutes.TurnFor(calls, me),
                 max = CallService.MaxPeople,
                 video = calls.IsVideo(b.Convo),
                 convo = b.Convo,

@@ -93,7 +93,7 @@ public static class MeetingRoutes
                     .ToList(),
                 route = calls.Turn is null ? "direct" : calls.Route,
                 turn   = calls.Turn is null || calls.Route == "direct"
-                    ? null : (object?) TurnFor(calls, guest),
+                    ? null : TurnFor(calls, guest),
                 max = 6,
                 video = calls.IsVideo(convo),
                 convo
