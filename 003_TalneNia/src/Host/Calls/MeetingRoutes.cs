@@ -76,7 +76,7 @@ public static class MeetingRoutes
             if (others is null)
                 return Reply(new
                 {
-                    error = $"The call is full ({6} people)."
+                    error = $"The call is full ({CallService.MaxPeople} people)."
                 }, 409);
 
             // The route is "direct" whenever there is no relay, and relay credentials are sent
@@ -94,7 +94,7 @@ public static class MeetingRoutes
                 route = calls.Turn is null ? "direct" : calls.Route,
                 turn   = calls.Turn is null || calls.Route == "direct"
                     ? null : TurnFor(calls, guest),
-                max = 6,
+                max = CallService.MaxPeople,
                 video = calls.IsVideo(convo),
                 convo
             });
