@@ -52,7 +52,7 @@ public sealed class CallService
         return who;
     }
     public string? ChatOf(string convo) =>
-        convo == "family" || convo.StartsWith('g') ? convo : _callChat.TryGetValue(convo, out var c) ? c : null;
+        convo == ChatStore.Family || convo.StartsWith('g') ? convo : _callChat.TryGetValue(convo, out var c) ? c : null;
     public List<long> Members(string convo)
     {
         lock (_gate) return _rooms.TryGetValue(convo, out var m) ? m.ToList() : new List<long>();
