@@ -62,7 +62,7 @@ public sealed class CallService
     public List<long>? Join(string convo, long user, bool video = true)
     {
         bool fresh;
-        List<long> ring;
+        List<long> others;
         lock (_gate)
         {
             var room = _rooms.GetOrAdd(convo, _ => new());
@@ -76,7 +76,7 @@ public sealed class CallService
             // Someone already in the room may rejoin at capacity. With six others present, a new
             // user gets null.
             if (!room.Contains(user) && room.Count >= MaxPeople) return null;
-            ring = room.Where(u => u != user).ToList();
+            others = room.Where(u => u != user).ToList();
             room.Add(user);
         }
         // Announcing and ringing happen after the lock is released, so callbacks never run while
@@ -84,7 +84,7 @@ public sealed class CallService
         Announce(convo);
         // Only the joiner who opens the call rings the audience.
         if (fresh) Ring?.Invoke(convo, user, Audience(convo).Where(u => u != user).ToList(), IsVideo(convo));
-        return ring;
+        return others;
     }
     /// <summary>Adds to a room without announcing or ringing; refuses a room at capacity.</summary>
     public bool JoinForTest(string convo, long user)
