@@ -92,7 +92,7 @@ public sealed class RemoteAccess : IDisposable
         {
             try
             {
-                var poll = await _api.CallAsync(new { action = "rtc_poll", use_relays = _settings.UseRelays } as object);
+                var poll = await _api.CallAsync(new { action = "rtc_poll", use_relays = _settings.UseRelays });
                 if (poll.TryGetProperty("relays", out var relays) &&
                     relays.ValueKind == JsonValueKind.Array)
                 {
