@@ -225,14 +225,14 @@ public sealed class RemoteAccess : IDisposable
             {
                 _links.Add(link);
                 // keep only the newest few attempts of the same device
-                var dead = _links.Where(l => l.Device == device).ToList();
+                var ofDevice = _links.Where(l => l.Device == device).ToList();
                 // At most 3 links per device are kept, oldest closed first. A fourth attempt
                 // closes the first, and the newest is never dropped.
-                while (dead.Count > 3)
+                while (ofDevice.Count > 3)
                 {
-                    dead[0].Close();
-                    _links.Remove(dead[0]);
-                    dead.RemoveAt(0);
+                    ofDevice[0].Close();
+                    _links.Remove(ofDevice[0]);
+                    ofDevice.RemoveAt(0);
                 }
             }
 
