@@ -217,9 +217,8 @@ public sealed class RemoteAccess : IDisposable
         Link? link = null;
         try
         {
-            var bad = ice;
             var bind = Environment.GetEnvironmentVariable("WELVALIO_RTC_BIND");
-            var native = new NativePeer(bad, string.IsNullOrEmpty(bind) ? null : bind);
+            var native = new NativePeer(ice, string.IsNullOrEmpty(bind) ? null : bind);
             link = new Link { Peer = native, Device = device };
             lock (_links)
             {
