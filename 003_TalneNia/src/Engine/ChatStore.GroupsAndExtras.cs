@@ -520,7 +520,7 @@ CREATE INDEX IF NOT EXISTS idx_stars_user ON stars(user_id, at);");
         if (string.IsNullOrEmpty(text)) { problem = "A message cannot be empty."; return null; }
         if (text.Length > MaxTextLength) text = text[..MaxTextLength];
         using var db = Open();
-        string convo; long sender; string kind;
+        string convo; string kind;
         using (var q = db.CreateCommand())
         {
             q.CommandText = "SELECT convo, sender_user, kind, deleted FROM messages WHERE id = $id";
