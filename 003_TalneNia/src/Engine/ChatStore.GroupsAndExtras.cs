@@ -153,7 +153,7 @@ WHERE m.group_id = $g ORDER BY (m.role = 'admin') DESC, p.name COLLATE NOCASE";
     /// <summary>groups whose name matches, with the viewer's standing in each ("member",
     /// "requested" or "none"); an unlisted group shows only to its members, those who asked to
     /// join, and company admins.</summary>
-    public List<(ChatGroup Group, string Viewer)> BrowseGroups(long viewer, string query, bool companyAdmin)
+    public List<(ChatGroup Group, string State)> BrowseGroups(long viewer, string query, bool companyAdmin)
     {
         using var db = Open();
         var list = new List<(ChatGroup, string)>();

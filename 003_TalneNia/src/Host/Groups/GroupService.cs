@@ -112,7 +112,7 @@ public sealed class GroupService(ChatService chat, DriveIndex drive, Roster rost
     public List<object> Mine(long viewer) => Store.GroupsOf(viewer).Select(g => Describe(g, viewer)).ToList();
 
     public List<object> Browse(long viewer, string? query) =>
-        Store.BrowseGroups(viewer, query, CompanyAdmin(viewer)).Select(x => Describe(x.Group, viewer, x.Viewer)).ToList();
+        Store.BrowseGroups(viewer, query, CompanyAdmin(viewer)).Select(x => Describe(x.Group, viewer, x.State)).ToList();
 
     /// <summary>A group the viewer belongs to, or can otherwise look into (a company admin, or a listed one publicly).</summary>
     public object Detail(long viewer, long groupId)
