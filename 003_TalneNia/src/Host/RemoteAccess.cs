@@ -92,7 +92,7 @@ public sealed class RemoteAccess : IDisposable
         {
             try
             {
-                var poll = await _api.CallAsync(new { action = "rtc_poll", use_relays = _settings.UseRelays } as object);
+                var poll = await _api.CallAsync(new { action = "rtc_poll", use_relays = _settings.UseRelays });
                 if (poll.TryGetProperty("relays", out var relays) &&
                     relays.ValueKind == JsonValueKind.Array)
                 {
@@ -217,22 +217,21 @@ public sealed class RemoteAccess : IDisposable
         Link? link = null;
         try
         {
-            var bad = ice;
             var bind = Environment.GetEnvironmentVariable("WELVALIO_RTC_BIND");
-            var native = new NativePeer(bad, string.IsNullOrEmpty(bind) ? null : bind);
+            var native = new NativePeer(ice, string.IsNullOrEmpty(bind) ? null : bind);
             link = new Link { Peer = native, Device = device };
             lock (_links)
             {
                 _links.Add(link);
                 // keep only the newest few attempts of the same device
-                var dead = _links.Where(l => l.Device == device).ToList();
+                var ofDevice = _links.Where(l => l.Device == device).ToList();
                 // At most 3 links per device are kept, oldest closed first. A fourth attempt
                 // closes the first, and the newest is never dropped.
-                while (dead.Count > 3)
+                while (ofDevice.Count > 3)
                 {
-                    dead[0].Close();
-                    _links.Remove(dead[0]);
-                    dead.RemoveAt(0);
+                    ofDevice[0].Close();
+                    _links.Remove(ofDevice[0]);
+                    ofDevice.RemoveAt(0);
                 }
             }
 

@@ -76,7 +76,7 @@ public static class MeetingRoutes
             if (others is null)
                 return Reply(new
                 {
-                    error = $"The call is full ({6} people)."
+                    error = $"The call is full ({CallService.MaxPeople} people)."
                 }, 409);
 
             // The route is "direct" whenever there is no relay, and relay credentials are sent
@@ -93,8 +93,8 @@ public static class MeetingRoutes
                     .ToList(),
                 route = calls.Turn is null ? "direct" : calls.Route,
                 turn   = calls.Turn is null || calls.Route == "direct"
-                    ? null : (object?) TurnFor(calls, guest),
-                max = 6,
+                    ? null : TurnFor(calls, guest),
+                max = CallService.MaxPeople,
                 video = calls.IsVideo(convo),
                 convo
             });

@@ -153,7 +153,7 @@ WHERE m.group_id = $g ORDER BY (m.role = 'admin') DESC, p.name COLLATE NOCASE";
     /// <summary>groups whose name matches, with the viewer's standing in each ("member",
     /// "requested" or "none"); an unlisted group shows only to its members, those who asked to
     /// join, and company admins.</summary>
-    public List<(ChatGroup Group, string Viewer)> BrowseGroups(long viewer, string query, bool companyAdmin)
+    public List<(ChatGroup Group, string State)> BrowseGroups(long viewer, string query, bool companyAdmin)
     {
         using var db = Open();
         var list = new List<(ChatGroup, string)>();
@@ -520,7 +520,7 @@ CREATE INDEX IF NOT EXISTS idx_stars_user ON stars(user_id, at);");
         if (string.IsNullOrEmpty(text)) { problem = "A message cannot be empty."; return null; }
         if (text.Length > MaxTextLength) text = text[..MaxTextLength];
         using var db = Open();
-        string convo; long sender; string kind;
+        string convo; string kind;
         using (var q = db.CreateCommand())
         {
             q.CommandText = "SELECT convo, sender_user, kind, deleted FROM messages WHERE id = $id";
