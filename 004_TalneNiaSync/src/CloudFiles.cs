@@ -563,8 +563,8 @@ public sealed partial class CloudFiles : IDisposable
 public sealed class CloudFilesException : Exception
 {
     /// <summary>
-    /// HResult2 is the HRESULT the call returned, such as 0x80070187 (ERROR_CLOUD_FILE_IN_USE).
+    /// ErrorCode is the HRESULT the call returned, such as 0x80070187 (ERROR_CLOUD_FILE_IN_USE).
     /// </summary>
-    public CloudFilesException(string message, int hresult) : base(message) => HResult2 = hresult;
-    public int HResult2 { get; }
+    public CloudFilesException(string message, int hresult) : base(message) => ErrorCode = hresult;
+    public int ErrorCode { get; }
 }

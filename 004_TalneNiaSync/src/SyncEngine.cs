@@ -336,7 +336,7 @@ public sealed class SyncEngine : IDisposable
                 if (pinned) _cloud.SetPinned(path, true);
                 return;
             }
-            catch (CloudFilesException e) when (tries < 12 && e.HResult2 == unchecked((int)0x80070187)) // ERROR_CLOUD_FILE_IN_USE
+            catch (CloudFilesException e) when (tries < 12 && e.ErrorCode == unchecked((int)0x80070187)) // ERROR_CLOUD_FILE_IN_USE
             {
                 // The pin goes back on before waiting, so a file that is still in use is not left
                 // unpinned.
