@@ -494,7 +494,7 @@ public sealed class SyncEngine : IDisposable
         var id = CloudFiles.IdentityOf(parent);
         // The parent must be a placeholder with a known entry. Otherwise the item is left for a
         // later scan.
-        return id != null && _state.Entries.ContainsKey(id.Value.Item1) ? id.Value.Item1 : null;
+        return id != null && _state.Entries.ContainsKey(id.Value.Id) ? id.Value.Id : null;
     }
 
     private async Task LocalItemAsync(string path, bool isDir, HashSet<long> seen)
@@ -505,7 +505,7 @@ public sealed class SyncEngine : IDisposable
         if (parentId == null) return;   // the placeholder walk has not reached this level yet
 
         Entry? e = null;
-        if (id != null && _state.Entries.TryGetValue(id.Value.Item1, out var known)) e = known;
+        if (id != null && _state.Entries.TryGetValue(id.Value.Id, out var known)) e = known;
         else if (!isDir && byPath.TryGetValue(path, out var byPlace) && !seen.Contains(byPlace.Id) && !byPlace.IsDir)
             e = byPlace;   // a known file found by its place rather than its identity
         if (e != null)
@@ -546,7 +546,7 @@ public sealed class SyncEngine : IDisposable
         // The new identity is marked seen so the new entry is not counted as a local deletion. A
         // failed upload leaves nothing to mark.
         var nid = CloudFiles.IdentityOf(path);
-        if (nid != null) seen.Add(nid.Value.Item1);
+        if (nid != null) seen.Add(nid.Value.Id);
     }
 
     private async Task UploadAsync(string path, long parentId, Entry? existing)
