@@ -470,9 +470,9 @@ public sealed partial class CloudFiles : IDisposable
     {
         // Throws if the path is missing. Any one of the three bits means some bytes still live
         // only on the server.
-        var a = File.GetAttributes(path);
+        var attributes = File.GetAttributes(path);
         // Offline | RECALL_ON_OPEN | RECALL_ON_DATA_ACCESS
-        return (a & (FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000)) == 0;
+        return (attributes & (FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000)) == 0;
     }
 
     static public bool IsPinned(string path)
