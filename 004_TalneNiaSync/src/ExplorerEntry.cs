@@ -1,4 +1,4 @@
-using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Security.Cryptography;
 using Windows.Storage;
 using Windows.Storage.Provider;
 
@@ -46,7 +46,7 @@ public static class ExplorerEntry
                 ShowSiblingsAsGroup = false,
                 HardlinkPolicy = StorageProviderHardlinkPolicy.None,
                 RecycleBinUri = null,
-                Context = CryptographicBuffer_FromString(accountKey),
+                Context = CryptographicBuffer.ConvertStringToBinary(accountKey, BinaryStringEncoding.Utf8),
             });
             return true;
         }
@@ -72,8 +72,4 @@ public static class ExplorerEntry
         }
         catch (Exception) { return false; }
     }
-
-    /// <summary>Writes the text buffer the context needs.</summary>
-    private static Windows.Storage.Streams.IBuffer CryptographicBuffer_FromString(string s) =>
-        System.Text.Encoding.UTF8.GetBytes(s).AsBuffer();
 }
