@@ -21,9 +21,9 @@ namespace TalneNia.Core;
 /// </summary>
 public sealed class ChatApi
 {
-	private readonly HostConnection mh;
+	private readonly HostConnection _host;
 
-	public ChatApi(HostConnection host) => mh = host;
+	public ChatApi(HostConnection host) => _host = host;
 
 	/// <summary>
 	/// Returns "" when the property is missing or not a string, so CompanyMail comes back as ""
@@ -35,7 +35,7 @@ public sealed class ChatApi
 	/// <summary>The caller's own row and its company's people — <c>/v1/company</c>.</summary>
 	public async Task<(Me me, List<Person> people)> CompanyAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/company");
+		var e = await _host.GetJsonAsync("/v1/company");
 		var m = e.GetProperty("me");
 		// A JSON null name or role falls back to "" or "member". A missing property throws
 		// KeyNotFoundException.
@@ -52,7 +52,7 @@ public sealed class ChatApi
 	public async Task<List<Conversation>> ConversationsAsync(string? show = null)
 	{
 		// A null show leaves out the parameter. An empty string sends "?show=".
-		var e = await mh.GetJsonAsync("/v1/chat/conversations" + (show == null ? "" : "?show=" + Uri.EscapeDataString(show)));
+		var e = await _host.GetJsonAsync("/v1/chat/conversations" + (show == null ? "" : "?show=" + Uri.EscapeDataString(show)));
 		return e.GetProperty("conversations").EnumerateArray().Select(c => new Conversation(
 			c.GetProperty("id").GetString()!, c.GetProperty("type").GetString() ?? "", c.GetProperty("title").GetString() ?? "",
 			c.TryGetProperty("unread", out var u) ? u.GetInt32() : 0,
@@ -65,7 +65,7 @@ public sealed class ChatApi
 	/// <summary>Whether the GIF search has anything to search — the host's <c>search</c> flag.</summary>
 	public async Task<bool> GifSearchOnAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/gifs/status");
+		var e = await _host.GetJsonAsync("/v1/chat/gifs/status");
 		return e.TryGetProperty("search", out var s) && s.ValueKind == JsonValueKind.True;
 	}
 
@@ -73,7 +73,7 @@ public sealed class ChatApi
 	/// further page). Results are (url, w, h).</summary>
 	public async Task<(List<(string url, double w, double h)> results, int next)> GifSearchAsync(string query, int offset)
 	{
-		var e = await mh.GetJsonAsync($"/v1/chat/gifs?q={Uri.EscapeDataString(query)}&offset={offset}");
+		var e = await _host.GetJsonAsync($"/v1/chat/gifs?q={Uri.EscapeDataString(query)}&offset={offset}");
 		return (e.GetProperty("results").EnumerateArray()
 			.Select(g => (g.GetProperty("id").GetString()!, g.TryGetProperty("w", out var w) ? w.GetDouble() : 0, g.TryGetProperty("h", out var h) ? h.GetDouble() : 0)).ToList(),
 			e.TryGetProperty("next", out var n) ? n.GetInt32() : 0);
@@ -82,18 +82,18 @@ public sealed class ChatApi
 	/// <summary>(saved hashes, recent ids) — the GIF tab's personal state.</summary>
 	public async Task<(List<string> saved, List<string> recent)> GifMineAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/gifs/mine");
+		var e = await _host.GetJsonAsync("/v1/chat/gifs/mine");
 		return (e.GetProperty("saved").EnumerateArray().Select(x => x.GetString()!).ToList(),
 			e.GetProperty("recent").EnumerateArray().Select(x => x.GetString()!).ToList());
 	}
 
 	/// <summary>Bytes of a saved GIF (by its hash) or a search result (by its id).</summary>
 	public Task<byte[]> GifBytesAsync(bool byHash, string key) =>
-		mh.GetBytesAsync(byHash ? "/v1/chat/gifs/mine/" + key
+		_host.GetBytesAsync(byHash ? "/v1/chat/gifs/mine/" + key
 			: "/v1/chat/gifs/preview/" + Uri.EscapeDataString(key));
 
 	/// <summary>One insert or remove from the saved GIFs.</summary>
-	public Task GifSaveAsync(string hash, bool on) => mh.PostJsonAsync("/v1/chat/gifs/save", new { hash, on });
+	public Task GifSaveAsync(string hash, bool on) => _host.PostJsonAsync("/v1/chat/gifs/save", new { hash, on });
 
 	/// <summary>Send a recent or saved GIF pick to a conversation, optionally as a reply.</summary>
 	public Task<JsonElement> GifSendAsync(string convo, string key, bool byHash, long? replyTo = null)
@@ -103,17 +103,17 @@ public sealed class ChatApi
 		o[byHash ? "hash" : "id"] = key;
 		// reply_to is left out entirely when there is no reply target.
 		if (replyTo != null) o["reply_to"] = replyTo.Value;
-		return mh.PostJsonAsync("/v1/chat/gifs/send", o);
+		return _host.PostJsonAsync("/v1/chat/gifs/send", o);
 	}
 
 	/// <summary>One conversation's notifications off or on.</summary>
 	public async Task MuteAsync(string convo, bool muted = true) =>
-		await mh.PostJsonAsync("/v1/chat/mute", new { convo, muted });
+		await _host.PostJsonAsync("/v1/chat/mute", new { convo, muted });
 
 	/// <summary>(muted keys, dnd until or null).</summary>
 	public async Task<(HashSet<string> muted, DateTimeOffset? dnd)> NotifyStateAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/notify_state");
+		var e = await _host.GetJsonAsync("/v1/chat/notify_state");
 		// Duplicate conversation keys from the host collapse into one entry.
 		HashSet<string> muted = [.. e.GetProperty("muted_convos").EnumerateArray().Select(x => x.GetString()!)];
 		// An absent or non-string dnd_until means no do-not-disturb. A malformed string throws
@@ -127,14 +127,14 @@ public sealed class ChatApi
 	/// host stored.</summary>
 	public async Task<DateTimeOffset?> SetDndAsync(DateTimeOffset? until)
 	{
-		var e = await mh.PostJsonAsync("/v1/chat/dnd", new { until });
+		var e = await _host.PostJsonAsync("/v1/chat/dnd", new { until });
 		return e.TryGetProperty("dnd_until", out var d) && d.ValueKind == JsonValueKind.String
 			? DateTimeOffset.Parse(d.GetString()!) : null;
 	}
 
 	public async Task<List<ChatMessage>> MessagesAsync(string convo, int limit = 80)
 	{
-		var e = await mh.GetJsonAsync($"/v1/chat/messages?convo={Uri.EscapeDataString(convo)}&limit={limit}");
+		var e = await _host.GetJsonAsync($"/v1/chat/messages?convo={Uri.EscapeDataString(convo)}&limit={limit}");
 		return e.GetProperty("messages").EnumerateArray().Select(ChatMessage.From).ToList();
 	}
 
@@ -143,31 +143,31 @@ public sealed class ChatApi
 	/// Otherwise each call gets a new one.
 	/// </summary>
 	public async Task<ChatMessage> SendAsync(string convo, string text, string? clientId = null, long? replyTo = null) =>
-		ChatMessage.From(await mh.PostJsonAsync("/v1/chat/send", new { convo, client_id = clientId ?? Guid.NewGuid().ToString("N"), body = text, reply_to = replyTo }));
+		ChatMessage.From(await _host.PostJsonAsync("/v1/chat/send", new { convo, client_id = clientId ?? Guid.NewGuid().ToString("N"), body = text, reply_to = replyTo }));
 
 	/// <summary>Forward an existing message to other chats. Lists each target → (ok, error)
 	/// so the caller can report every chat that failed.</summary>
 	public async Task<List<(string convo, bool ok, string? error)>> ForwardAsync(long messageId, IEnumerable<string> convos)
 	{
-		var e = await mh.PostJsonAsync("/v1/chat/forward", new { msg_id = messageId, convos = convos.ToArray() });
+		var e = await _host.PostJsonAsync("/v1/chat/forward", new { msg_id = messageId, convos = convos.ToArray() });
 		return [.. e.GetProperty("results").EnumerateArray().Select(r => (
 			r.GetProperty("convo").GetString() ?? "", r.GetProperty("ok").GetBoolean(),
 			r.TryGetProperty("error", out var er) && er.ValueKind == JsonValueKind.String ? er.GetString() : null))];
 	}
 
 	/// <summary>Edit own message.</summary>
-	public Task EditAsync(long id, string body) => mh.PostJsonAsync("/v1/chat/edit", new { msg_id = id, body });
+	public Task EditAsync(long id, string body) => _host.PostJsonAsync("/v1/chat/edit", new { msg_id = id, body });
 
 	/// <summary>Pin/unpin a message in the conversation.</summary>
-	public Task PinMessageAsync(long id, bool on) => mh.PostJsonAsync("/v1/chat/pin_message", new { msg_id = id, on });
+	public Task PinMessageAsync(long id, bool on) => _host.PostJsonAsync("/v1/chat/pin_message", new { msg_id = id, on });
 
 	/// <summary>Star/unstar a message.</summary>
-	public Task StarAsync(long id, bool on) => mh.PostJsonAsync("/v1/chat/star", new { msg_id = id, on });
+	public Task StarAsync(long id, bool on) => _host.PostJsonAsync("/v1/chat/star", new { msg_id = id, on });
 
 	/// <summary>Chat search, optionally within one conversation.</summary>
 	public async Task<List<ChatMessage>> SearchAsync(string query, string? convo = null)
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/search?q=" + Uri.EscapeDataString(query) +
+		var e = await _host.GetJsonAsync("/v1/chat/search?q=" + Uri.EscapeDataString(query) +
 			(convo == null ? "" : "&convo=" + Uri.EscapeDataString(convo)));
 		return e.GetProperty("messages").EnumerateArray().Select(ChatMessage.From).ToList();
 	}
@@ -175,35 +175,35 @@ public sealed class ChatApi
 	/// <summary>A conversation's pinned messages.</summary>
 	public async Task<List<ChatMessage>> PinnedAsync(string convo)
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/pinned?convo=" + Uri.EscapeDataString(convo));
+		var e = await _host.GetJsonAsync("/v1/chat/pinned?convo=" + Uri.EscapeDataString(convo));
 		return e.GetProperty("messages").EnumerateArray().Select(ChatMessage.From).ToList();
 	}
 
 	/// <summary>Starred messages.</summary>
 	public async Task<List<ChatMessage>> StarredAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/chat/starred");
+		var e = await _host.GetJsonAsync("/v1/chat/starred");
 		return e.GetProperty("messages").EnumerateArray().Select(ChatMessage.From).ToList();
 	}
 
-	public Task PinAsync(string convo, bool pinned) => mh.PostJsonAsync("/v1/chat/pin", new { convo, pinned });
-	public Task ClearAsync(string convo, bool deleteChat) => mh.PostJsonAsync("/v1/chat/clear", new { convo, delete_chat = deleteChat });
+	public Task PinAsync(string convo, bool pinned) => _host.PostJsonAsync("/v1/chat/pin", new { convo, pinned });
+	public Task ClearAsync(string convo, bool deleteChat) => _host.PostJsonAsync("/v1/chat/clear", new { convo, delete_chat = deleteChat });
 
 	/// <summary>Calls in flight for this user, as the host reports them. Empty list = none.</summary>
 	public async Task<List<JsonElement>> ActiveCallsAsync()
 	{
-		var e = await mh.GetJsonAsync("/v1/call/active");
+		var e = await _host.GetJsonAsync("/v1/call/active");
 		// Each call is cloned so it stays readable after the document behind e is gone.
 		return [.. e.GetProperty("calls").EnumerateArray().Select(c => c.Clone())];
 	}
 
-	public Task DeclineCallAsync(string convo) => mh.PostJsonAsync("/v1/call/decline", new { convo });
+	public Task DeclineCallAsync(string convo) => _host.PostJsonAsync("/v1/call/decline", new { convo });
 
-	public Task SeenAsync(string convo, long upTo) => mh.PostJsonAsync("/v1/chat/seen", new { convo, up_to = upTo });
+	public Task SeenAsync(string convo, long upTo) => _host.PostJsonAsync("/v1/chat/seen", new { convo, up_to = upTo });
 
-	public Task DeleteAsync(long id) => mh.PostJsonAsync("/v1/chat/delete", new { msg_id = id });
+	public Task DeleteAsync(long id) => _host.PostJsonAsync("/v1/chat/delete", new { msg_id = id });
 
-	public Task ReactAsync(long id, string emoji) => mh.PostJsonAsync("/v1/chat/react", new { msg_id = id, emoji });
+	public Task ReactAsync(long id, string emoji) => _host.PostJsonAsync("/v1/chat/react", new { msg_id = id, emoji });
 
 	/// <summary>
 	/// Resumable upload. The file's SHA-256 names the upload; HEAD <c>/v1/chat/upload/{hash}</c>
@@ -221,11 +221,11 @@ public sealed class ChatApi
 		// The host's count is capped at the file length, so the upload starts no later than end of
 		// file and then sends zero bytes. For example, a reported 5000 on a 4096-byte file resumes
 		// at 4096.
-		var received = Math.Min(await mh.HeadReceivedAsync("/v1/chat/upload/" + hash), fs.Length);
+		var received = Math.Min(await _host.HeadReceivedAsync("/v1/chat/upload/" + hash), fs.Length);
 		// Hashing read the stream to its end, so the position must be moved back to the resume
 		// point here. Without this nothing would be sent after the hash.
 		fs.Position = received;
-		var result = await mh.PutAsync(
+		var result = await _host.PutAsync(
 			$"/v1/chat/upload?convo={Uri.EscapeDataString(convo)}&name={Uri.EscapeDataString(Path.GetFileName(path))}" +
 			$"&client_id={Guid.NewGuid():N}" + (replyTo == null ? "" : $"&reply_to={replyTo}"),
 			fs, hash, fs.Length, received, null);
@@ -237,7 +237,7 @@ public sealed class ChatApi
 
 	/// <summary>Open a stored file body, or its thumbnail, as a stream.</summary>
 	public Task<Stream> OpenFileAsync(long messageId, bool thumbnail = false) =>
-		mh.GetStreamAsync($"/v1/chat/file/{messageId}" + (thumbnail ? "?thumb=1" : ""));
+		_host.GetStreamAsync($"/v1/chat/file/{messageId}" + (thumbnail ? "?thumb=1" : ""));
 
 	/// <summary>
 	/// Read the client's own update stream — <c>GET /v1/chat/stream</c>, server-sent events.
@@ -253,7 +253,7 @@ public sealed class ChatApi
 		{
 			try
 			{
-				using var stream = await mh.OpenEventsAsync("/v1/chat/stream");
+				using var stream = await _host.OpenEventsAsync("/v1/chat/stream");
 				// The backoff resets as soon as the stream opens, before any event has arrived.
 				wait = TimeSpan.FromSeconds(1);
 				// "connected" and "denied" carry a default JsonElement whose ValueKind is
