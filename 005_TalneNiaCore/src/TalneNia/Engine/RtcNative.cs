@@ -378,8 +378,8 @@ public sealed class NativePeer : IDisposable
     public void SetRemoteDescription(string sdp, string type)
     {
         // A negative return is an error code from the library and is surfaced as an exception.
-        var sent = RtcNative.rtcSetRemoteDescription(_id, sdp, type);
-        if (sent < 0) throw new InvalidOperationException($"The connection offer was not accepted (error {sent}).");
+        var result = RtcNative.rtcSetRemoteDescription(_id, sdp, type);
+        if (result < 0) throw new InvalidOperationException($"The connection offer was not accepted (error {result}).");
     }
 
     public void AddRemoteCandidate(string candidate, string mid) =>
