@@ -175,8 +175,7 @@ internal static class RtcNative
         _logCallback = ((_, message) =>
         {
             // A null message pointer is passed to the sink as an empty line.
-            var text = Marshal.PtrToStringUTF8(message) ?? "";
-            sink(text);
+            sink(Marshal.PtrToStringUTF8(message) ?? "");
         });
         rtcInitLogger(level, _logCallback);
     }
