@@ -70,8 +70,8 @@ public sealed class ChatApi
 	}
 
 	/// <summary>One GIF search page by its offset, plus the next offset (0 = no
-	/// further page). Results are (url, w, h).</summary>
-	public async Task<(List<(string url, double w, double h)> results, int next)> GifSearchAsync(string query, int offset)
+	/// further page). Results are (id, w, h).</summary>
+	public async Task<(List<(string id, double w, double h)> results, int next)> GifSearchAsync(string query, int offset)
 	{
 		var e = await _host.GetJsonAsync($"/v1/chat/gifs?q={Uri.EscapeDataString(query)}&offset={offset}");
 		return (e.GetProperty("results").EnumerateArray()

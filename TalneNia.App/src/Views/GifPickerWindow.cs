@@ -142,7 +142,7 @@ namespace TalneNia.App.Views
                 var (gifs, next) = await _s.Chat.GifSearchAsync(_query.Text.Trim(), _next);
                 if (run != _run) return;
                 _next = next;
-                foreach (var g in gifs) AddTile(g.url, byHash: false);
+                foreach (var g in gifs) AddTile(g.id, byHash: false);
                 // The count includes earlier pages, so a later empty page still shows the
                 // attribution rather than "Nothing found."
                 _note.Text = _grid.Children.Count == 0 ? "Nothing found." : "Search by GIPHY";

@@ -29,7 +29,7 @@ public sealed class GifJobTests(HostFixture f) : IDisposable
         var bo = await KeyedAsync(1);
         Assert.True(await bo.Chat.GifSearchOnAsync());
         var (happy, next) = await bo.Chat.GifSearchAsync("happy", 0);
-        Assert.Equal(("party happydog", 2), (string.Join(' ', happy.Select(r => r.url)), next));
+        Assert.Equal(("party happydog", 2), (string.Join(' ', happy.Select(r => r.id)), next));
         var (rest, after) = await bo.Chat.GifSearchAsync("happy", 1);
         Assert.Equal((("happydog", 32.0, 32.0), 2), (Assert.Single(rest), after));
         Assert.Equal(6, (await bo.Chat.GifSearchAsync("", 0)).results.Count);
