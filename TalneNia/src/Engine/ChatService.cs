@@ -184,15 +184,15 @@ public sealed class ChatService
         var removed = Store.Delete(messageId, viewer);
         if (removed is null) return false;
 
-        var (convo, participants, fileName) = removed.Value;
-        if (fileName is not null)
+        var (convo, participants, filePath) = removed.Value;
+        if (filePath is not null)
         {
             try
             {
                 // GetFullPath folds any ".." segments in the stored name before the prefix test,
                 // so a name cannot step out of the chat folder.
                 var folder = Path.GetFullPath(ChatFolder);
-                var full = Path.GetFullPath(Path.Combine(folder, fileName));
+                var full = Path.GetFullPath(Path.Combine(folder, filePath));
                 // The check adds a trailing separator so a sibling folder sharing the prefix is
                 // refused. With a folder of C:\data\chat, a plain prefix test would also accept
                 // C:\data\chatter\x.
