@@ -146,7 +146,7 @@ public static class GifRoutes
     /// <summary>
     /// Returns null when GIPHY cannot be reached.
     /// </summary>
-    static async Task<(List<object>, int)?> Ask(string key, string q, int offset, CancellationToken ct)
+    static async Task<(List<object> Results, int Next)?> Ask(string key, string q, int offset, CancellationToken ct)
     {
         // An empty or blank query asks for trending instead of searching.
         var url = string.IsNullOrWhiteSpace(q)
@@ -269,7 +269,7 @@ public static class GifRoutes
 
             // The offset is clamped to 0–500, so paging cannot go deeper than that.
             var asked = await Ask(settings.GifApiKey, (q ?? "").Trim(), Math.Clamp(offset ?? 0, 0, 500), ctx.RequestAborted);
-            return asked is null ? Fail(502, "GIPHY could not be reached.") : Json(new { search = true, results = asked.Value.Item1, next = asked.Value.Item2 });
+            return asked is null ? Fail(502, "GIPHY could not be reached.") : Json(new { search = true, results = asked.Value.Results, next = asked.Value.Next });
         });
 
         // Thumbnails come through here rather than straight from GIPHY, and are cached to disk by id.
