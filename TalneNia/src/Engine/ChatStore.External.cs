@@ -23,7 +23,7 @@ public sealed partial class ChatStore
     void LoadExternal(SqliteConnection db)
     {
         var peers = new Dictionary<long, ExternalPeer>();
-        var pairs = new HashSet<(long, long)>();
+        var pairs = new HashSet<(long Member, long Peer)>();
         using (var q = db.CreateCommand())
         {
             q.CommandText = "SELECT user_id, name, host_key, host_device FROM xpeers";
@@ -76,7 +76,7 @@ ON CONFLICT(user_id) DO UPDATE SET name = $n, host_key = $k, host_device = $d",
         // _xPeers[...] relies on every pair's peer having a row, which SetExternalPeers always
         // inserts together with the pair.
         lock (_xGate)
-            return _xPairs.Where(p => p.Item1 == member).Select(p => _xPeers[p.Item2]).ToList();
+            return _xPairs.Where(p => p.Member == member).Select(p => _xPeers[p.Peer]).ToList();
     }
 
     /// <summary>two active people, always. one active person and one external peer, when that

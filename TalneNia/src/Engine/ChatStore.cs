@@ -147,7 +147,7 @@ AND msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $m)",
     /// </summary>
     private readonly object _xGate = new();
     private Dictionary<long, ExternalPeer> _xPeers = new();
-    private HashSet<(long, long)> _xPairs = new();
+    private HashSet<(long Member, long Peer)> _xPairs = new();
 
     public static string GroupTitle { get; set; } = "Family";
 
