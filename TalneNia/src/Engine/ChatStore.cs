@@ -87,17 +87,17 @@ AND msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $m)",
         var participants = Participants(convo);
         if (participants.Count == 0) return new List<(long, string)>();
         // messages go for good only up to the point every participant has cleared
-        long freeBefore = long.MaxValue;
+        long freeUpTo = long.MaxValue;
         foreach (var p in participants)
         {
             var cleared = Scalar(db, "SELECT up_to FROM clears WHERE user_id = $u AND convo = $c",
                 ("$u", p), ("$c", convo));
             // a participant with no clear row counts as 0, so nothing goes for good until everyone
             // has cleared at least once.
-            freeBefore = Math.Min(freeBefore, cleared == null ? 0 : Convert.ToInt64(cleared));
+            freeUpTo = Math.Min(freeUpTo, cleared == null ? 0 : Convert.ToInt64(cleared));
         }
         var files = new List<(long, string)>();
-        if (freeBefore <= 0) return files;
+        if (freeUpTo <= 0) return files;
 
         // the file paths are read before the rows go, so the caller can remove the files. FilePath
         // is null for a message without a file.
@@ -105,19 +105,19 @@ AND msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $m)",
         {
             q.CommandText = "SELECT id, file_path FROM messages WHERE convo = $c AND id <= $f";
             q.Parameters.AddWithValue("$c", convo);
-            q.Parameters.AddWithValue("$f", freeBefore);
+            q.Parameters.AddWithValue("$f", freeUpTo);
             using var r = q.ExecuteReader();
             while (r.Read()) files.Add((r.GetInt64(0), r.IsDBNull(1) ? null : r.GetString(1)));
         }
         // receipts and reactions hang off the message id, so they go with it
         Run(db, "DELETE FROM receipts WHERE msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $f)",
-            ("$c", convo), ("$f", freeBefore));
+            ("$c", convo), ("$f", freeUpTo));
         Run(db, "DELETE FROM reactions WHERE msg_id IN (SELECT id FROM messages WHERE convo = $c AND id <= $f)",
-            ("$c", convo), ("$f", freeBefore));
+            ("$c", convo), ("$f", freeUpTo));
         // messages go last, because the two deletes above find their rows through messages and
         // would match nothing once these rows are gone.
         Run(db, "DELETE FROM messages WHERE convo = $c AND id <= $f",
-            ("$c", convo), ("$f", freeBefore));
+            ("$c", convo), ("$f", freeUpTo));
         return files;
     }
 
