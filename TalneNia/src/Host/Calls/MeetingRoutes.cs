@@ -208,10 +208,10 @@ public static class MeetingRoutes
     internal static TrustedPhones.GuestInfo? GuestMeeting(HttpContext ctx) =>
         TrustedPhones.GuestOf((long) ctx.Items["device"]!);
 
-    // Tied to the guest rather than to a call.
-    internal static object TurnFor(CallService calls, long guestId)
+    // Tied to the person rather than to a call.
+    internal static object TurnFor(CallService calls, long userId)
     {
-        (string u, string c) = calls.Turn!.Credentials(guestId, TimeSpan.FromHours(4));
+        (string u, string c) = calls.Turn!.Credentials(userId, TimeSpan.FromHours(4));
         return new { port = calls.Turn.Port, username = u, credential = c };
     }
 }
