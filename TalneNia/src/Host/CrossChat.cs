@@ -229,18 +229,18 @@ public sealed class CrossChat : IDisposable
         var tag = new byte[16];
         var encrypted = new byte[inner.Length];
         using (var aes = new AesGcm(key, 16)) aes.Encrypt(nonce, inner, encrypted, tag, Encoding.UTF8.GetBytes(Label));
-        var heldPublic = mine.ExportSubjectPublicKeyInfo();
+        var myPublic = mine.ExportSubjectPublicKeyInfo();
 
         // Layout: version byte 1, 2-byte key length, public key, 12-byte nonce, 16-byte tag,
         // ciphertext. A P-256 public key is 91 bytes, giving 3 + 91 + 12 + 16 = 122 bytes before
         // the ciphertext.
-        var envelope = new byte[3 + heldPublic.Length + nonce.Length + tag.Length + encrypted.Length];
+        var envelope = new byte[3 + myPublic.Length + nonce.Length + tag.Length + encrypted.Length];
         envelope[0] = 1;
-        BitConverter.TryWriteBytes(envelope.AsSpan(1, 2), (ushort)heldPublic.Length);
-        heldPublic.CopyTo(envelope, 3);
-        nonce.CopyTo(envelope, 3 + heldPublic.Length);
-        tag.CopyTo(envelope, 3 + heldPublic.Length + nonce.Length);
-        encrypted.CopyTo(envelope, 3 + heldPublic.Length + nonce.Length + tag.Length);
+        BitConverter.TryWriteBytes(envelope.AsSpan(1, 2), (ushort)myPublic.Length);
+        myPublic.CopyTo(envelope, 3);
+        nonce.CopyTo(envelope, 3 + myPublic.Length);
+        tag.CopyTo(envelope, 3 + myPublic.Length + nonce.Length);
+        encrypted.CopyTo(envelope, 3 + myPublic.Length + nonce.Length + tag.Length);
         return Convert.ToBase64String(envelope);
     }
 
