@@ -118,7 +118,7 @@ public sealed class WebsiteApi
             public_host = string.IsNullOrWhiteSpace(_settings.PublicAddress) ? null : _settings.PublicAddress.Trim(),
         }, true);
 
-    /// <summary>Record a call.</summary>
+    /// <summary>Generic call for other website actions. Returns the full ok-envelope.</summary>
     public Task<JsonElement> CallAsync(object body) => PostAsync(body, true);
 
     /// <summary>The current company's members.</summary>
