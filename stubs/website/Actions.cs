@@ -287,7 +287,7 @@ public sealed partial class State
     };
 
     private object UserFind(Call c) => AccountBy(c.Text("email")) is { } a
-        ? (object)new { found = true, user = new { user_id = a.Id, name = a.Name } }
+        ? new { found = true, user = new { user_id = a.Id, name = a.Name } }
         : new { found = false };
 
     /// <summary>Asks for contact; asking someone who asked first accepts them.</summary>
