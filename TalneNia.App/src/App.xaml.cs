@@ -58,11 +58,11 @@ public partial class App : Application
         // than editing these.
         card.Freeze();
         Current.Resources["MaterialDesign.Brush.Card.Background"] = card;
-        static System.Windows.Media.Brush Solid(byte r, byte g, byte d)
+        static System.Windows.Media.Brush Solid(byte r, byte g, byte b)
         {
-            var b = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, d));
-            b.Freeze();
-            return b;
+            var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+            brush.Freeze();
+            return brush;
         }
         Current.Resources["Bubble.Mine"] = dark ? Solid(0x24, 0x47, 0x7F) : Solid(0xD6, 0xE4, 0xFF);
         Current.Resources["Bubble.Theirs"] = dark ? Solid(0x24, 0x28, 0x2F) : Solid(0xFF, 0xFF, 0xFF);
