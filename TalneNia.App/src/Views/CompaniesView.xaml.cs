@@ -223,10 +223,10 @@ public partial class CompaniesView : UserControl
     {
         try
         {
-            var done = await _s.JoinAsync(Code.Text);
+            var joined = await _s.JoinAsync(Code.Text);
             // The code is cleared only after a successful join.
             Code.Clear();
-            Say("You joined " + done.Name + ".");
+            Say("You joined " + joined.Name + ".");
             await _changed();
             await RefreshAsync();
         }
