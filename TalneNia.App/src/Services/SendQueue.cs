@@ -101,9 +101,8 @@ namespace TalneNia.App.Services
                             // Re-reading keeps messages added during the send, and this loop sends
                             // them too. Remove uses record value equality and drops the first
                             // equal entry.
-                            var current = await ReadAsync(settings, company);
-                            current.Remove(m);
-                            items = current;
+                            items = await ReadAsync(settings, company);
+                            items.Remove(m);
                             await WriteAsync(settings, company, items);
                         }
                         finally { Lock.Release(); }
