@@ -145,7 +145,7 @@ public static class WelcomeArt
             dot.BeginAnimation(Canvas.LeftProperty, ax); dot.BeginAnimation(Canvas.TopProperty, ay); dot.BeginAnimation(UIElement.OpacityProperty, fade);
         }
 
-        var card = Brushes.White;
+        var white = Brushes.White;
         var blue = (System.Windows.Media.Brush)Application.Current.FindResource("MaterialDesign.Brush.Primary");
         var blueLight = (System.Windows.Media.Brush)Application.Current.FindResource("MaterialDesign.Brush.Primary.Light");
 
@@ -156,7 +156,7 @@ public static class WelcomeArt
         canvas.Children.Add(IconCard(hostX, headY, "AccountOutline", 44, blue, blueLight));
         canvas.Children.Add(IconCard(rightX, peopleY, "AccountOutline", 44, blue, blueLight));
         // Raised 10 above the people row and larger (70) than the 44 px people cards.
-        canvas.Children.Add(IconCard(hostX, peopleY - 10, "ServerNetwork", 70, card, blue));
+        canvas.Children.Add(IconCard(hostX, peopleY - 10, "ServerNetwork", 70, white, blue));
 
         // The 0/450/900 ms delays stagger the three dots. Each then loops on its own 1400 ms
         // cycle.
