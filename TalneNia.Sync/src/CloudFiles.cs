@@ -38,8 +38,6 @@ public sealed partial class CloudFiles : IDisposable
     /// Called when Windows needs a file's bytes.
     public Action<FetchRequest, long, long>? OnFetch { get; set; } // (request, connectionKey, transferKey)
 
-    private static long ToFileTime(DateTime utc) => utc.ToFileTimeUtc();
-
     private readonly string _root;
     private CF.CF_CONNECTION_KEY _key;
     private bool _connected;
@@ -308,7 +306,7 @@ public sealed partial class CloudFiles : IDisposable
     static FS.FILE_BASIC_INFO Basic(bool isDir, DateTime mtimeUtc)
     {
         // Creation, access, write and change time all get this one moment.
-        var t = ToFileTime(mtimeUtc);
+        var t = mtimeUtc.ToFileTimeUtc();
         return new FS.FILE_BASIC_INFO
         {
             CreationTime = t, 
