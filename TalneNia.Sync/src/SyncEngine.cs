@@ -373,8 +373,9 @@ public sealed class SyncEngine : IDisposable
     {
         try
         {
-            // The range is widened to 1 MiB boundaries and sent in pieces of at most the buffer
-            // size. A 2.5 MiB range goes out as 1 MiB, 1 MiB and 0.5 MiB at increasing offsets.
+            // The range is widened to 4 KiB boundaries and at least 1 MiB, and sent in pieces of at
+            // most the buffer size. A 2.5 MiB range goes out as 1 MiB, 1 MiB and 0.5 MiB at
+            // increasing offsets.
             var (start, end) = CloudFiles.AlignedRange(req, 1 << 20);
             Stream stream;
             // The host call takes the last byte inclusively, hence end - 1.
