@@ -79,7 +79,7 @@ public sealed class ChatApi
 			e.TryGetProperty("next", out var n) ? n.GetInt32() : 0);
 	}
 
-	/// <summary>(saved hashes, recent ids) — the GIF tab's personal state.</summary>
+	/// <summary>(saved hashes, recent hashes) — the GIF tab's personal state.</summary>
 	public async Task<(List<string> saved, List<string> recent)> GifMineAsync()
 	{
 		var e = await _host.GetJsonAsync("/v1/chat/gifs/mine");
