@@ -57,7 +57,7 @@ public sealed record ChatMessage(
         e.TryGetProperty(n, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
 }
 
-/// <summary>Intrare în lista de conversații.</summary>
+/// <summary>An entry in the conversation list.</summary>
 public sealed record Conversation(
     string Id, string Type, string Title, int Unread, bool Online, ChatMessage? Last,
     bool Pinned = false, bool Muted = false);
